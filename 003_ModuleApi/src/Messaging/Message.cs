@@ -1,0 +1,11 @@
+namespace ModuleApi.Messaging;
+
+/// <summary>
+/// Common base for every message type; Messenger accepts only types derived from it.
+/// </summary>
+public abstract class Message
+{
+    protected Message()
+    {
+    }
+}

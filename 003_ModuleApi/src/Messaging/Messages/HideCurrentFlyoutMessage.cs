@@ -1,0 +1,11 @@
+namespace ModuleApi.Messaging.Messages;
+
+/// <summary>
+/// Carries no data; its type alone is the signal.
+/// </summary>
+public sealed class HideCurrentFlyoutMessage : Message
+{
+    public HideCurrentFlyoutMessage()
+    {
+    }
+}

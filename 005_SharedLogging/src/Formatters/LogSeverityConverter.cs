@@ -1,0 +1,20 @@
+namespace SharedLogging.Formatters;
+using Serilog;
+
+using SharedLogging;
+
+internal static class LogSeverityConverter
+{
+    /// <summary>
+    /// Throws for any severity besides these four, so a new severity needs a case here too.
+    /// </summary>
+    public static Serilog.Events.LogEventLevel ConvertToLogEventLevel(SharedLogging.Abstractions.ELogSeverity eventSeverity) => eventSeverity switch
+    {
+        SharedLogging.Abstractions.ELogSeverity.Debug => Serilog.Events.LogEventLevel.Debug,
+        SharedLogging.Abstractions.ELogSeverity.Info => Serilog.Events.LogEventLevel.Information,
+        SharedLogging.Abstractions.ELogSeverity.Warn => Serilog.Events.LogEventLevel.Warning,
+        SharedLogging.Abstractions.ELogSeverity.Error => Serilog.Events.LogEventLevel.Error,
+        _ => throw new System.NotImplementedException("Unexpected value for EApplicationLogSeverity"),
+    };
+
+}

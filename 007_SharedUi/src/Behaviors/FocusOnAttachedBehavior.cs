@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Xaml.Interactivity;
+
+namespace SharedUi.Behaviors;
+
+public class FocusOnAttachedBehavior : Behavior<InputElement>
+{
+    protected override void OnAttached()
+    {
+        base.OnAttached();
+        // Focuses every time the control is attached to the visual tree, not only the first time.
+        AssociatedObject.AttachedToVisualTree += (_, _) => 
+            AssociatedObject.Focus();
+    }
+}

@@ -1,0 +1,21 @@
+using Avalonia.Platform;
+using ModuleApi;
+
+namespace SSLVPNClientFrontend.Services.SystemTray;
+
+internal interface ISystemTrayService
+{
+    void Initialize();
+    void AddModuleToTrayIcon(IModuleApi module);
+    /// <summary>
+    /// Removal is by module name, while adding takes the module itself.
+    /// </summary>
+    void RemoveModuleFromTrayIcon(string moduleName);
+
+    /// <summary>
+    /// Used to update the systray icon based on the module key+state.
+    /// </summary>
+    /// <param name="moduleKey">Module key</param>
+    /// <param name="moduleState">Module state</param>
+    void UpdateSystrayGlobalState(string moduleKey, EModuleState moduleState);
+}

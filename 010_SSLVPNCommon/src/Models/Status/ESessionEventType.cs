@@ -1,0 +1,14 @@
+namespace SSLVPNCommon.Models.Status
+{
+    /// <summary>
+    /// Unknown is the default value, zero.
+    /// </summary>
+    public enum ESessionEventType
+    {
+        Unknown,
+        Login,
+        Logout,
+        ScreenLocked,
+        ScreenUnLocked,
+    }
+}

@@ -1,0 +1,9 @@
+namespace SSLVPNService.Services.BRIVAVIK.Result;
+
+/// <summary>
+/// True when retrieving the configuration changed it.
+/// </summary>
+internal sealed class BrivavikRetrieveConfigResult
+{
+	public required bool ConfigurationUpdated { get; init; }
+}
