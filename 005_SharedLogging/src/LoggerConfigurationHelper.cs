@@ -104,9 +104,13 @@ public class LoggerConfigurationHelper
 
     public static string GetLogDirectory()
     {
-        // A profile path that contains "root" sends logs to the machine-wide Library folder;
-        // otherwise they go to the current user's local app data.
-        var logsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).Contains("root")
+        // The root account (the service) logs to a machine-wide folder: /var/log on Linux, the
+        // Library folder on macOS; any other user logs to the current user's local app data.
+        var logsDirectory = Environment.UserName == "root" && OperatingSystem.IsLinux()
+            ? Path.Combine("/var/log",
+                PlatformConventionHelper.ConvertFileSystemObjectName("Velrabex"),
+                PlatformConventionHelper.ConvertFileSystemObjectName("SSL VPN Client"))
+            : Environment.UserName == "root"
             ? Path.Combine("/Library",
                 "Application Support",
                 PlatformConventionHelper.ConvertFileSystemObjectName("Velrabex"),

@@ -12,4 +12,9 @@ public enum ELogSeverity
     Info = 1,
     Warn = 2,
     Error = 3,
+    Fatal = 4,
+    DEBUG = Debug,
+    Information = Info,
+    Warning = Warn,
+    Critical = Fatal,
 };

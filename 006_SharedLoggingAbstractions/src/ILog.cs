@@ -24,4 +24,8 @@ public interface ILog
     void LogFormat(ELogSeverity severity, IFormatProvider formatProvider, string format, params object[] args);
 
     void LogFormat(ELogSeverity severity, IFormatProvider formatProvider, Exception exception, string format, params object[] args);
+
+    void Info(object message) => Log(ELogSeverity.Info, message);
+
+    void Error(Exception exception, object message) => Log(ELogSeverity.Error, exception, message);
 };

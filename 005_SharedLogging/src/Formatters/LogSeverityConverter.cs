@@ -6,7 +6,7 @@ using SharedLogging;
 internal static class LogSeverityConverter
 {
     /// <summary>
-    /// Throws for any severity besides these four, so a new severity needs a case here too.
+    /// Throws for any severity besides these five, so a new severity needs a case here too.
     /// </summary>
     public static Serilog.Events.LogEventLevel ConvertToLogEventLevel(SharedLogging.Abstractions.ELogSeverity eventSeverity) => eventSeverity switch
     {
@@ -14,6 +14,7 @@ internal static class LogSeverityConverter
         SharedLogging.Abstractions.ELogSeverity.Info => Serilog.Events.LogEventLevel.Information,
         SharedLogging.Abstractions.ELogSeverity.Warn => Serilog.Events.LogEventLevel.Warning,
         SharedLogging.Abstractions.ELogSeverity.Error => Serilog.Events.LogEventLevel.Error,
+        SharedLogging.Abstractions.ELogSeverity.Fatal => Serilog.Events.LogEventLevel.Fatal,
         _ => throw new System.NotImplementedException("Unexpected value for EApplicationLogSeverity"),
     };
 

@@ -22,8 +22,8 @@ public sealed class RollingFileTarget : ITarget
     {
     }
     
-    public RollingFileTarget(FileInfo fileInfo, int retainedFileMaxDayLimit)
-        : this(fileInfo, new LogEventTextFormatter(), retainedFileMaxDayLimit, false)
+    public RollingFileTarget(FileInfo logFile, int daysToRetain)
+        : this(logFile, new LogEventTextFormatter(), daysToRetain, false)
     {
     }
 

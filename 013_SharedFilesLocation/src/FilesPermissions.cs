@@ -1,5 +1,4 @@
 using Mono.Unix;
-using SSLVPNService.Storage.Interfaces;
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
@@ -8,7 +7,7 @@ using System.Security.Principal;
 using System.Runtime.Versioning;
 using System.IO.Abstractions;
 
-namespace SSLVPNService.Storage
+namespace SharedFilesLocation
 {
     /// <summary>
     /// Class for setting permissions on files.
@@ -17,6 +16,11 @@ namespace SSLVPNService.Storage
     /// </summary>
     public class FilesPermissions : IFilesPermissions
     {
+        /// <summary>
+        /// The instance used by code that is not built through dependency injection.
+        /// </summary>
+        public static IFilesPermissions GlobalInstance { get; } = new FilesPermissions(new FileSystem());
+
            /// <summary>
         /// The WindowsPermissionFullControl constant. Used to set full control on windows files.
         /// </summary>
