@@ -8,5 +8,8 @@ namespace SSLVPNCommon.Utils
         Ok,
         Empty,
         Duplicate,
+        Valid = Ok,
+        ValidEntryNameIsEmpty = Empty,
+        ValidEntryNameAlreadyExists = Duplicate,
     }
 }

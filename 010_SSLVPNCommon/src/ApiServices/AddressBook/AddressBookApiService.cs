@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Configuration;
 using SSLVPNCommon.ApiServices.AddressBook.Requests;
 using SSLVPNCommon.ApiServices.Converters;
 using SSLVPNCommon.ApiServices.HttpClientHelper;

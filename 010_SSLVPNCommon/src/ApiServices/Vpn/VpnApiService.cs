@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Net.Http.Json;
 using System.Text.Json;
 using SSLVPNCommon.ApiServices.Converters;
@@ -7,6 +6,7 @@ using SSLVPNCommon.Extensions.Exceptions;
 using SSLVPNCommon.Models.AddressBook;
 using SSLVPNCommon.Models.AddressBook.Interfaces;
 using SSLVPNCommon.Models.Vpn;
+using SSLVPNCommon.Utils;
 
 namespace SSLVPNCommon.ApiServices.Vpn
 {
@@ -80,14 +80,9 @@ namespace SSLVPNCommon.ApiServices.Vpn
             // The profile file is gzip-compressed in memory and sent as base64 inside the JSON
             // body, so its whole compressed size is held in memory at once.
             await using FileStream fileStream = File.OpenRead(ovpnFilePath);
-            await using MemoryStream memoryStream = new();
-            await using GZipStream gzip = new(memoryStream, CompressionMode.Compress);
-            await fileStream.CopyToAsync(gzip);
-            // The compressed stream is read from the memory stream before the gzip stream is
-            // disposed, so the flush must come first or the tail of the compressed data may be
-            // missing.
-            await gzip.FlushAsync();
-            string base64 = Convert.ToBase64String(memoryStream.ToArray());
+            // The gzip stream is closed before its output is read, so the compressed data ends
+            // with its trailer.
+            string base64 = await CompressedContent.Compress(fileStream);
             HttpResponseMessage response = await _httpClientHelper.Post("/vpn",
                 new
                 {
@@ -156,7 +151,7 @@ namespace SSLVPNCommon.ApiServices.Vpn
 
         public async Task<VpnScriptContent?> GetVpnScriptAsync(CancellationToken token)
         {
-            using HttpResponseMessage result = await _httpClientHelper.Get("/vpn/script");
+            using HttpResponseMessage result = await _httpClientHelper.Get("/vpn/script", token);
             if (result.IsSuccessStatusCode)
             {
                 string content = await result.Content.ReadAsStringAsync(token);

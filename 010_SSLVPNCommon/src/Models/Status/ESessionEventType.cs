@@ -10,5 +10,7 @@ namespace SSLVPNCommon.Models.Status
         Logout,
         ScreenLocked,
         ScreenUnLocked,
+        LogOut = Logout,
+        SessionLock = ScreenLocked,
     }
 }

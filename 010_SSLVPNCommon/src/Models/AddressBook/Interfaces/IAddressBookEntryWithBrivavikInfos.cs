@@ -2,6 +2,9 @@ using System.ComponentModel.DataAnnotations;
 
 namespace SSLVPNCommon.Models.AddressBook.Interfaces;
 
+/// <summary>
+/// CertHash pins the server certificate for BRIVAVIK connections.
+/// </summary>
 public interface IAddressBookEntryWithBrivavikInfos : IAddressBookEntry
 {
     [Required]
@@ -11,5 +14,5 @@ public interface IAddressBookEntryWithBrivavikInfos : IAddressBookEntry
     public ushort? FallbackPort { get; set; }
     public string? FallbackAddress { get; set; }
     public string? CertHash { get; set; }
-    public string DisplayName();
+    public string DisplayName() => Name;
 }

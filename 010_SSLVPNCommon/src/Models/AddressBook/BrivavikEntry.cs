@@ -1,7 +1,8 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
+using SSLVPNCommon.Models.AddressBook.Interfaces;
 
-namespace SSLVPNService.Models.AddressBook;
+namespace SSLVPNCommon.Models.AddressBook;
 
 public class BrivavikEntry : IAddressBookEntryWithCredentials, IAddressBookEntryWithBrivavikInfos
 {
@@ -42,7 +43,7 @@ public class BrivavikEntry : IAddressBookEntryWithCredentials, IAddressBookEntry
 
     /// <inheritdoc />
     [Required]
-    public short? FallbackPort { get; set; }
+    public ushort? FallbackPort { get; set; }
 
     [Required]
     public bool IsFavorite { get; set; }

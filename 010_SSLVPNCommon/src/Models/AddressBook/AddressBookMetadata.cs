@@ -3,8 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using SSLVPNCommon.Models.AddressBook.Interfaces;
 
-namespace SSLVPNService.Models.AddressBook;
+namespace SSLVPNCommon.Models.AddressBook;
 
 public class AddressBookMetaData
 {
@@ -23,20 +24,24 @@ public class AddressBookMetaData
     /// </summary>
     public IEnumerable<AddressBookEntryMetadata> Entries { get; set; } = [];
 
-    public AddressBookMetaData(AddressBook addressBook, bool isEncrypted)
+    public AddressBookMetaData(IEnumerable<IAddressBookEntry> entries, bool isEncrypted)
     {
         // AutoMount is checked across every entry, not only the favourites and last connection
         // kept in Entries.
-        ContainsAutoMountEntry = addressBook.Entries.Any(entry => entry.AutoMount);
+        ContainsAutoMountEntry = entries.Any(entry => entry.AutoMount);
         IsEncrypted = isEncrypted;
         // Only favourite or last-connection entries are summarised, and only Id, Name and
         // IsLastConnection are copied, so no credentials reach the metadata.
-        Entries = addressBook.Entries
+        Entries = entries
             .Where(entry => entry.IsFavorite || entry.IsLastConnection)
             .Select(entry => new AddressBookEntryMetadata(entry))
             .ToList();
     }
 
+
+    public AddressBookMetaData()
+    {
+    }
 
     /// <summary>
     /// Entries is not a constructor parameter; the serializer fills it through its setter after
@@ -60,28 +65,32 @@ public class AddressBookMetaData
         // null.
         return JsonSerializer.Deserialize<AddressBookMetaData>(stream)!;
     }
+}
 
-    public class AddressBookEntryMetadata
+public class AddressBookEntryMetadata
+{
+    public int Id { get; set; }
+
+    public string Name { get; set; }
+
+    public bool IsLastConnection { get; set; }
+
+    public AddressBookEntryMetadata()
     {
-        public int Id { get; set; }
+    }
 
-        public string Name { get; set; }
+    [JsonConstructor]
+    public AddressBookEntryMetadata(int id, string name, bool isLastConnection)
+    {
+        Id = id;
+        Name = name;
+        IsLastConnection = isLastConnection;
+    }
 
-        public bool IsLastConnection { get; set; }
-
-        [JsonConstructor]
-        public AddressBookEntryMetadata(int id, string name, bool isLastConnection)
-        {
-            Id = id;
-            Name = name;
-            IsLastConnection = isLastConnection;
-        }
-
-        public AddressBookEntryMetadata(IAddressBookEntry entry)
-        {
-            Id = entry.Id;
-            Name = entry.Name;
-            IsLastConnection = entry.IsLastConnection;
-        }
+    public AddressBookEntryMetadata(IAddressBookEntry entry)
+    {
+        Id = entry.Id;
+        Name = entry.Name;
+        IsLastConnection = entry.IsLastConnection;
     }
 }

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
+using SSLVPNCommon.Models.AddressBook.Interfaces;
 
-namespace SSLVPNService.Models.AddressBook;
+namespace SSLVPNCommon.Models.AddressBook;
 
 /// <summary>
 /// Holds an OpenVPN entry with its file path, name and content, plus a flag telling whether that
