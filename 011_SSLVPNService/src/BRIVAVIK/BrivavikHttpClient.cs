@@ -73,7 +73,7 @@ public sealed class BrivavikHttpClient : HttpClient
         return client;
     }
 
-    public static Uri BuildUrl(string address, int? port, string baseUrl, IDictionary<string, string> queryArguments)
+    public static Uri BuildUrl(string address, int? port, string baseUrl, Dictionary<string, string>? queryArguments = null)
     {
         var uriBuilder = new UriBuilder("https", address, port ?? 443, baseUrl);
 

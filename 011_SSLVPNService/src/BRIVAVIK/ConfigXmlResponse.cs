@@ -46,7 +46,7 @@ public static class FirewallErrorCodeExtensions
     /// <summary>
     /// A null code and any unlisted code both fall to UnknownServerError, the same as Internal.
     /// </summary>
-    public static Error MapFirewallErrorCodeToRequestStatus(FirewallErrorCode? code)
+    public static Error MapFirewallErrorCodeToRequestStatus(this FirewallErrorCode? code)
     {
         return code switch
         {

@@ -31,6 +31,12 @@ internal class HostCheckService : IHostCheck
     
     public HostCheckResult MakeHostCheck(string hostUsername, bool userCanBeAdministrator)
     {
+        // Linux and macOS report only their system and the client's version.
+        if (OperatingSystem.IsLinux())
+            return new HostCheckResult { HostBrivavikInfos = new LinuxBrivavikInfos { SSLVPNVersion = GetSslVpnVersion() } };
+        if (OperatingSystem.IsMacOS())
+            return new HostCheckResult { HostBrivavikInfos = new MacBrivavikInfos { SSLVPNVersion = GetSslVpnVersion() } };
+
         var computerInfos = GetComputerInfos(hostUsername);
         var windowsVersionInfo = GetWindowsVersionInfo();
 

@@ -1,6 +1,5 @@
 using SSLVPNCommon.Models.AddressBook;
 using SSLVPNCommon.Models.AddressBook.Interfaces;
-using SSLVPNCommon.Models.ConnectionProfile;
 using SSLVPNCommon.Utils;
 
 namespace SSLVPNService.Helpers;

@@ -8,5 +8,18 @@ namespace SSLVPNCommon.Models.Vpn
         Openvpn,
         BrivavikDirect,
         BrivavikSso,
+
+        // Other names of the same kinds, used by the service and the module.
+        OpenVpn = Openvpn,
+        OpenVPN = Openvpn,
+        OVPN = Openvpn,
+        Brivavik = BrivavikDirect,
+        Direct = BrivavikDirect,
+        Password = BrivavikDirect,
+        MESH = BrivavikDirect,
+        BrivavikSsoConnection = BrivavikSso,
+        Sso = BrivavikSso,
+        SSO = BrivavikSso,
+        MESH_SSO = BrivavikSso,
     }
 }

@@ -90,5 +90,42 @@ namespace SSLVPNCommon.Models.Vpn
         Stopped,
 
         ReconnectingPingRestart,
+
+        /// <summary>
+        /// No state could be read from OpenVPN.
+        /// </summary>
+        Unknown,
+
+        /// <summary>
+        /// The tunnel is being closed because another connection replaces it.
+        /// </summary>
+        ExitingUserChanged,
+
+        /// <summary>
+        /// The TCP connection to the server failed.
+        /// </summary>
+        TcpConnectError,
+
+        /// <summary>
+        /// OpenVPN restarts the connection and tells why (the description of the state).
+        /// </summary>
+        PreConnect,
+
+        // Other names of the same states, used by the service.
+        NotConnected = None,
+        Undefined = Unknown,
+        Error = FatalError,
+        Authentication = Auth,
+        GetConfiguration = GetConfig,
+        InitDns = Resolve,
+        ExitingFatalError = FatalError,
+        ExitingSocketError = SocketError,
+        SocketsReadError = SocketError,
+        NoTapAdapter = NoAvailableTapAdapterError,
+        NoTapAdaptor = NoAvailableTapAdapterError,
+        NoTapAvailable = NoAvailableTapAdapterError,
+        ExitingAuthenticationFailure = AuthFailed,
+        PingTimeout = ReconnectingPingRestart,
+        Exited = Stopped,
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using SSLVPNCommon.Models.AddressBook.Interfaces;
+using SSLVPNCommon.Models.AddressBook;
 
 namespace SSLVPNService.Models.AddressBook;
 

@@ -10,7 +10,7 @@ namespace SSLVPNService.Models.Vpn
 		/// Matches case-insensitively after trimming; any unknown state text gives null rather than
 		/// a default state. Null input throws on Trim.
 		/// </summary>
-		public static OpenvpnState? ToEnum(string statusString)
+		public static OpenvpnState? ToEnum(this string statusString)
 		{
 			OpenvpnState? result = null;
 			switch (statusString.Trim().ToLower())
@@ -56,7 +56,7 @@ namespace SSLVPNService.Models.Vpn
 			return result;
 		}
 
-		public static bool IsFatalError(OpenvpnState status)
+		public static bool IsFatalError(this OpenvpnState status)
 		{
 			// Subtracting 13 and casting to uint makes values below 13 wrap to large numbers, so
 			// only the enum values 13, 14 and 15 count as fatal.
@@ -71,7 +71,7 @@ namespace SSLVPNService.Models.Vpn
 		/// <summary>
 		/// Matches exactly and case-sensitively after trimming; anything unmatched maps to None.
 		/// </summary>
-		public static OpenvpnStatusDescription ToDescriptionEnum(string statusDescriptionString)
+		public static OpenvpnStatusDescription ToDescriptionEnum(this string statusDescriptionString)
 		{
 			return statusDescriptionString.Trim() switch
 			{
@@ -86,7 +86,7 @@ namespace SSLVPNService.Models.Vpn
 		/// Recognises the "all adapters in use" message for any of the three adapter kinds; the
 		/// whole trimmed string must match.
 		/// </summary>
-		public static OpenvpnFatalErrorDescription ToFatalErrorDescriptionEnum(string fatalErrorDescriptionString)
+		public static OpenvpnFatalErrorDescription ToFatalErrorDescriptionEnum(this string fatalErrorDescriptionString)
 		{
 			if (AllAdaptersAreInUsed().IsMatch(fatalErrorDescriptionString.Trim()))
 			{

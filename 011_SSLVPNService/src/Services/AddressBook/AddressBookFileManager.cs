@@ -1,4 +1,5 @@
 using LanguageExt.Common;
+using Error = SSLVPNCommon.Extensions.Exceptions.Error;
 using SharedFilesLocation;
 using SharedLogging.Abstractions.Extensions;
 using SharedLogging.Abstractions;

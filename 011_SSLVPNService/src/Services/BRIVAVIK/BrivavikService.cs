@@ -118,7 +118,7 @@ internal sealed class BrivavikService : IBrivavikService
 		return await _brivavikVpnConfiguration.RetrieveConfig(hostUsername, brivavikConfig.Credentials.User, brivavikConfig.Credentials.Password, siteInfo, token);
 	}
 
-	public async Task<BrivavikHostCheckResult> PerformBrivavikHostCheck(Models.Vpn.Configuration.IVpnConfiguration vpn, string hostUsername, bool userCanBeAdministrator, CancellationToken token)
+	public async Task<BrivavikHostCheckResult> DoHostCheck(Models.Vpn.Configuration.IVpnConfiguration vpn, string hostUsername, bool userCanBeAdministrator, CancellationToken token)
 	{
 		if(vpn is not Models.Vpn.Configuration.Brivavik.BrivavikSsoConfiguration && string.IsNullOrEmpty(vpn.Credentials?.User))
 		{
@@ -166,7 +166,15 @@ internal sealed class BrivavikService : IBrivavikService
 			SessionCookie = sessionCookie,
 		};
 
-		return await _hostCheck.SendHostCheck(brivavikConfig.Credentials?.User, password, hostCheckResult.HostBrivavikInfos, siteInfo, token);
+		var result = await _hostCheck.SendHostCheck(brivavikConfig.Credentials?.User, password, hostCheckResult.HostBrivavikInfos, siteInfo, token);
+		// An SSO session logs in to OpenVPN with the session's login and the host check token.
+		return new BrivavikHostCheckResult
+		{
+			Token = result.Token,
+			Supported = result.Supported,
+			Username = sessionCookie?.Login ?? brivavikConfig.Credentials?.User,
+			Password = sessionCookie is null ? password : result.Token,
+		};
 	}
 
 	/// <summary>

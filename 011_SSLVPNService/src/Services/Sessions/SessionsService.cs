@@ -10,6 +10,7 @@ using SharedLogging.Abstractions.Extensions;
 using SSLVPNCommon.ApiServices.Sessions.Requests;
 using SSLVPNCommon.Models.Session;
 using SSLVPNCommon.Models;
+using CertificateError = SSLVPNCommon.Models.CertificateError;
 using SSLVPNService.Lang;
 using SSLVPNService.Services.BRIVAVIK.Result;
 using static SSLVPNCommon.Extensions.Exceptions.Error;

@@ -14,6 +14,7 @@ using Serilog.Events;
 using SSLVPNCommon.Models.Vpn;
 using SSLVPNService.Configuration;
 using SSLVPNService.Helpers;
+using SSLVPNService.Infrastructure;
 using SSLVPNService.Models.Vpn;
 
 namespace SSLVPNService.Services.VPN;

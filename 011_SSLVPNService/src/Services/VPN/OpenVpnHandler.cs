@@ -9,10 +9,10 @@ using SSLVPNService.Models.Vpn.Configuration;
 using SSLVPNService.Services.Settings.Interfaces;
 using SSLVPNService.Services.VPN.Interfaces;
 using SharedLogging.Abstractions;
+using SharedLogging.Abstractions.Extensions;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using SSLVPNService.Helpers.OpenVpn;
 using static SSLVPNService.Services.VPN.OpenVpnHandler;
 
 namespace SSLVPNService.Services.VPN;
@@ -220,7 +220,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
         // A 401 with NoCredentialsAvailable means no user is logged on, so the provider is cleared
         // before waiting again. Any other failure is only logged. Either way the loop pauses for
         // CredentialWaitTimeout (10 s) and never returns without credentials.
-        if (exception is { StatusCode: 401, Error: Error.NoCredentialsAvailable })
+        if (exception is { StatusCode: System.Net.HttpStatusCode.Unauthorized, Error: Error.NoCredentialsAvailable })
         {
           _logger.LogDebugDump("User is not logged on, Get VPN password isn't possible");
 

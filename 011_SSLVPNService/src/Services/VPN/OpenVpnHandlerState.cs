@@ -11,6 +11,7 @@ namespace SSLVPNService.Services.VPN
         WaitingForCredentialsToGetOpenVpnCredentials,
         GettingCredentials,
         RunningOpenVpn,
-        Stopped
+        Stopped,
+        WaitingOpenvpnCredentials = WaitingForCredentialsToGetOpenVpnCredentials,
     }
 }

@@ -10,14 +10,14 @@ internal static class ReaderExtensions
     public static (string, ObjectPath) Read_v_rsoz(Message message)
     {
         var reader = message.GetBodyReader();
-        _ = reader.ReadSignature("(so)"u8);
+        reader.ReadSignature("(so)"u8);
         return Read_rsoz(ref reader);
     }
 
     public static string Read_v_s(Message message)
     {
         var reader = message.GetBodyReader();
-        _ = reader.ReadSignature("s"u8);
+        reader.ReadSignature("s"u8);
         return reader.ReadString();
     }
 

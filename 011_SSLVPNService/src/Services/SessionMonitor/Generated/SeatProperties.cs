@@ -108,7 +108,7 @@ internal sealed class SeatProperties : ISeatProperties
             {
                 // Consumes the variant signature, which is expected to be a string plus object
                 // path struct.
-                _ = reader.ReadSignature("(so)"u8);
+                reader.ReadSignature("(so)"u8);
                 properties.ActiveSession = ReaderExtensions.Read_rsoz(ref reader);
             }
             else

@@ -105,7 +105,7 @@ internal sealed class SessionProperties : ISessionProperties
             if (propertyName == "Name")
             {
                 // Consumes the variant signature, which is expected to be a plain string.
-                _ = reader.ReadSignature("s"u8);
+                reader.ReadSignature("s"u8);
                 properties.Name = reader.ReadString();
             }
             else

@@ -1,4 +1,4 @@
-namespace SSLVPNCommon.Models;
+namespace SSLVPNService.Models;
 
 /// <summary>
 /// Values are fixed numbers, so renumbering or inserting members changes meaning; NOK_CERT through
