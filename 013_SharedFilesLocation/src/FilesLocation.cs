@@ -42,7 +42,10 @@ public static class FilesLocation
         else
             root = "/var/lib";
 
-        return Path.Combine(root, CompanyDirectoryName, ProductDirectoryName);
+        // The service's own folder: created on first use, for the administrators only.
+        var path = Path.Combine(root, CompanyDirectoryName, ProductDirectoryName);
+        FilesPermissions.GlobalInstance.CreateDirectoryWithAdminOnlyPermissions(path);
+        return path;
     }
 
     public static string GetAddressbooksDirPath()
