@@ -56,7 +56,7 @@ internal static class ProgramExtensions
     public static WebApplicationBuilder ConfigureWebApplication(this WebApplicationBuilder builder)
     {
         builder.Host.UseWindowsService();
-        builder.Services.AddControllers().AddJsonOptions(options =>
+        builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddJsonOptions(options =>
         {
             options.JsonSerializerOptions.PropertyNamingPolicy = null;
             options.JsonSerializerOptions.Converters.Add(new AddressBookEntryConverter());

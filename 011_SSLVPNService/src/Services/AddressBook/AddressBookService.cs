@@ -509,10 +509,9 @@ namespace SSLVPNService.Services.AddressBook
                 {
                     return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.AddressBookEntryFileNotFound, "Invalid OpenVPN config file path/content"));
                 }
-                // No password is passed, so the imported book is saved the way the file manager
-                // writes when the password is null, whatever password protected the export. It
-                // replaces the current book as a whole.
-                await _addressBookFileManager.WriteAddressBookAsync(_addressBookPath, addressBook);
+                // The imported book replaces the current one as a whole and is saved under the
+                // password it was read with, so a protected book stays protected.
+                await _addressBookFileManager.WriteAddressBookAsync(_addressBookPath, addressBook, password);
                 // The status timestamp is updated only after a successful write.
                 _statusService.SetAddressBookUpdateTime(_username);
             }

@@ -60,6 +60,8 @@ public class CryptographyService : ICryptographyService
             hashKey = hashKey.Substring(0, 16);
             key = System.Text.Encoding.Latin1.GetBytes(hashKey);
             iv = AddressBookRijndaelIv;
+            // The old format has no salt: its encrypted signature starts at the beginning.
+            reader.BaseStream.Seek(-prefix.Length, SeekOrigin.Current);
         }
 
         var prefixCheck = reader.ReadBytes(EncryptedSignature.Length);
@@ -157,11 +159,13 @@ public class CryptographyService : ICryptographyService
             var prefixStr = Encoding.GetString(prefixBuffer);
             if (!prefixStr.Equals(PrefixSalt))
             {
+                // The old format, without salt, starts with the encrypted signature itself.
                 data.Seek(0, SeekOrigin.Begin);
-                return false;
             }
-
-            data.Seek(SaltSize, SeekOrigin.Current);
+            else
+            {
+                data.Seek(SaltSize, SeekOrigin.Current);
+            }
 
             var encryptionBuffer = new byte[EncryptedSignature.Length];
             if (data.Read(encryptionBuffer, 0, encryptionBuffer.Length) != encryptionBuffer.Length)
