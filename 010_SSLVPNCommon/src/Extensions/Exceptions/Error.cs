@@ -119,7 +119,7 @@ namespace SSLVPNCommon.Extensions.Exceptions
         CredentialAlreadyExisting = BrivavikTotpAlreadyUsed,
         SslVpnError = BrivavikBadConfig,
         CredentialsNoAccess = BrivavikAuthenticationFailed,
-        AuthenticationError = BrivavikAuthenticationFailed,
+        AuthenticationError = OpenVpnAuthenticationFailed,
         UserNeedsInformation = BrivavikMissingCredentials,
         VpnHostCheckError = BrivavikHostcheckVerificationFailed,
         VpnHostCheckSubstitutionParams = BrivavikHostcheckVerificationFailed,

@@ -111,6 +111,11 @@ namespace SSLVPNCommon.Models.Vpn
         /// </summary>
         PreConnect,
 
+        /// <summary>
+        /// The OpenVPN process has ended.
+        /// </summary>
+        Exited,
+
         // Other names of the same states, used by the service.
         NotConnected = None,
         Undefined = Unknown,
@@ -126,6 +131,5 @@ namespace SSLVPNCommon.Models.Vpn
         NoTapAvailable = NoAvailableTapAdapterError,
         ExitingAuthenticationFailure = AuthFailed,
         PingTimeout = ReconnectingPingRestart,
-        Exited = Stopped,
     }
 }

@@ -138,8 +138,9 @@ internal static class ManagementInterfaceHelper
 
         string? localIp = null;
 
-        // Use the description to determine a more specific state when needed.
-        if (stateValue == SSLVPNCommon.Models.Vpn.OpenvpnState.PreConnect)
+        // Use the description to determine a more specific state when needed: OpenVPN tells why
+        // it restarts or exits (e.g. RECONNECTING,ping-restart or EXITING,auth-failure).
+        if (stateValue is SSLVPNCommon.Models.Vpn.OpenvpnState.Reconnecting or SSLVPNCommon.Models.Vpn.OpenvpnState.Exiting)
         {
             if (description == OpenvpnStatusDescription.AuthenticationFailed)
             {
@@ -150,11 +151,11 @@ internal static class ManagementInterfaceHelper
                 stateValue = SSLVPNCommon.Models.Vpn.OpenvpnState.PingTimeout;
             }
         }
-        else if (stateValue == SSLVPNCommon.Models.Vpn.OpenvpnState.GetConfig)
+        else if (stateValue is SSLVPNCommon.Models.Vpn.OpenvpnState.AssignIp or SSLVPNCommon.Models.Vpn.OpenvpnState.Connected)
         {
             parts = data.Split(',');
-            // The local address comes from the fourth field and is only read for GetConfig. It
-            // stays null when the field is absent.
+            // The local address comes from the fourth field, which OpenVPN fills once the
+            // tunnel's address is assigned (ASSIGN_IP, CONNECTED). It stays null when absent.
             if (parts is [_, _, _, { } localIpFromMessage, ..])
             {
                 localIp = localIpFromMessage;
