@@ -4,7 +4,7 @@ namespace Service.Tests;
 
 /// <summary>
 /// The stand-in VPN server of stubs/openvpn-server, started as the README says, for the user
-/// alice with the password secret.
+/// alice (with the password secret unless told otherwise).
 /// </summary>
 public sealed class OpenvpnServer : IDisposable
 {
@@ -15,10 +15,14 @@ public sealed class OpenvpnServer : IDisposable
 
     public string ClientProfile => Path.Combine(Folder, "client.ovpn");
 
-    public OpenvpnServer()
+    public OpenvpnServer() : this(11194, Password)
+    {
+    }
+
+    internal OpenvpnServer(int port, string password)
     {
         var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openvpn-server/start.sh"));
-        using var start = Process.Start("bash", [script, Folder, "11194", User, Password])!;
+        using var start = Process.Start("bash", [script, Folder, port.ToString(), User, password])!;
         start.WaitForExit();
         if (start.ExitCode != 0)
             throw new InvalidOperationException("The stand-in VPN server did not start.");

@@ -60,4 +60,4 @@ public sealed class RunningService : IDisposable
 }
 
 [CollectionDefinition(nameof(RunningService))]
-public sealed class RunningServiceCollection : ICollectionFixture<RunningService>, ICollectionFixture<OpenvpnServer>;
+public sealed class RunningServiceCollection : ICollectionFixture<RunningService>, ICollectionFixture<OpenvpnServer>, ICollectionFixture<Gateways>;

@@ -255,7 +255,7 @@ internal class HostCheckService : IHostCheck
         catch (HttpRequestException e) when (e.HttpRequestError == HttpRequestError.SecureConnectionError)
         {
             var error = httpClient.GetLastSslErrors();
-            throw new BadRequestException(error.Error, JsonSerializer.Serialize(new { msg = error.Message, certificates = error.Certificates }));
+            throw new BadRequestException(error.Error, JsonSerializer.Serialize(new SSLVPNCommon.Models.CertificateError { Message = error.Message, CertificateChain = error.Certificates }));
         }
         catch (TaskCanceledException e)
         {

@@ -189,7 +189,10 @@ sealed class OpenVpnHandler : IAsyncDisposable
 
 	private async Task<bool> SynchronizeConfigurationFilesInternal(bool ConfigurationAlreadyUpdated, CancellationToken cancelToken)
 	{
-		bool retVal = await _serviceGetConfig.GetSynchronizedClientConfiguration(_configuration, () =>
+		bool retVal;
+		try
+		{
+		retVal = await _serviceGetConfig.GetSynchronizedClientConfiguration(_configuration, () =>
 		{
 			ClearLastError();
 			if (ConfigurationAlreadyUpdated)
@@ -202,6 +205,13 @@ sealed class OpenVpnHandler : IAsyncDisposable
 				_logger.LogDebugDump("Configuration has changed");
 			}
 		}, cancelToken);
+		}
+		catch (MeshTechnicalException exception) when (exception is not InternalException)
+		{
+			// Retried, but shown meanwhile (e.g. the gateway refusing the login).
+			SetLastError(exception);
+			throw;
+		}
 
 		ClearLastError();
 		return retVal;
@@ -213,7 +223,12 @@ sealed class OpenVpnHandler : IAsyncDisposable
     {
       try
       {
-        return await PeekCredentials(OpenVpnHandlerState.WaitingOpenvpnCredentials, cancelToken);
+        var credentials = await PeekCredentials(OpenVpnHandlerState.WaitingOpenvpnCredentials, cancelToken);
+        // The OpenVPN login comes from the configuration's own source (for a gateway, its host
+        // check), given the user's latest credentials.
+        var configuration = _configuration.Clone();
+        configuration.Credentials = new VpnCredentials { User = credentials.Username, Password = credentials.Password };
+        return await _serviceGetOpenVpnPassword.GetCredentials(configuration, cancelToken);
       }
 			catch (BadRequestException exception)
 			{
@@ -229,6 +244,9 @@ sealed class OpenVpnHandler : IAsyncDisposable
         else
         {
           _logger.LogErrorDump("Exception: GetOpenVpnPassword failed: {Exception}", exception);
+          // A login the gateway refused (e.g. a wrong OTP code) is asked again from the user.
+          if (exception.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
+            await ClearCredentialProviderAndSetLastError(exception);
         }
       }
 			catch (Exception exception)

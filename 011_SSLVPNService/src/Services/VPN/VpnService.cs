@@ -530,8 +530,9 @@ internal sealed class VpnService : IVpnService, IDisposable
 			// Can really append if the certificate is too new for linux host,
 			// or because openvpn is rejecting it (because the server certificate does not have the eku set for clients, or the client certificate is to long etc).
 			if (openvpnStatus.OpenVpnHandlerState == OpenVpnHandlerState.Idle
-				&& openvpnStatus.LastException?.Error is Error.CertificateTooNew or Error.EkuNotAllowed)
+				&& openvpnStatus.LastException?.Error is Error.CertificateTooNew or Error.EkuNotAllowed or Error.BrivavikMustCheckCertificate)
 			{
+				// An untrusted gateway certificate goes back to the user, who may accept it.
 				_logger.LogDump(ELogSeverity.Warning, openvpnStatus.LastException, "An error occurred with certificate");
 				throw openvpnStatus.LastException;
 			}
@@ -544,6 +545,13 @@ internal sealed class VpnService : IVpnService, IDisposable
 				or Error.UserChanged or Error.CertificateTooNew or Error.EkuNotAllowed)
 			{
 				_logger.LogDump(ELogSeverity.Warning, openvpnStatus.LastException, "Failed to connect");
+				throw openvpnStatus.LastException;
+			}
+
+			// The gateway refused the login: the user has to give it again.
+			if (openvpnStatus.LastException?.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
+			{
+				_logger.LogDump(ELogSeverity.Warning, openvpnStatus.LastException, "The gateway refused the login");
 				throw openvpnStatus.LastException;
 			}
 
