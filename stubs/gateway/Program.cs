@@ -5,6 +5,14 @@
 //   POST /auth/v1/sslvpn/hostchecking    host check (form: os_type, sslvpn_version, user, pass)
 //   POST /auth/v1/sslvpn/config/hash     SHA-256 of the user's VPN configuration (form: user, pass)
 //   POST /auth/v1/sslvpn/config          the configuration zip (form: user, pass)
+//   GET  /auth/sslvpn.html               the single sign-on portal: a login form that sends the
+//                                        browser back to the app's callback URI with the user and
+//                                        a one-time code bound to the PKCE code_challenge
+//   POST /auth/v1/sslvpn/cookie          exchanges that code (form: login, code_verifier,
+//                                        authorization_code) for a BRIVAVIK_USER session cookie
+// A request carrying a session cookie it issued is logged in as that session's user; the host
+// check of such a session issues a token that the stand-in VPN server accepts as the password
+// (written to its tokens file).
 // The configuration is built from the stand-in VPN server of stubs/openvpn-server: its address,
 // CA, a client certificate and key, config.ini (key lifetime) and the Linux connect/disconnect
 // scripts. Logins are checked against the user, password and OTP code it was started with (the
@@ -12,6 +20,7 @@
 //
 //   dotnet run --project stubs/gateway -- --port 8443 --user alice --password secret
 //       --openvpn <openvpn-server folder> [--otp 123456] [--timeout 3600] [--script-log <file>]
+//       [--callback velrabex://sslvpn/]
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
@@ -26,6 +35,9 @@ var otp = options.GetValueOrDefault("otp", "");
 var openvpnFolder = options["openvpn"];
 var keyLifetime = options.GetValueOrDefault("timeout", "3600");
 var scriptLog = options.GetValueOrDefault("script-log", Path.Combine(Path.GetTempPath(), "gateway-scripts.log"));
+var callback = options.GetValueOrDefault("callback", "velrabex://sslvpn/");
+var codes = new Dictionary<string, (string User, string Challenge)>();
+var sessions = new Dictionary<string, string>();
 
 using var key = RSA.Create(2048);
 var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -46,15 +58,54 @@ app.MapPost("/auth/v1/sslvpn/hostchecking", async (HttpRequest http) =>
     var form = await http.ReadFormAsync();
     if (!form.ContainsKey("os_type") || !form.ContainsKey("sslvpn_version"))
         return Results.Json(new { code = "6", msg = "The host check lacks the host's system or version.", status = -1 });
-    return LoginRefusal(form, withOtp: true) is { } refusal
+    return LoginRefusal(form, withOtp: true, http) is { } refusal
         ? Results.Json(new { code = ((int)refusal).ToString(), msg = refusal.ToString(), status = -1 })
-        : Results.Json(new { action = (string?)null, hostchecking_token = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant(), status = 0 });
+        : Results.Json(new { action = (string?)null, hostchecking_token = HostCheckToken(http), status = 0 });
+});
+
+app.MapGet("/auth/sslvpn.html", (string code_challenge) => Results.Content($$"""
+    <html><body><form method="post" action="/auth/sslvpn.html">
+    <input type="hidden" name="code_challenge" value="{{SecurityElement(code_challenge)}}"/>
+    <input name="user"/> <input name="pass" type="password"/> <button type="submit">Log in</button>
+    </form></body></html>
+    """, "text/html"));
+
+app.MapPost("/auth/sslvpn.html", async (HttpRequest http) =>
+{
+    var form = await http.ReadFormAsync();
+    if (LoginRefusal(form, withOtp: true) is not null || string.IsNullOrEmpty(form["code_challenge"]))
+        return Results.Content("<html><body>Wrong user or password.</body></html>", "text/html", Encoding.UTF8, StatusCodes.Status403Forbidden);
+    var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+    lock (codes)
+        codes[code] = (user, form["code_challenge"]!);
+    return Results.Redirect($"{callback}?user={Uri.EscapeDataString(user)}&code={code}");
+});
+
+app.MapPost("/auth/v1/sslvpn/cookie", async (HttpRequest http, HttpResponse response) =>
+{
+    var form = await http.ReadFormAsync();
+    (string User, string Challenge) issued;
+    lock (codes)
+    {
+        // A code serves once.
+        if (!codes.Remove(form["authorization_code"].ToString(), out issued))
+            return Results.StatusCode(StatusCodes.Status403Forbidden);
+    }
+    var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(form["code_verifier"].ToString())))
+        .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    if (issued.User != form["login"] || issued.Challenge != challenge)
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+    var session = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+    lock (sessions)
+        sessions[session] = issued.User;
+    response.Headers.SetCookie = $"BRIVAVIK_USER={session}; Max-Age=3600; Path=/; Secure; HttpOnly";
+    return Results.Ok();
 });
 
 app.MapPost("/auth/v1/sslvpn/config/hash", async (HttpRequest http) =>
 {
     var form = await http.ReadFormAsync();
-    return LoginRefusal(form) is { } refusal
+    return LoginRefusal(form, http: http) is { } refusal
         ? Nws(form, refusal)
         : Results.Text(Convert.ToHexString(SHA256.HashData(ConfigurationFiles().SelectMany(file => file.Content).ToArray())).ToLowerInvariant());
 });
@@ -62,7 +113,7 @@ app.MapPost("/auth/v1/sslvpn/config/hash", async (HttpRequest http) =>
 app.MapPost("/auth/v1/sslvpn/config", async (HttpRequest http) =>
 {
     var form = await http.ReadFormAsync();
-    if (LoginRefusal(form) is { } refusal)
+    if (LoginRefusal(form, http: http) is { } refusal)
         return Nws(form, refusal);
     var zip = new MemoryStream();
     using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
@@ -81,13 +132,31 @@ app.Run();
 // The refusal code of a login (FirewallErrorCode numbering), or null when it is accepted. The
 // host check takes the password followed by the OTP code, when one is expected; the
 // configuration routes take the password alone.
-Refusal? LoginRefusal(IFormCollection form, bool withOtp = false)
+Refusal? LoginRefusal(IFormCollection form, bool withOtp = false, HttpRequest? http = null)
 {
+    if (SessionUser(http) is { } sessionUser)
+        return string.IsNullOrEmpty(form["user"]) || form["user"] == sessionUser ? null : Refusal.NotAllowed;
     if (string.IsNullOrEmpty(form["user"]))
         return Refusal.NoUser;
     if (string.IsNullOrEmpty(form["pass"]))
         return Refusal.NoPass;
     return form["user"] == user && form["pass"] == password + (withOtp ? otp : "") ? null : Refusal.BadLoginOrPassword;
+}
+
+// The user of the session cookie a request carries, if this gateway issued it.
+string? SessionUser(HttpRequest? http)
+{
+    lock (sessions)
+        return http?.Cookies["BRIVAVIK_USER"] is { } session && sessions.TryGetValue(session, out var sessionUser) ? sessionUser : null;
+}
+
+// A host check token; the one of a session is also the password of its VPN login.
+string HostCheckToken(HttpRequest http)
+{
+    var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
+    if (SessionUser(http) is not null)
+        File.AppendAllText(Path.Combine(openvpnFolder, "tokens"), token + "\n");
+    return token;
 }
 
 // A refusal as the gateway's "nws" XML reply.
@@ -119,6 +188,7 @@ List<(string Name, byte[] Content)> ConfigurationFiles()
 enum Refusal
 {
     BadLoginOrPassword = 1,
+    NotAllowed = 3,
     NoUser = 4,
     NoPass = 5,
 }

@@ -2,7 +2,8 @@
 # Stand-in for a remote VPN server: Debian's openvpn, started as a server on 127.0.0.1 with a
 # throwaway CA and certificates made here with openssl. It accepts the one user and password it
 # is started with (checked by verify.sh on each login) and writes client.ovpn, a client profile
-# that points at it (CA inline, login by user and password).
+# that points at it (CA inline, login by user and password). The gateway stand-in adds the
+# session tokens it issues to <folder>/tokens, which the server accepts as passwords.
 #
 #   stubs/openvpn-server/start.sh <folder> <port> <user> <password>
 #

@@ -32,7 +32,7 @@ public class VpnConnectRequest
 
     public IVpnConfiguration ToConfiguration()
     {
-        var credentials = Credentials?.Login is null ? null : new VpnCredentials
+        var credentials = Credentials is null ? null : new VpnCredentials
         {
             User = Credentials.Login,
             Password = Credentials.Password,

@@ -113,9 +113,8 @@ internal sealed class BrivavikService : IBrivavikService
 			SessionCookie = sessionCookie,
 		};
 
-		// Credentials is dereferenced without a null check. For an SSO configuration the user
-		// check above was skipped, so Credentials must still be non-null here.
-		return await _brivavikVpnConfiguration.RetrieveConfig(hostUsername, brivavikConfig.Credentials.User, brivavikConfig.Credentials.Password, siteInfo, token);
+		// An SSO configuration may come without credentials: its session stands for them.
+		return await _brivavikVpnConfiguration.RetrieveConfig(hostUsername, brivavikConfig.Credentials?.User ?? sessionCookie?.Login, brivavikConfig.Credentials?.Password, siteInfo, token);
 	}
 
 	public async Task<BrivavikHostCheckResult> DoHostCheck(Models.Vpn.Configuration.IVpnConfiguration vpn, string hostUsername, bool userCanBeAdministrator, CancellationToken token)
