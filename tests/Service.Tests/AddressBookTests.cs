@@ -24,12 +24,14 @@ public class AddressBookTests
         ResetBook();
     }
 
-    /// <summary>Removes the calling user's (root's) book, so each test starts without one.</summary>
+    /// <summary>Removes the calling user's (root's) book and sites, so each test starts without them.</summary>
     internal static void ResetBook()
     {
-        var folder = Path.Combine(FilesLocation.GetAddressbooksDirPath(), "root");
-        if (Directory.Exists(folder))
-            Directory.Delete(folder, true);
+        foreach (var folder in new[] { Path.Combine(FilesLocation.GetAddressbooksDirPath(), "root"), FilesLocation.GetUserSitesDirPath("root") })
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
     }
 
     internal static BrivavikEntry Gateway(string name, bool autoMount = false) => new()
