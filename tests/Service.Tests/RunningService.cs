@@ -7,11 +7,13 @@ namespace Service.Tests;
 
 /// <summary>
 /// The service program, started as the README starts it (its own build output, as root), on its
-/// socket; the tests reach it through the clients' own HttpClientHelper.
+/// socket; the tests reach it through the clients' own HttpClientHelper. Its system bus is the
+/// logind stand-in's (stubs/logind), with the sessions c1 (root, active), c2 (nobody), c3 (root).
 /// </summary>
 public sealed class RunningService : IDisposable
 {
     private readonly Process _process;
+    private readonly string _logind = Path.Combine(Path.GetTempPath(), $"logind-{Guid.NewGuid():N}");
 
     public HttpClientHelper Client { get; } = new(
         UnixDomainSocketsConnectionFactory.GetUDSHttpClient(ClientConfiguration.GetSocketPath(), ClientConfiguration.GetBaseUrl()),
@@ -19,12 +21,14 @@ public sealed class RunningService : IDisposable
 
     public RunningService()
     {
+        Process.Start("bash", [Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/logind/start.sh")), _logind, "c1=root", "c2=nobody", "c3=root"])!.WaitForExit();
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var serviceDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../011_SSLVPNService/bin", configuration, "net10.0/SSLVPNService.dll"));
         _process = Process.Start(new ProcessStartInfo("dotnet", [serviceDll])
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+            Environment = { ["DBUS_SYSTEM_BUS_ADDRESS"] = File.ReadAllText(Path.Combine(_logind, "address")).Trim() },
         })!;
         _process.OutputDataReceived += (_, _) => { };
         _process.ErrorDataReceived += (_, _) => { };
@@ -50,12 +54,20 @@ public sealed class RunningService : IDisposable
         }
     }
 
+    /// <summary>Makes a session of the logind stand-in the active one.</summary>
+    public void ActivateSession(string session)
+    {
+        Process.Start("dbus-send", [$"--bus={File.ReadAllText(Path.Combine(_logind, "address")).Trim()}", "--dest=org.freedesktop.login1",
+            "--type=method_call", "/org/freedesktop/login1", "org.freedesktop.login1.Manager.ActivateSession", $"string:{session}"])!.WaitForExit();
+    }
+
     public void Dispose()
     {
         // SIGTERM, as a service manager stops it: the service closes its tunnel and its socket.
         Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
         if (!_process.WaitForExit(TimeSpan.FromSeconds(20)))
             _process.Kill(entireProcessTree: true);
+        Process.Start("bash", ["-c", $"kill $(cat {_logind}/pids)"])!.WaitForExit();
     }
 }
 

@@ -134,6 +134,9 @@ internal static class ProgramExtensions
         services.AddSingleton<IWatchdogService>(provider => provider.GetRequiredService<WatchdogService>());
         services.AddSingleton<IWatchdog>(provider => provider.GetRequiredService<WatchdogService>());
 
+        if (OperatingSystem.IsLinux())
+            services.AddSingleton<ISessionMonitor, LinuxSessionMonitor>();
+
         if (OperatingSystem.IsMacOS())
         {
             services.AddSingleton<MacOSSessionMonitor>();

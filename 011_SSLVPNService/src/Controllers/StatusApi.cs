@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using SSLVPNCommon.Models.Status;
 using SSLVPNService.Helpers.Interfaces;
+using SSLVPNService.Services.SessionMonitor;
 using SSLVPNService.Services.Status;
 
 namespace SSLVPNService.Controllers;
@@ -17,12 +18,15 @@ public sealed class StatusApi : ControllerBase
 {
     private IStatusService _statusService;
     private ICurrentLoggedUser _currentUserHelper;
+    private ISessionMonitor? _sessionMonitor;
 
     public StatusApi(IStatusService statusService,
-                     ICurrentLoggedUser currentUserHelper)
+                     ICurrentLoggedUser currentUserHelper,
+                     ISessionMonitor? sessionMonitor = null)
     {
         _statusService = statusService;
         _currentUserHelper = currentUserHelper;
+        _sessionMonitor = sessionMonitor;
     }
 
     #region Public methods
@@ -49,6 +53,21 @@ public sealed class StatusApi : ControllerBase
         var result = _statusService.GetStatus(currentUser);
         
         return Ok(result);
+    }
+
+    /// <summary>
+    /// A session event of the caller's desktop (log out, screen locked...), handed to the session
+    /// monitor that takes such events (macOS).
+    /// </summary>
+    [HttpPost]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    public ActionResult PostSessionEvent([FromQuery] ESessionEventType sessionEvent)
+    {
+        if (_sessionMonitor is IMacOSSessionMonitor macOSSessionMonitor)
+            macOSSessionMonitor.PostSessionStateEvent(sessionEvent, _currentUserHelper.GetCurrentUser().ToString());
+
+        return Ok();
     }
 
     #endregion
