@@ -29,11 +29,23 @@ namespace SSLVPNCLI
         }
 
         /// <summary>
-        /// Reads the password as a plain line, so it is echoed and ends at the first newline.
+        /// Reads the password up to the end of the line, without echoing it on a terminal.
         /// </summary>
         public string? ReadPassword()
         {
-          return Console.ReadLine(); 
+          if (Console.IsInputRedirected)
+            return Console.ReadLine();
+
+          var password = new System.Text.StringBuilder();
+          for (var key = Console.ReadKey(intercept: true); key.Key != ConsoleKey.Enter; key = Console.ReadKey(intercept: true))
+          {
+            if (key.Key == ConsoleKey.Backspace && password.Length > 0)
+              password.Length--;
+            else if (!char.IsControl(key.KeyChar))
+              password.Append(key.KeyChar);
+          }
+          Console.WriteLine();
+          return password.ToString();
         }
     }
 
@@ -74,7 +86,7 @@ namespace SSLVPNCLI
             // A single HTTP client over a Unix domain socket is created lazily on first resolve
             // and reused by all API services.
             services.AddSingleton(
-                _ => UnixDomainSocketsConnectionFactory.CreateUDSHttpClient(Configuration.GetSocketPath(),
+                _ => SharedWebTransport.UnixDomainSocketsConnectionFactory.CreateUDSHttpClient(Configuration.GetSocketPath(),
                     Configuration.GetBaseUrl())
             );
 
@@ -91,5 +103,68 @@ namespace SSLVPNCLI
 
             return services.BuildServiceProvider();
         }
+    }
+
+    /// <summary>
+    /// Error codes returned by the CLI executable when an error occurs.
+    /// </summary>
+    internal enum EErrorCodes
+    {
+        /// <summary>
+        /// The address book file is not present anymore
+        /// </summary>
+        FileNotFound = 1,
+
+        /// <summary>
+        /// The address book is in an invalid state and unable to process it.
+        /// </summary>
+        InvalidAddressBook = 2,
+
+        /// <summary>
+        /// The address book is encrypted and no password have been provided
+        /// </summary>
+        EncryptedAddressBook = 3,
+
+        /// <summary>
+        /// Code returned when an unknown / unmanaged exception is thrown somewhere
+        /// </summary>
+        UnknowError = 999
+    }
+
+    /// <summary>
+    /// The interface to use to list the available commands
+    /// </summary>
+    internal interface ICliCommand
+    {
+        /// <summary>
+        /// Create a command which can be used for parsing
+        /// </summary>
+        System.CommandLine.Command CreateCommandForParsing();
+    }
+
+    /// <summary>
+    /// Interface used to interact with the console in a unit testable way
+    /// </summary>
+    internal interface IConsoleInteraction
+    {
+        /// <summary>
+        /// Writes an empty line to output
+        /// </summary>
+        void WriteEmptyLine();
+
+        /// <summary>
+        /// Writes some text to console
+        /// </summary>
+        void WriteLine(string line);
+
+        /// <summary>
+        /// Read a text line from input
+        /// </summary>
+        string ReadLine();
+
+        /// <summary>
+        /// Read a password from input
+        /// </summary>
+        string ReadPassword();
     }
 }

@@ -43,7 +43,7 @@ internal sealed class ConnectCommand : ICliCommand
         var exception = await ConnectAndProcessResponse(entry, addressBookPassword, otpCode);
 
         // Only a certificate error leads to the trust flow; other errors were already printed.
-        if (exception is { Error: MeshErrorCode.CertificateError })
+        if (exception is { Error: Error.BrivavikCertificateVerificationNeedValidation })
         {
             await HandleCertificateValidation(entry, exception, addressBookPassword, otpCode, trustCertificate);
         }
@@ -119,7 +119,7 @@ internal sealed class ConnectCommand : ICliCommand
 
         // The entry is only stored when connecting with the hash in the request still fails with a
         // certificate error, since the service reads the certificate from the saved entry.
-        if (trustException is { Error: MeshErrorCode.CertificateError })
+        if (trustException is { Error: Error.BrivavikCertificateVerificationNeedValidation })
         {
             //entry certificate will be updated because the certificate must be sent all the time along with the token when you call the API
             await addressBookApiService.UpdateAddressBookEntry(clonedEntry, addressBookPassword);

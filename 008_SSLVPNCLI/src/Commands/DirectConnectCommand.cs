@@ -30,7 +30,7 @@ internal sealed class DirectConnectCommand : ICliCommand
 
         // A null result or any other error ends the command; only an untrusted certificate leads
         // to a second attempt.
-        if (res?.Error == KnownErrorCode.CertificateNotTrusted)
+        if (res?.Error == Error.BrivavikCertificateVerificationNeedValidation)
         {
             var certHash = ProcessResponse.ExtractCertificateHashFromException(res);
             // The trust option skips the prompt, so the hash is accepted without the user seeing
@@ -47,7 +47,7 @@ internal sealed class DirectConnectCommand : ICliCommand
     private async Task<MeshTechnicalException?> DirectConnectAndProcessResponse(string address, string user, string password, ushort? port, string otpCode, string? certHash)
     {
         // A missing port falls back to 443.
-        using var response = await vpnApiService.ConnectBrivavikAsync(address, port ?? 443, user, password, otpCode, null, certHash);
+        using var response = await vpnApiService.ConnectBrivavikAsync(address, port ?? 443, user, password, otpCode, null, certHash, null);
 
         // The script step runs only on an HTTP success, and before the response is reported to the
         // console.

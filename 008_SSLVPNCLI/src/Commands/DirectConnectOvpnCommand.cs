@@ -28,20 +28,9 @@ internal sealed class DirectConnectOvpnCommand : ICliCommand
         string ovpnFilePath, string user, string password, string otpCode,
         bool trustCertificate)
     {
-        var res = await DirectConnectOvpnAndProcessResponse(ovpnFilePath, user, password, otpCode);
-
-        if (res?.Error == KnownErrorCode.CertificateNotTrusted)
-        {
-            // The hash is read from the error and only used to prompt the user.
-            var certHash = ProcessResponse.ExtractCertificateHashFromException(res);
-
-            if (trustCertificate || CommonInteraction.PromptUserForCertificateTrust(this.console, certHash))
-            {
-                // The retry is identical to the first call and sends no certificate hash, so
-                // accepting trust here does not change what the service receives.
-                res = await DirectConnectOvpnAndProcessResponse(ovpnFilePath, user, password, otpCode);
-            }
-        }
+        // An OpenVPN profile carries its own CA: no gateway certificate is asked about, so there is
+        // nothing to trust and no second attempt.
+        await DirectConnectOvpnAndProcessResponse(ovpnFilePath, user, password, otpCode);
     }
 
     private async Task<MeshTechnicalException?> DirectConnectOvpnAndProcessResponse(string ovpnFilePath, string login, string password, string otpCode)

@@ -29,9 +29,8 @@ internal sealed class ExportCommand : ICliCommand
             exportPassword = console.ReadPassword();
         }
 
-        // OpenWrite does not truncate, so exporting over a longer existing file leaves its old
-        // trailing bytes after the new content.
-        await using var fileStream = file.OpenWrite();
+        // Create truncates an existing file, so no bytes of an older export are left behind.
+        await using var fileStream = file.Create();
         var success = await addressBookApiService.ExportAddressBook(exportPassword, password, fileStream);
 
         this.console.WriteLine(success ? $"Address book exported successfully to {file}" : "Failed to export address book");

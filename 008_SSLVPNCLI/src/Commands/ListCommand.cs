@@ -1,6 +1,5 @@
 using System.CommandLine;
 using SSLVPNCommon.ApiServices.AddressBook;
-using SSLVPNCommon.Extensions.Enumerables;
 using SSLVPNCommon.Models.AddressBook;
 using ConsoleTables;
 using SharedFilesLocation;
