@@ -9,5 +9,11 @@ public enum EModuleState
     UpAndRunning,
     Processing,
     Warning,
-    Error
+    Error,
+
+    // The names the shell and the modules give the same states.
+    Disconnected = Idle,
+    Started = Idle,
+    Starting = Processing,
+    Running = UpAndRunning,
 }

@@ -1,9 +1,4 @@
-using System.ComponentModel;
 using Avalonia.Controls;
-using ModuleApi.Messaging;
-using SharedLogging.Logging;
-using SharedUi;
-using Microsoft.Extensions.Logging;
 
 namespace ModuleApi;
 
@@ -30,12 +25,12 @@ public interface IModuleApi
     /// <summary>
     /// The icon of the module plugin.
     /// </summary>
-    Control Icon { get; set; }
+    Control? Icon { get; set; }
     
     /// <summary>
     /// View model backing the module's UI.
     /// </summary>
-    ViewModelBase ViewModel { get; }
+    object? ViewModel { get; }
     
     /// <summary>
     /// The flyout menu item for the module plugin. Typically the root node of a flyout menu tree.
@@ -49,43 +44,21 @@ public interface IModuleApi
     /// If it is a ViewModel it will be shown in a flyout window.
     /// </summary>
     object? MenuFlyoutContent { get; }
-    
-    /// <summary>
-    /// Receives the concrete Messenger, so a module can both publish and subscribe.
-    /// </summary>
-    Task Initialize(Messenger messenger, INamedLoggerProvider loggerProvider);
-    /// <summary>
-    /// Takes no arguments, so any dependency it needs must already come from Initialize.
-    /// </summary>
-    void Start();
-    /// <summary>
-    /// Takes no arguments and returns nothing, so any release of resources must finish before it
-    /// returns.
-    /// </summary>
-    void Unload();
 
     /// <summary>
-    /// The logger instance for the module plugin.
-    /// Set by the module loader.
+    /// Starts the module once the host shows it; its dependencies come from the constructor
+    /// context (IModuleConstructorContext).
     /// </summary>
-    ILogger? Logger { get; set; }
-
-    // Callback support
-    
-    /// <summary>
-    /// Gets the list of callback URI scheme names that this module handles.
-    /// Returns empty collection if module doesn't handle any callbacks.
-    /// </summary>
-    IEnumerable<string> AcceptedCallbackNames { get; }
-    
-    /// <summary>
-    /// Callback invocation when the external application opens a registered URL.
-    /// Return a Task that completes when callback processing is done.
-    /// </summary>
-    Func<Uri, Task>? Callback { get; }
+    Task InitializeModule();
 
     /// <summary>
-    /// Raised when module properties such as Icon change, so the host can refresh its view.
+    /// Releases the module's resources before the host exits.
     /// </summary>
-    event PropertyChangedEventHandler PropertyChanged;
+    Task Unload();
+
+    /// <summary>
+    /// Callback invocation when the external application opens a registered URL; true when the
+    /// module handled it.
+    /// </summary>
+    Task<bool> HandleCustomUriInvocation(Uri customUri);
 }

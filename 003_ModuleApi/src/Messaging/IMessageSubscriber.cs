@@ -6,13 +6,14 @@ namespace ModuleApi.Messaging;
 public interface IMessageSubscriber
 {
     /// <summary>
-    ///     Subscribe to messages of a type.
+    ///     Subscribe to messages of a type; true once subscribed.
     /// </summary>
-    void Subscribe<TMessage>(Action<TMessage> action) where TMessage : Message;
+    bool Subscribe<TMessage>(Action<TMessage> action) where TMessage : Message;
 
     /// <summary>
     ///     Unsubscribe from a type of messages using the same action used for subscribing.
     ///     If unsubscribe is called with an action that is not currently subscribed, the request is ignored.
+    ///     True when a subscription was removed.
     /// </summary>
-    void Unsubscribe<TMessage>(Action<TMessage> action) where TMessage : Message;
+    bool Unsubscribe<TMessage>(Action<TMessage> action) where TMessage : Message;
 }

@@ -3,9 +3,6 @@ namespace ModuleApi.Messaging;
 /// <summary>
 /// Common base for every message type; Messenger accepts only types derived from it.
 /// </summary>
-public abstract class Message
+public abstract record Message
 {
-    protected Message()
-    {
-    }
 }

@@ -1,6 +1,6 @@
 using System.Threading;
-using SharedLogging.Logging;
-using SharedLogging.Logging.Extensions;
+using SharedLogging.Abstractions;
+using SharedLogging.Abstractions.Extensions;
 
 namespace ModuleApi.Messaging;
 
@@ -35,7 +35,7 @@ public class Messenger : IMessageSubscriber, IMessagePublisher
         _isSynchronizationContextConfigured = true;
     }
 
-    public void Subscribe<TMessage>(Action<TMessage> action) where TMessage : Message
+    public bool Subscribe<TMessage>(Action<TMessage> action) where TMessage : Message
     {
         var messageType = typeof(TMessage);
 
@@ -56,9 +56,11 @@ public class Messenger : IMessageSubscriber, IMessagePublisher
                 _subscriptionsByType.Add(messageType, new HashSet<Delegate> { action });
             }
         }
+
+        return true;
     }
 
-    public void Unsubscribe<TMessage>(Action<TMessage> action) where TMessage : Message
+    public bool Unsubscribe<TMessage>(Action<TMessage> action) where TMessage : Message
     {
         var messageType = typeof(TMessage);
         bool wasRemoved;
@@ -73,6 +75,8 @@ public class Messenger : IMessageSubscriber, IMessagePublisher
         if (!wasRemoved)
             _logger.Log(ELogSeverity.Warning,
                 "Did not remove any subscription, no subscriptions exist for that message type and action.");
+
+        return wasRemoved;
     }
 
     public void Publish<TMessage>(TMessage message) where TMessage : Message

@@ -3,9 +3,6 @@ namespace ModuleApi.Messaging.Messages;
 /// <summary>
 /// Carries no data; its type alone is the signal.
 /// </summary>
-public sealed class HideCurrentFlyoutMessage : Message
+public sealed record HideCurrentFlyoutMessage : Message
 {
-    public HideCurrentFlyoutMessage()
-    {
-    }
 }

@@ -7,14 +7,8 @@ namespace ModuleApi.Messaging.Messages;
 /// Reports one module's state to the host; ModuleKey is expected to be one of the ModulesKeys
 /// values.
 /// </summary>
-public class ModuleStateMessage : Message
+public record ModuleStateMessage : Message
 {
-    public ModuleStateMessage(string moduleKey, EModuleState moduleState)
-    {
-        ModuleKey = moduleKey;
-        ModuleState = moduleState;
-    }
-
-    public string ModuleKey { get; }
-    public EModuleState ModuleState { get; }
+    public required string ModuleKey { get; init; }
+    public required EModuleState ModuleState { get; init; }
 }

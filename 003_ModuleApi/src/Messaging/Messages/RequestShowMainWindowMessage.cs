@@ -3,9 +3,8 @@ namespace ModuleApi.Messaging.Messages;
 /// <summary>
 /// Carries no data; the host reacts to its type alone.
 /// </summary>
-public class RequestShowMainWindowMessage : Message
+public record RequestShowMainWindowMessage : Message
 {
-    public RequestShowMainWindowMessage()
-    {
-    }
+    /// <summary>The module whose page to show; null keeps the current page.</summary>
+    public string? ModuleKey { get; init; }
 }

@@ -6,7 +6,7 @@ namespace ModuleApi.Messaging.Messages;
 /// <summary>
 /// When Delete is true, WidgetKey identifies the widget to remove; Widget holds the widget content.
 /// </summary>
-public class WidgetMessage : Message
+public record WidgetMessage : Message
 {
     public WidgetMessage(string widgetKey, bool delete, object widget)
     {
