@@ -114,7 +114,7 @@ internal class App : Application
         {
             _logger.LogFormat(
                 ELogSeverity.Critical,
-                "Error while unloading modules after an unhandled exception.",
+                "An unhandled error occurred",
                 "ExceptionObject", e.ExceptionObject?.ToString() ?? "null");
         }
 

@@ -20,13 +20,12 @@ using ModuleApi;
 using ModuleApi.Messaging;
 using SSLVPNClientFrontend.Modules;
 using SharedUi.Utils.Helpers;
+using SSLVPNClientFrontend.Utils;
 
 namespace SSLVPNClientFrontend;
 
 internal static class Bootstrapper
 {
-    private const string AppTrayIconKey = "AppTrayIcon";
-
     /// <summary>
     /// Builds the container for the whole UI. Startup arguments are captured by the single-instance
     /// handler and the main view service.
@@ -50,7 +49,7 @@ internal static class Bootstrapper
                 startupArguments: startupArguments,
                 log: sp.GetRequiredService<INamedLoggerProvider>().GetLogger(nameof(SingleInstanceHandler))));
 
-        services.AddSingleton<ITranslations>(new Translations(cultureInfo: CultureInfo.CurrentUICulture));
+        services.AddSingleton<ITranslations>(new Translations(culture: CultureInfo.CurrentUICulture));
 
         services.AddSingleton(new TimeSpanHelpers(culture: CultureInfo.CurrentUICulture));
 
@@ -88,10 +87,10 @@ internal static class Bootstrapper
         services.AddTransient<ParametersPageView>();
 
         // These handlers look up App only when they are invoked, not when they are registered. The
-        // lookup gives null when no resource exists under AppTrayIconKey.
-        static TrayIconFindHandler TrayIconFinder(IServiceProvider sp) => new(action: () => (TrayIcon?)sp.GetRequiredService<App>().FindResource(AppTrayIconKey));
-        static GetThemeHandler ThemeGetter(IServiceProvider sp) => new(func: () => sp.GetRequiredService<App>().RequestedThemeVariant);
-        static SetThemeHandler ThemeSetter(IServiceProvider sp) => new(action: (ThemeVariant theme) => { sp.GetRequiredService<App>().RequestedThemeVariant = theme; });
+        // tray icon is the first one App.axaml declares, or null when it declares none.
+        static TrayIconFindHandler TrayIconFinder(IServiceProvider sp) => () => TrayIcon.GetIcons(sp.GetRequiredService<App>())?.FirstOrDefault();
+        static GetThemeHandler ThemeGetter(IServiceProvider sp) => () => sp.GetRequiredService<App>().RequestedThemeVariant;
+        static SetThemeHandler ThemeSetter(IServiceProvider sp) => (ThemeVariant theme) => { sp.GetRequiredService<App>().RequestedThemeVariant = theme; };
 
         #region modules
 

@@ -166,8 +166,8 @@ namespace SSLVPNClientFrontend.Modules
 		}
 
 		/// <summary>
-		/// Unload calls start under the lock but are awaited outside it; the dictionary is not
-		/// cleared, so LoadModules still refuses afterwards.
+		/// Unload calls start under the lock but are awaited outside it; the dictionary is
+		/// cleared, so LoadModules can load again afterwards.
 		/// </summary>
 		public async Task UnloadModules()
 		{
@@ -181,6 +181,7 @@ namespace SSLVPNClientFrontend.Modules
 				{
 					unloadTasks.Add(module.Value.Unload());
 				}
+				_loadedModules.Clear();
 			}
 			await Task.WhenAll(unloadTasks);
 

@@ -12,10 +12,6 @@ using SSLVPNClientFrontend.Modules;
 using SSLVPNClientFrontend.Services.AgentState;
 using SSLVPNClientFrontend.Services.Misc;
 using SSLVPNClientFrontend.Services.ViewManagement;
-using SSLVPNClientFrontend.ViewModels.ChangeTheme;
-using SSLVPNClientFrontend.ViewModels.EventCollection;
-using SSLVPNClientFrontend.Views.MainWindow;
-using SSLVPNClientFrontend.Views.Utils;
 
 namespace SSLVPNClientFrontend.ViewModels;
 

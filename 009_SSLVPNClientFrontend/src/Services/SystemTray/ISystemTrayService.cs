@@ -6,16 +6,16 @@ namespace SSLVPNClientFrontend.Services.SystemTray;
 internal interface ISystemTrayService
 {
     void Initialize();
-    void AddModuleToTrayIcon(IModuleApi module);
+    Task AddModuleToTrayIcon(IModuleApi module);
     /// <summary>
-    /// Removal is by module name, while adding takes the module itself.
+    /// Removal is by module key, while adding takes the module itself.
     /// </summary>
-    void RemoveModuleFromTrayIcon(string moduleName);
+    Task RemoveModuleFromTrayIcon(string moduleName);
 
     /// <summary>
     /// Used to update the systray icon based on the module key+state.
     /// </summary>
     /// <param name="moduleKey">Module key</param>
     /// <param name="moduleState">Module state</param>
-    void UpdateSystrayGlobalState(string moduleKey, EModuleState moduleState);
+    Task UpdateSystrayGlobalState(string moduleKey, EModuleState moduleState);
 }
