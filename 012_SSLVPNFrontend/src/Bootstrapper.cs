@@ -66,7 +66,7 @@ internal static class Bootstrapper
         // services below all reuse it.
         services.AddSingleton(provider =>
         {
-            return UnixDomainSocketsConnectionFactory.CreateUDSHttpClient(Configuration.GetSocketPath(), Configuration.GetBaseUrl());
+            return SharedWebTransport.UnixDomainSocketsConnectionFactory.CreateUDSHttpClient(Configuration.GetSocketPath(), Configuration.GetBaseUrl());
         });
 
         services.AddScoped<IHttpClientHelper, HttpClientHelper>();

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using ModuleApi.Messaging;
 using Serilog.Extensions.Logging;
 using SharedLogging;
-using SharedLogging.Logging;
+using SharedLogging.Abstractions;
 using SSLVPNCommon.ApiServices.AddressBook;
 using SSLVPNCommon.ApiServices.HttpClientHelper;
 using SSLVPNCommon.ApiServices.SettingsApi;

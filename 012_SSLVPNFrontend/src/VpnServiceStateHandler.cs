@@ -12,7 +12,7 @@ namespace SSLVPNFrontend
 		/// </summary>
 		private bool? _isServiceConnected;
 
-		internal event HttpClientHelper.VpnServiceAvailableChangedEventHandler SslVpnServiceAvailableChanged;
+		internal event SSLVPNCommon.ApiServices.HttpClientHelper.VpnServiceAvailableChangedEventHandler SslVpnServiceAvailableChanged;
 
 		internal void SignalVpnServiceStateChanged(bool isAvailable, Exception exception)
 		{

@@ -7,6 +7,9 @@ namespace SSLVPNCommon.Configuration;
 /// </summary>
 public static class Configuration
 {
+    /// <summary>The largest .ovpn file the forms take (28 MB, as their message says).</summary>
+    public const long MaxImportFileSize = 28 * 1024 * 1024;
+
     public static string GetSocketPath()
     {
         return OperatingSystem.IsMacOS()

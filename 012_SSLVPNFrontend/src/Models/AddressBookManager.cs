@@ -176,7 +176,7 @@ namespace SSLVPNFrontend.Models {
             return addressBook?.ConvertAddressBookFromService();
         }
 
-        public async Task<AddressBookMetaData?> GetAddressBookMetaData(CancellationToken token) {
+        public async Task<AddressBookMetaData?> GetAddressBookMetaData(CancellationToken token = default) {
             MetaData = await _addressBookApiService.GetAddressBookMetaData(token);
             return MetaData;
         }
@@ -235,12 +235,12 @@ namespace SSLVPNFrontend.Models {
         /// Pass the id of the entry being edited so it does not count itself; null checks every
         /// entry.
         /// </summary>
-        public bool CheckIfOtherEntryIsAutoMount(int? excludedEntryId) {
+        public bool CheckIfOtherEntryIsAutoMount(int? excludedEntryId = null) {
             return Entries.Any(e => e.AutoMount && (!excludedEntryId.HasValue || e.Id != excludedEntryId.Value));
         }
 
 
-        public async Task<JsonAddressBook?> MigrateAddressBook(string password) {
+        public async Task<JsonAddressBook?> MigrateAddressBook(string? password = null) {
             return await _addressBookApiService.MigrateAddressBook(password);
         }
 

@@ -11,7 +11,7 @@ internal static class AddressBookHelper
     /// Plain BrivavikSsoEntry values are copied into BrivavikSsoEntryWithSessionCookie. Entries already of
     /// that type, and all other entry types, are returned as they are.
     /// </summary>
-    internal static IAddressBookEntry ConvertEntryFromService(IAddressBookEntry entry)
+    internal static IAddressBookEntry ConvertEntryFromService(this IAddressBookEntry entry)
     {
         // To convert to corresponding entry with session cookie
         if (entry is BrivavikSsoEntry sso and not BrivavikSsoEntryWithSessionCookie)
@@ -33,7 +33,7 @@ internal static class AddressBookHelper
         return entry;
     }
 
-    internal static JsonAddressBook ConvertAddressBookFromService(JsonAddressBook addressBook)
+    internal static JsonAddressBook ConvertAddressBookFromService(this JsonAddressBook addressBook)
     {
         // Builds a new book with only Entries set. The input book and its array are left
         // unchanged.

@@ -62,13 +62,13 @@ public class EntryCardViewmodel : EntryViewModelBase
         this.WhenAnyValue(vm => vm.IsAnyEntryConnected, anyEntryCo => !anyEntryCo);
 
     private IObservable<bool> CanExecuteDisconnect =>
-        this.WhenAnyValue(vm => vm.IsCurrentEntryConnected, currentCo => currentCo);
+        this.WhenAnyValue(vm => vm.IsCurrentEntryConnected);
 
     private IObservable<bool> CanExecuteModifyOrDelete =>
         this.WhenAnyValue(vm => vm.IsCurrentEntryConnected, currentCo => !currentCo);
 
     private IObservable<bool> CanExecuteSeeMore =>
-        this.WhenAnyValue(vm => vm.IsBrivavikConnection, brivavikEntry => brivavikEntry);
+        this.WhenAnyValue(vm => vm.IsBrivavikConnection);
 
 
     public ICommand DeleteEntryCommand { get; }

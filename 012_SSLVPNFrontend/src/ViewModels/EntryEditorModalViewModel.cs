@@ -227,6 +227,24 @@ public abstract partial class EntryEditorModalViewModel : ViewModelBase, IModalC
         await ExecuteConfirmEntryCreateOrUpdate();
     }
 
+    /// <summary>
+    /// Asks before an entry takes the automatic connection from another one; confirming saves it.
+    /// </summary>
+    private void ShowAutoMountErrorModal()
+    {
+        _popupManager.Show(new AlertModalViewModel(_translations.AutoMountErrorDescription, _translations.ChangeAccess,
+            _translations.Cancel,
+            ReactiveCommand.CreateFromTask(async () =>
+            {
+                _popupManager.Remove();
+                await ExecuteConfirmEntryCreateOrUpdate();
+            }),
+            ReactiveCommand.Create(_popupManager.Remove))
+        {
+            Id = _automountWarnModalId
+        });
+    }
+
     private async Task ExecuteConfirmEntryCreateOrUpdate()
     {
         if (FormEntry.IsBusinessFormValid)

@@ -1,3 +1,4 @@
+using ReactiveUI;
 using SharedUi;
 using SharedUi.Utils.Helpers;
 using SSLVPNCommon.Models.Session;

@@ -14,6 +14,7 @@ using ReactiveUI;
 using SharedFilesLocation;
 using SharedLogging;
 using SharedLogging.Abstractions;
+using SharedLogging.Abstractions.Extensions;
 using SharedUi;
 using SharedUi.Utils.Controls;
 using SharedUi.Utils.Helpers;
@@ -74,6 +75,45 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
     public ReactiveCommand<Unit, Unit> OpenExportFilePickerCommand { get; }
 
     internal event EventHandler? RequestFilterFocus;
+
+    public SslVpnAccessManagementViewModel(ViewService viewService, ITranslations translations,
+        AddressBookManager addressBookManager, CookieManager cookieManager, IPopupManager popupManager,
+        FilePickerProvider filePickerProvider, Connection connection, IMessagePublisher messagePublisher,
+        INamedLoggerProvider loggerProvider)
+    {
+        _viewService = viewService;
+        _translations = translations;
+        _addressBookManager = addressBookManager;
+        _cookieManager = cookieManager;
+        _popupManager = popupManager;
+        _filePickerProvider = filePickerProvider;
+        _connection = connection;
+        _messagePublisher = messagePublisher;
+        _logger = loggerProvider.GetLogger(nameof(SslVpnAccessManagementViewModel));
+        _filteredEntries = [];
+        _filterText = string.Empty;
+        _protectText = translations.Protect;
+
+        _closeProtectAccessModalCommand = ReactiveCommand.Create(ExecuteCancelModal);
+        _updateFavoriteCommand = ReactiveCommand.CreateFromTask<EntryCardViewmodel>(ExecuteUpdateEntryFavorite);
+        _deleteEntryCommand = ReactiveCommand.CreateFromTask(ExecuteDeleteEntry);
+        _cancelAskPasswordCommand = ReactiveCommand.Create(ExecuteCancelAskPassword);
+        _cancelModalCommand = ReactiveCommand.Create(ExecuteCancelModal);
+        _deAuthenticateCommand = ReactiveCommand.CreateFromTask(ExecuteDeAuthenticate);
+        OpenCreateEntryModalCommand = ReactiveCommand.Create(ExecuteOpenCreateEntryModal);
+        OpenProtectAccessModalCommand = ReactiveCommand.Create(ExecuteOpenProtectModal);
+        OpenImportFilePickerCommand = ReactiveCommand.CreateFromTask(ExecuteImportAddressBook);
+        OpenExportFilePickerCommand = ReactiveCommand.CreateFromTask(ExecuteExportAddressBook);
+
+        ConnectionModalViewModel = new ConnectionModal.ConnectionModalViewModel(connection, loggerProvider,
+            EntryConnectFromModalFormCallback, ExecuteAbortConnection, ExecuteValidateCertificate, translations,
+            messagePublisher, popupManager);
+
+        _connection.ShowConnectionModalHandler += OnOpenConnectionModalRequest;
+        _connection.CloseConnectionModalHandler += OnCloseConnectionModalRequest;
+        _connection.ConnectionSuccess += OnConnectionSuccess;
+        _addressBookManager.PropertyChanged += AddressBookOnPropertyChangedAsync;
+    }
 
     /// Local to prevent view model disposal issue while connection is opening
     private async void OnOpenConnectionModalRequest(ConnectionData connectionData, bool force)
@@ -342,7 +382,7 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
             // marshalled back before the list is re-filtered.
             _cookieManager.MonitorSessionCookie(cookie.Key, cookie.Value, () =>
             {
-                Dispatcher.UIThread.InvokeAsync(() => _addressBookManager.RaisePropertyChanged(nameof(AddressBookManager.MonitorCookies)));
+                Dispatcher.UIThread.InvokeAsync(() => _addressBookManager.RaisePropertyChanged(nameof(MonitorCookies)));
             });
         }
     }
@@ -366,8 +406,9 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
             DiffUpdateEntriesList();
 
             // An empty or null filter shows all entries. Otherwise the match is a case-insensitive
-            // substring test on Name, so "vpn" matches "Office VPN".
-            var filtered = string.IsNullOrEmpty(FilterText) ? new ObservableCollection<EntryCardViewmodel>(_entriesRawList) : new ObservableCollection<EntryCardViewmodel>(_entriesRawList.Where(e => e.Name.Contains(FilterText, StringComparison.OrdinalIgnoreCase)));
+            // substring test on Name, so "vpn" matches "Office VPN". Favourites come first.
+            var matching = string.IsNullOrEmpty(FilterText) ? _entriesRawList : _entriesRawList.Where(e => e.Name.Contains(FilterText, StringComparison.OrdinalIgnoreCase));
+            var filtered = new ObservableCollection<EntryCardViewmodel>(matching.OrderByDescending(e => e.IsFavorite));
 
             // A new collection is assigned on the UI thread instead of mutating the bound one, so
             // the view swaps lists in a single step.
@@ -611,6 +652,14 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
                 Otp = formData.FormOtpPassword
             })
         };
+    }
+
+    /// <summary>
+    /// Tells of a failed import or export; the one button closes the modal.
+    /// </summary>
+    private void OpenErrorModal(string message)
+    {
+        _popupManager.Show(new AlertModalViewModel(message, _translations.Close, null, _cancelModalCommand, null));
     }
 
     private void OpenDeleteEntryAlertModal()

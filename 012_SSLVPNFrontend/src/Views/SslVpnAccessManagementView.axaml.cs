@@ -7,11 +7,17 @@ using SSLVPNFrontend.ViewModels;
 
 namespace SSLVPNFrontend.Views;
 
-public class SslVpnAccessManagementView: UserControl
+public partial class SslVpnAccessManagementView : UserControl
 {
     public SslVpnAccessManagementView()
     {
         InitializeComponent();
+    }
+
+    // The view model is handed over after construction, by the shell's view locator.
+    protected override void OnDataContextChanged(System.EventArgs e)
+    {
+        base.OnDataContextChanged(e);
         if (DataContext is SslVpnAccessManagementViewModel viewModel)
         {
             viewModel.RequestFilterFocus += AddressBookOnPropertyChanged;
@@ -31,24 +37,4 @@ public class SslVpnAccessManagementView: UserControl
         }
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        this.PART_SearchBox = nameScope?.Find<global::Avalonia.Controls.TextBox>("PART_SearchBox");
-        this.PART_ScrollViewer = nameScope?.Find<global::Avalonia.Controls.ScrollViewer>("PART_ScrollViewer");
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    internal global::Avalonia.Controls.TextBox PART_SearchBox;
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    internal global::Avalonia.Controls.ScrollViewer PART_ScrollViewer;
 }

@@ -4,7 +4,7 @@ using SSLVPNFrontend.ViewModels;
 
 namespace SSLVPNFrontend.Views;
 
-public class SslVpnFlyoutView: UserControl
+public partial class SslVpnFlyoutView : UserControl
 {
     public SslVpnFlyoutView(SslVpnFlyoutViewModel viewModel)
     {
@@ -12,13 +12,4 @@ public class SslVpnFlyoutView: UserControl
         InitializeComponent();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

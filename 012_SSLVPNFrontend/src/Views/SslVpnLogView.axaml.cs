@@ -3,20 +3,11 @@ using Avalonia.Markup.Xaml;
 
 namespace SSLVPNFrontend.Views;
 
-public class SslVpnLogView : UserControl
+public partial class SslVpnLogView : UserControl
 {
     public SslVpnLogView()
     {
         InitializeComponent();
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

@@ -28,6 +28,16 @@ public class AlertModalViewModel : ViewModelBase, IModalContract
     private ICommand? _confirmCommand;
     private ICommand? _cancelCommand;
 
+    public AlertModalViewModel(string? explanationText, string? confirmText, string? cancelText, ICommand? confirmCommand,
+        ICommand? cancelCommand)
+    {
+        _explanationText = explanationText;
+        _confirmText = confirmText;
+        _cancelText = cancelText;
+        _confirmCommand = confirmCommand;
+        _cancelCommand = cancelCommand;
+    }
+
     public string Id { get; set; }
     public string? ExplanationText
     {

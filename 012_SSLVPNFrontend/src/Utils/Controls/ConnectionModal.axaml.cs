@@ -24,10 +24,10 @@ public partial class ConnectionModal : UserControl
         // name. Password and OTP fields are HiddenPasswordTextBox, focused through FocusTextBox.
         _fieldsNameToFocus = new()
         {
-            {nameof(ConnectionModalViewModel.FormAddress), () => PART_FormAddress.Focus()},
-            {nameof(ConnectionModalViewModel.FormLogin), () => PART_FormLogin.Focus()},
-            {nameof(ConnectionModalViewModel.FormPassword), () => PART_FormPassword.FocusTextBox()},
-            {nameof(ConnectionModalViewModel.FormOtpPassword), () => PART_FormOtp.FocusTextBox()}
+            {nameof(ErrorFormViewModel.FormAddress), () => PART_FormAddress.Focus()},
+            {nameof(ErrorFormViewModel.FormLogin), () => PART_FormLogin.Focus()},
+            {nameof(ErrorFormViewModel.FormPassword), () => PART_FormPassword.FocusTextBox()},
+            {nameof(ErrorFormViewModel.FormOtpPassword), () => PART_FormOtp.FocusTextBox()}
         };
 
         _lastFocusedElement = null;

@@ -8,13 +8,8 @@ using JetBrains.Annotations;
 using ReactiveUI;
 using SSLVPNCommon.Extensions;
 using SSLVPNCommon.Models;
-using SSLVPNFrontend.FileWatchers;
-using SSLVPNFrontend.Interfaces;
 using SSLVPNFrontend.Lang;
 using SSLVPNFrontend.Models;
-using SSLVPNFrontend.Services;
-using SSLVPNFrontend.Services.ProfileManager;
-using SSLVPNFrontend.ViewModels.Settings.Addresses;
 using SharedUi.Utils;
 using SharedUi.Utils.Converters;
 

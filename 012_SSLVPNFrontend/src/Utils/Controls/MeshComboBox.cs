@@ -6,11 +6,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Avalonia.Threading;
 using SSLVPNCommon.ApiServices;
-using SSLVPNCommon.Services;
-using SSLVPNFrontend.Enums;
 using SSLVPNFrontend.Lang;
 using SSLVPNFrontend.Models;
-using SSLVPNFrontend.Services.Api;
 using SSLVPNFrontend.ViewModels;
 using SSLVPNFrontend.Views;
 

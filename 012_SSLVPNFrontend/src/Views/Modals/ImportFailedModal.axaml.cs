@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
 using ReactiveUI;
 using ReactiveUI.Validation.Helpers;
-using SSLVPNFrontend.ViewModels.Modals;
 
 namespace SSLVPNFrontend.Views.Modals
 {

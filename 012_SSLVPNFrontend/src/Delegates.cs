@@ -1,0 +1,5 @@
+using SharedUi;
+
+namespace SSLVPNFrontend;
+
+internal delegate void InternalModuleContentChangedEventHandler(ViewModelBase? currentContent);

@@ -1,0 +1,58 @@
+using System.Globalization;
+using System.Resources;
+
+namespace SSLVPNFrontend.Lang;
+
+/// <summary>
+/// The texts of the current UI culture for x:Static lookups in the views.
+/// </summary>
+internal static class TranslationsStatic
+{
+    public static ITranslations Instance = new Translations(CultureInfo.CurrentUICulture);
+
+    public static string AccessName => Instance.AccessName;
+    public static string AuthenticationError => Instance.AuthenticationError;
+    public static string Auto => Instance.Auto;
+    public static string LogManagement => Instance.LogManagement;
+    public static string AdvancedDotted => Instance.AdvancedDotted;
+    public static string ManualMode => Instance.ManualMode;
+    public static string AccessManagement => Instance.AccessManagement;
+    public static string FindAccess => Instance.FindAccess;
+    public static string ExportButton => Instance.ExportButton;
+    public static string Import => Instance.Import;
+    public static string AddAccess => Instance.AddAccess;
+    public static string AccessManagementTitle => Instance.AccessManagementTitle;
+    public static string Cancel => Instance.Cancel;
+    public static string DeAuthenticateAccess => Instance.DeAuthenticateAccess;
+    public static string Delete => Instance.Delete;
+    public static string Description => Instance.Description;
+    public static string EditAccess => Instance.EditAccess;
+    public static string FirewallAddress => Instance.FirewallAddress;
+    public static string FirewallPort => Instance.FirewallPort;
+    public static string GatewayUnreachable => Instance.GatewayUnreachable;
+    public static string InvalidConfiguration => Instance.InvalidConfiguration;
+    public static string LogBreadcrumb => Instance.LogBreadcrumb;
+    public static string LogTitle => Instance.LogTitle;
+    public static string Modify => Instance.Modify;
+    public static string Otp => Instance.Otp;
+    public static string PasswordBrivavik => Instance.PasswordBrivavik;
+    public static string PasswordOvpn => Instance.PasswordOvpn;
+    public static string SearchLog => Instance.SearchLog;
+    public static string SeeMore => Instance.SeeMore;
+    public static string ServiceUnreachable => Instance.ServiceUnreachable;
+    public static string SSO => Instance.SSO;
+    public static string UntrustedCertificate => Instance.UntrustedCertificate;
+    public static string Username => Instance.Username;
+    public static string Validation => Instance.Validation;
+}
+
+/// <summary>
+/// Looks texts up by their Translations name, e.g. "ConnectingStatusConnected".
+/// </summary>
+internal sealed class Resources : ResourceManager
+{
+    public static ResourceManager ResourceManager { get; } = new Resources();
+
+    public override string? GetString(string name, CultureInfo? culture) =>
+        typeof(ITranslations).GetProperty(name)?.GetValue(TranslationsStatic.Instance) as string;
+}
