@@ -12,7 +12,7 @@ namespace Service.Tests;
 /// </summary>
 public sealed class RunningService : IDisposable
 {
-    private readonly Process _process;
+    private Process _process = null!;
     private readonly string _logind = Path.Combine(Path.GetTempPath(), $"logind-{Guid.NewGuid():N}");
 
     public HttpClientHelper Client { get; } = new(
@@ -22,6 +22,12 @@ public sealed class RunningService : IDisposable
     public RunningService()
     {
         Process.Start("bash", [Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/logind/start.sh")), _logind, "c1=root", "c2=nobody", "c3=root"])!.WaitForExit();
+        Start();
+    }
+
+    /// <summary>Starts the service and waits until it answers.</summary>
+    public void Start()
+    {
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var serviceDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../011_SSLVPNService/bin", configuration, "net10.0/SSLVPNService.dll"));
         _process = Process.Start(new ProcessStartInfo("dotnet", [serviceDll])
@@ -40,7 +46,8 @@ public sealed class RunningService : IDisposable
         {
             try
             {
-                using var answer = Client.Get("/status").GetAwaiter().GetResult();
+                // Off the calling thread, which may be the UI thread of the headless tests.
+                using var answer = Task.Run(() => Client.Get("/status")).GetAwaiter().GetResult();
                 if (answer.IsSuccessStatusCode)
                     return;
             }
@@ -61,12 +68,19 @@ public sealed class RunningService : IDisposable
             "--type=method_call", "/org/freedesktop/login1", "org.freedesktop.login1.Manager.ActivateSession", $"string:{session}"])!.WaitForExit();
     }
 
-    public void Dispose()
+    /// <summary>
+    /// SIGTERM, as a service manager stops it: the service closes its tunnel and its socket.
+    /// </summary>
+    public void Stop()
     {
-        // SIGTERM, as a service manager stops it: the service closes its tunnel and its socket.
         Process.Start("kill", ["-TERM", _process.Id.ToString()])!.WaitForExit();
         if (!_process.WaitForExit(TimeSpan.FromSeconds(20)))
             _process.Kill(entireProcessTree: true);
+    }
+
+    public void Dispose()
+    {
+        Stop();
         Process.Start("bash", ["-c", $"kill $(cat {_logind}/pids)"])!.WaitForExit();
     }
 }

@@ -260,7 +260,7 @@ public class Connection
         Status = ConnectionStatus.ErrorOnCertificateValidation;
         _certificateValidationErrors = certificateError.Message;
         _certificateErrorChain = certificateError.CertificateChain.ConvertAll(x => new SSLVPNCommon.Utils.Certificate.CertificateDetails(new(x)));
-        _connectionErrorCode = Error.ERROR_CERTIFICATE_VERIFICATION_FAILED;
+        _connectionErrorCode = Error.BrivavikCertificateVerificationFailed;
 
         _businessLogger.LogInformation("Error during certificate validation {@SslVpnLogModel}: {Error}", BusinessLog(_translations.CertificateValidationError, SslVpnLogType.Error), certificateError.Message);
 
@@ -430,11 +430,11 @@ public class Connection
                 else
                     OnConnectionTotpNeeded();
             }
-            else if (status.LastError == Error.ERROR_NEED_COOKIE)
+            else if (status.LastError == Error.BrivavikAuthorizationCodeNeeded)
             {
                 OnConnectionCookieNeeded();
             }
-            else if (status.LastError == Error.ERROR_CLIENT_CERTIFICATE_VERIFICATION_FAILED && status.LastErrorMessage != null)
+            else if (status.LastError == Error.BrivavikCertificateVerificationNeedValidation && status.LastErrorMessage != null)
             {
                 // For this error code, LastErrorMessage carries the certificate error as JSON
                 // rather than plain text.
@@ -451,10 +451,10 @@ public class Connection
                 // Any OpenVPN state not listed here, including null, is shown as Connecting.
                 Status = status.OpenvpnState switch
                 {
-                    OpenvpnState.DISCONNECTING => ConnectionStatus.Disconnecting,
-                    OpenvpnState.DISCONNECTED => ConnectionStatus.Disconnected,
-                    OpenvpnState.CONNECTED => ConnectionStatus.Connected,
-                    OpenvpnState.CLIENT_TERMINATED_BY_USER => ConnectionStatus.DisconnectedByUser,
+                    OpenvpnState.Exiting => ConnectionStatus.Disconnecting,
+                    OpenvpnState.Exited => ConnectionStatus.Disconnected,
+                    OpenvpnState.Connected => ConnectionStatus.Connected,
+                    OpenvpnState.Stopped => ConnectionStatus.DisconnectedByUser,
                     _ => ConnectionStatus.Connecting
                 };
             }
@@ -539,7 +539,7 @@ public class Connection
             if (status is not null)
             {
                 _entryId = status.Id;
-                ConnectingStatus = status.OpenvpnState ?? OpenvpnState.START;
+                ConnectingStatus = status.OpenvpnState ?? OpenvpnState.Connecting;
 
                 // Error fields are kept while the service still reports an error, so the modal
                 // goes on showing it.
@@ -552,12 +552,12 @@ public class Connection
         catch (OperationCanceledException e)
         {
             // On any failure the progress indicator falls back to the START state.
-            ConnectingStatus = OpenvpnState.START;
+            ConnectingStatus = OpenvpnState.Connecting;
             _logger.LogDump(ELogSeverity.Warning, e, "Getting status was canceled.");
         }
         catch (Exception e)
         {
-            ConnectingStatus = OpenvpnState.START;
+            ConnectingStatus = OpenvpnState.Connecting;
             _logger.Log(ELogSeverity.Error, e, "An error occurred while getting the connection status.");
         }
     }
@@ -614,13 +614,13 @@ public class Connection
             // already ErrorOnConnect, so this order lets the error modal show.
             await Abort();
 
-            OnConnectionFailure(Error.ERROR_REQUEST_TIMEOUT, operationCanceled.Message);
+            OnConnectionFailure(Error.ConnectionTimedOut, operationCanceled.Message);
         }
         catch (Exception genericException)
         {
             await Abort();
 
-            OnConnectionFailure(Error.INTERROR, genericException.Message);
+            OnConnectionFailure(Error.ServiceInternalError, genericException.Message);
         }
         finally
         {
@@ -880,23 +880,23 @@ public class Connection
             var errorContent = await response.Content.ReadAsStringAsync();
             // An empty error body becomes an internal error that carries the HTTP status code.
             var exception = string.IsNullOrEmpty(errorContent)
-                ? new MeshTechnicalException(Error.INTERROR, "No response data", response.StatusCode)
+                ? new MeshTechnicalException(Error.ServiceInternalError, "No response data", response.StatusCode)
                 : JsonSerializer.Deserialize<MeshTechnicalException>(errorContent, JsonSerializerOptions)!;
             switch (exception.Error)
             {
-                case Error.ERROR_CLIENT_CERTIFICATE_VERIFICATION_FAILED:
+                case Error.BrivavikCertificateVerificationNeedValidation:
                     // For this code, the exception message is the certificate error serialized as
                     // JSON.
                     var certificateError = JsonSerializer.Deserialize<CertificateError>(exception.Message, JsonSerializerOptions)!;
                     OnConnectionFailedCertificateValidation(certificateError);
                     break;
-                case Error.ERROR_KEY_EXPIRED:
+                case Error.BrivavikTotpNeeded:
                     OnConnectionTotpNeeded();
                     break;
                 case Error.ERROR_KEY_EXPIRES_SOON:
                     OnConnectionTotpNeededAfterConfigurationUpdate();
                     break;
-                case Error.ERROR_NEED_COOKIE:
+                case Error.BrivavikAuthorizationCodeNeeded:
                     // Needed because we authenticate whenever we connect
                     TryRemoveCurrentSessionCookie();
                     // Set directly instead of through OnConnectionCookieNeeded, so the browser
@@ -916,7 +916,7 @@ public class Connection
                 "StatusCode", response?.StatusCode,
                 "Reason", response?.ReasonPhrase);
 
-            OnConnectionFailure(Error.INTERROR, response?.ReasonPhrase ?? "<no reason given>");
+            OnConnectionFailure(Error.ServiceInternalError, response?.ReasonPhrase ?? "<no reason given>");
         }
     }
 

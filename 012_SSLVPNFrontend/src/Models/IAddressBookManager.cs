@@ -14,7 +14,6 @@ public enum ConnectionSource
 {
     Entry,
     Manual,
-    AddressBook = Entry,
 }
 /// <summary>
 /// Handles the management and synchronisation of the entries with the loaded addressbook.

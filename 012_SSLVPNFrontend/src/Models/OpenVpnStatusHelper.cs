@@ -15,21 +15,21 @@ internal static class OpenVpnStatusHelper
         // SwitchExpressionException. A new enum member needs its own arm.
         return status switch
         {
-            OpenvpnState.PreResolve => translations.ConnectingStatusResolve,
-            OpenvpnState.Start => translations.ConnectingStatusConnecting,
+            OpenvpnState.Resolve => translations.ConnectingStatusResolve,
+            OpenvpnState.Connecting => translations.ConnectingStatusConnecting,
             OpenvpnState.Wait => translations.ConnectingStatusWait,
             OpenvpnState.Auth => translations.ConnectingStatusAuth,
             OpenvpnState.GetConfig => translations.ConnectingStatusGetConfig,
             OpenvpnState.AssignIp => translations.ConnectingStatusAssignIp,
             OpenvpnState.AddRoutes => translations.ConnectingStatusAddRoutes,
             OpenvpnState.Connected => translations.ConnectingStatusConnected,
-            OpenvpnState.Reconnecting or OpenvpnState.Paused => translations.ConnectingStatusReconnecting,
+            OpenvpnState.Reconnecting or OpenvpnState.ReconnectingPingRestart => translations.ConnectingStatusReconnecting,
             OpenvpnState.Exiting => translations.ConnectingStatusExiting,
             OpenvpnState.None => translations.ConnectingStatusNone,
             OpenvpnState.TcpConnect => translations.ConnectingStatusTcpConnect,
             OpenvpnState.AuthFailed => translations.ConnectingStatusAuthFailed,
-            OpenvpnState.UdpResolve or OpenvpnState.TcpResolve => translations.OpenVpnStartFailed,
-            OpenvpnState.NoMoreAvailableNetworkAdapter => translations.OpenVpnNoMoreAvailableNetworkTapAdapter,
+            OpenvpnState.FatalError or OpenvpnState.TcpConnectError => translations.OpenVpnStartFailed,
+            OpenvpnState.NoAvailableTapAdapterError => translations.OpenVpnNoMoreAvailableNetworkTapAdapter,
             OpenvpnState.Unknown => translations.ConnectingStatusNone
         };
     }

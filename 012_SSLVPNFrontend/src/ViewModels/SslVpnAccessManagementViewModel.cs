@@ -120,7 +120,7 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
     {
         // Connections started from other sources are ignored, because this screen only reflects
         // address-book entries.
-        if (connectionData.Source != ConnectionSource.AddressBook)
+        if (connectionData.Source != ConnectionSource.Entry)
         {
             return;
         }
@@ -156,7 +156,7 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
 
     private async void OnCloseConnectionModalRequest(ConnectionData connectionData, bool withDelay)
     {
-        if (connectionData.Source != ConnectionSource.AddressBook)
+        if (connectionData.Source != ConnectionSource.Entry)
         {
             return;
         }

@@ -131,18 +131,5 @@ namespace SSLVPNCommon.Models.Vpn
         NoTapAvailable = NoAvailableTapAdapterError,
         ExitingAuthenticationFailure = AuthFailed,
         PingTimeout = ReconnectingPingRestart,
-
-        // The module's names of the same states.
-        START = Connecting,
-        Start = Connecting,
-        CONNECTED = Connected,
-        DISCONNECTING = Exiting,
-        DISCONNECTED = Exited,
-        CLIENT_TERMINATED_BY_USER = Stopped,
-        PreResolve = Resolve,
-        Paused = ReconnectingPingRestart,
-        UdpResolve = FatalError,
-        TcpResolve = TcpConnectError,
-        NoMoreAvailableNetworkAdapter = NoAvailableTapAdapterError,
     }
 }

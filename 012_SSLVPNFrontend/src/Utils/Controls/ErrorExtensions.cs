@@ -11,12 +11,12 @@ public static class ErrorExtensions
     /// </summary>
     public static string GetLocalizedErrorMessage(this Error error) => error switch
     {
-        Error.GetCredentialsFailed or Error.GetLoginPasswordFailed or Error.ConnectionKeyLoginAlert =>
+        Error.BrivavikMissingCredentials or Error.BrivavikAuthenticationFailed or Error.OpenVpnAuthenticationFailed =>
             TranslationsStatic.AuthenticationError,
-        Error.GetServerCertFailed or Error.GetSSLContextFailure =>
+        Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateHashMismatch =>
             TranslationsStatic.UntrustedCertificate,
-        Error.SetCdbFailed or Error.NotCorrectConfig or Error.NoDefaultGateway or
-        Error.UnknowProfIP or Error.NoFingerPrints or Error.InvalidProfile =>
+        Error.SetCdbFailed or Error.OpenVpnBadConfig or Error.NoDefaultGateway or
+        Error.UnknowProfIP or Error.NoFingerPrints or Error.BrivavikBadConfig =>
             TranslationsStatic.InvalidConfiguration,
         _ => TranslationsStatic.GatewayUnreachable
     };

@@ -255,7 +255,7 @@ public class ConnectionModalViewModel : ViewModelBase, IModalContract
         TraceApplyState(nameof(ApplyErrorState));
         StateDisplay.Text = _translations.FailedConnection + '.' + BuildErrorDetails(data.ErrorCode, data.ErrorMessage);
         // A failed TOTP renewal is shown at neutral level rather than as an error.
-        StateDisplay.Level = data.ErrorCode is SSLVPNCommon.Extensions.Exceptions.Error.AuthenticationTotpRenewalFailed ? ConnectionStateLevel.None : ConnectionStateLevel.Error;
+        StateDisplay.Level = data.ErrorCode is SSLVPNCommon.Extensions.Exceptions.Error.BrivavikTotpAlreadyUsed ? ConnectionStateLevel.None : ConnectionStateLevel.Error;
         StateDisplay.ShowSsoIndicator = false;
         ShowConnectButton = true;
         CertificateErrorForm.IsVisible = false;
@@ -424,17 +424,17 @@ public class ConnectionModalViewModel : ViewModelBase, IModalContract
     /// </summary>
     private string BuildErrorDetails(SSLVPNCommon.Extensions.Exceptions.Error? connectionError, string errorMessage) => connectionError switch
     {
-        SSLVPNCommon.Extensions.Exceptions.Error.ConnectionAlreadyRunning => ' ' + _translations.ClientErrorUnknownError,
-        SSLVPNCommon.Extensions.Exceptions.Error.LoginFailed or SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnSetupIpFailure => $" {_translations.AuthenticationFailed}. {_translations.VerifyCredentials}.",
-        SSLVPNCommon.Extensions.Exceptions.Error.AuthenticationTotpRenewalFailed => " " + _translations.OtpAlreadyUsed + '.',
-        SSLVPNCommon.Extensions.Exceptions.Error.HostcheckVerificationFailed => " " + _translations.HostcheckVerificationFailed + ".\n\n" + errorMessage,
-        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnMissingConfigFile or SSLVPNCommon.Extensions.Exceptions.Error.MissingResultFile or SSLVPNCommon.Extensions.Exceptions.Error.MissingRuntime => ' ' + _translations.FileNotFound + '.',
-        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnForbiddenOption => ' ' + _translations.ForbiddenOption + '.',
-        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnStartTimeoutFailed => ' ' + _translations.OpenVpnConnectionTimeout + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnConnected => ' ' + _translations.ClientErrorUnknownError,
+        SSLVPNCommon.Extensions.Exceptions.Error.BrivavikAuthenticationFailed or SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnAuthenticationFailed => $" {_translations.AuthenticationFailed}. {_translations.VerifyCredentials}.",
+        SSLVPNCommon.Extensions.Exceptions.Error.BrivavikTotpAlreadyUsed => " " + _translations.OtpAlreadyUsed + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.BrivavikHostcheckVerificationFailed => " " + _translations.HostcheckVerificationFailed + ".\n\n" + errorMessage,
+        SSLVPNCommon.Extensions.Exceptions.Error.InvalidOpenVpnFilePath or SSLVPNCommon.Extensions.Exceptions.Error.MissingResultFile or SSLVPNCommon.Extensions.Exceptions.Error.MissingRuntime => ' ' + _translations.FileNotFound + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnConfigFileContainsUnsecureScripts => ' ' + _translations.ForbiddenOption + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnConnectionTimeout => ' ' + _translations.OpenVpnConnectionTimeout + '.',
         SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnStartFailed => ' ' + _translations.OpenVpnStartFailed + '.',
-        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnIsMissingNetworkTapAdapter => ' ' + _translations.OpenVpnNoMoreAvailableNetworkTapAdapter + '.',
-        SSLVPNCommon.Extensions.Exceptions.Error.HttpDownloadConfigWithWrongData => ' ' + _translations.BrivavikCannotDownloadConfigurationBadParameters + '.',
-        SSLVPNCommon.Extensions.Exceptions.Error.HttpClientTimeout => ' ' + _translations.ClientErrorHttpClientRequestTimeout + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.OpenVpnNoMoreAvailableNetworkTapAdapter => ' ' + _translations.OpenVpnNoMoreAvailableNetworkTapAdapter + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.BrivavikBadConfig => ' ' + _translations.BrivavikCannotDownloadConfigurationBadParameters + '.',
+        SSLVPNCommon.Extensions.Exceptions.Error.ConnectionTimedOut => ' ' + _translations.ClientErrorHttpClientRequestTimeout + '.',
         _ => string.Empty
     };
 
