@@ -38,6 +38,69 @@ public class ModuleTests(RunningService service)
         }
     }
 
+    private static bool _laidOut;
+
+    /// <summary>Loads and starts the module as the shell does, from the folder its build lays out.</summary>
+    private static async Task<(IModulesLoader, ModuleApi.IModuleApi, Window)> LoadModule()
+    {
+        var built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../009_SSLVPNClientFrontend/bin",
+            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/Modules/ssl-vpn"));
+        // Once per run: the files of a loaded module stay in use.
+        foreach (var file in _laidOut ? [] : Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(AppContext.BaseDirectory, "Modules/ssl-vpn", Path.GetRelativePath(built, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+        _laidOut = true;
+        var loader = ShellTestApp.Shell.GetRequiredService<IModulesLoader>();
+        loader.LoadModules(["ssl-vpn"]);
+        var module = loader.GetModuleByKey("ssl-vpn");
+        await module.InitializeModule();
+        var window = new Window();
+        window.Show();
+        return (loader, module, window);
+    }
+
+    private static string?[] EntryNames(Window window, ModuleApi.IModuleApi module)
+    {
+        window.Content = module.ViewModel;
+        window.UpdateLayout();
+        return window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.Name == "PART_Name").Select(t => t.Text).ToArray();
+    }
+
+    [AvaloniaFact]
+    public async Task AnEntryAddedThroughTheEditorIsSavedAndListedAndInvalidInputBlocksSaving()
+    {
+        AddressBookTests.ResetBook();
+        await new AddressBookApiService(service.Client).AddAddressBookEntry(AddressBookTests.Gateway("office"), null);
+        var (loader, module, window) = await LoadModule();
+        await Until(() => EntryNames(window, module) is ["office"]);
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+
+        ((System.Windows.Input.ICommand)((dynamic)module.ViewModel!).OpenCreateEntryModalCommand).Execute(null);
+        Assert.Equal("CreateEntryModal", popups.Content?.GetType().Name);
+        dynamic editor = popups.Content!.DataContext!;
+        var save = (System.Windows.Input.ICommand)editor.SaveEntryCommand;
+        dynamic form = editor.FormEntry;
+        form.Name = "office";
+        form.Address = "127.0.0.1";
+        form.Port = "8443";
+        form.User = "alice";
+        form.Password = "secret";
+        Assert.False((bool)form.IsBusinessFormValid);
+        form.Name = "lab";
+        form.Port = "70000";
+        Assert.False((bool)form.IsBusinessFormValid);
+        form.Port = "8443";
+        Assert.True((bool)form.IsBusinessFormValid);
+
+        await Until(() => save.CanExecute(null));
+        save.Execute(null);
+        await Until(() => popups.Content is null && EntryNames(window, module) is ["office", "lab"]);
+        await loader.UnloadModules();
+    }
+
     [AvaloniaFact]
     public async Task TheAddressBookPageListsSearchesAndSortsEntriesAndTheErrorPageShowsWhileTheServiceIsDown()
     {
@@ -49,27 +112,8 @@ public class ModuleTests(RunningService service)
         await api.AddAddressBookEntry(home, null);
         await api.AddAddressBookEntry(AddressBookTests.Gateway("lab"), null);
 
-        var built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../009_SSLVPNClientFrontend/bin",
-            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/Modules/ssl-vpn"));
-        foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(AppContext.BaseDirectory, "Modules/ssl-vpn", Path.GetRelativePath(built, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target, true);
-        }
-        var loader = ShellTestApp.Shell.GetRequiredService<IModulesLoader>();
-        loader.LoadModules(["ssl-vpn"]);
-        var module = loader.GetModuleByKey("ssl-vpn");
-        await module.InitializeModule();
-
-        var window = new Window();
-        window.Show();
-        string?[] Names()
-        {
-            window.Content = module.ViewModel;
-            window.UpdateLayout();
-            return window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.Name == "PART_Name").Select(t => t.Text).ToArray();
-        }
+        var (loader, module, window) = await LoadModule();
+        string?[] Names() => EntryNames(window, module);
         await Until(() => Names() is ["home", "office", "lab"]);
 
         window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "PART_SearchBox").Text = "O";

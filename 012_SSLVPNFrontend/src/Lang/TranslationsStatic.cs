@@ -13,6 +13,11 @@ internal static class TranslationsStatic
     public static string AccessName => Instance.AccessName;
     public static string AuthenticationError => Instance.AuthenticationError;
     public static string Auto => Instance.Auto;
+    public static string ChoseAFile => Instance.ChoseAFile;
+    public static string Close => Instance.Close;
+    public static string ImportOvpn => Instance.ImportOvpn;
+    public static string BrivavikMode => Instance.BrivavikMode;
+    public static string AddNewAccess => Instance.AddNewAccess;
     public static string LogManagement => Instance.LogManagement;
     public static string AdvancedDotted => Instance.AdvancedDotted;
     public static string ManualMode => Instance.ManualMode;

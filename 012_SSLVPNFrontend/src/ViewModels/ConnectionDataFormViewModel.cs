@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Avalonia.Platform.Storage;
 using ReactiveUI;
 using SharedUi.Utils.Helpers;
 using SSLVPNFrontend.Lang;
@@ -21,6 +22,15 @@ public sealed class ConnectionDataFormViewModel : EntryViewModelBase
         FilePickerProvider filePickerProvider, long maxImportedFileSize)
     {
         FilePickerProvider = filePickerProvider;
+        SelectOvpnFileCommand = ReactiveCommand.CreateFromTask(async () =>
+        {
+            var file = await filePickerProvider().OpenFilePickerAsync(translations.SelectOpenVpnFile, translations.OpenVPN, ["*.ovpn"]);
+            if (file?.TryGetLocalPath() is { } path)
+            {
+                OvpnFile = new StorageFileDecorator { FileLocalPath = path, FileSize = new FileInfo(path).Length };
+                OpenVpnFileNameDisplay = Path.GetFileName(path);
+            }
+        });
         _rules = mode == FormMode.AddressBookEntry
             ? new EntryEditionValidationRulesSet(this, translations, existingEntriesNames, maxImportedFileSize)
             : new ConnectionValidationRulesSet(this, translations, maxImportedFileSize);
@@ -29,6 +39,9 @@ public sealed class ConnectionDataFormViewModel : EntryViewModelBase
     }
 
     internal FilePickerProvider FilePickerProvider { get; }
+
+    /// <summary>Picks the .ovpn file of an OpenVPN entry.</summary>
+    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> SelectOvpnFileCommand { get; }
 
     public override string Port
     {
