@@ -101,6 +101,79 @@ public class ModuleTests(RunningService service)
         await loader.UnloadModules();
     }
 
+    private static dynamic Card(ModuleApi.IModuleApi module, string name) =>
+        ((IEnumerable<object>)((dynamic)module.ViewModel!).FilteredEntries).Cast<dynamic>().First(e => e.Name == name);
+
+    private static void Run(object command, object? parameter = null) => ((System.Windows.Input.ICommand)command).Execute(parameter);
+
+    [AvaloniaFact]
+    public async Task AnEntryIsViewedEditedAndDeletedAfterTheConfirmAlert()
+    {
+        AddressBookTests.ResetBook();
+        var api = new AddressBookApiService(service.Client);
+        await api.AddAddressBookEntry(AddressBookTests.Gateway("office"), null);
+        await api.AddAddressBookEntry(AddressBookTests.Gateway("home"), null);
+        var (loader, module, window) = await LoadModule();
+        await Until(() => EntryNames(window, module) is ["office", "home"]);
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+
+        Run(Card(module, "office").SeeMoreCommand, Card(module, "office"));
+        Assert.Equal("ViewBrivavikEntryModal", popups.Content?.GetType().Name);
+        Assert.Equal("8443", (string)((dynamic)popups.Content!.DataContext!).FormEntry.Port);
+        Run(((dynamic)popups.Content!.DataContext!).CancelEntryEditionCommand);
+
+        Run(Card(module, "office").EditEntryCommand, Card(module, "office"));
+        Assert.Equal("EditBrivavikEntryModal", popups.Content?.GetType().Name);
+        dynamic editor = popups.Content!.DataContext!;
+        editor.FormEntry.Name = "branch";
+        editor.FormEntry.Port = "9443";
+        await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
+        Run(editor.SaveEntryCommand);
+        await Until(() => popups.Content is null && EntryNames(window, module) is ["branch", "home"]);
+        Assert.Contains((await api.GetAddressBook(null))!.Entries, e => e.Name == "branch" && ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)e).Port == 9443);
+
+        Run(Card(module, "home").DeleteEntryCommand, Card(module, "home"));
+        Assert.Equal("AlertModal", popups.Content?.GetType().Name);
+        Run(((dynamic)popups.Content!.DataContext!).ConfirmCommand);
+        await Until(() => popups.Content is null && EntryNames(window, module) is ["branch"]);
+        await loader.UnloadModules();
+    }
+
+    [AvaloniaFact]
+    public async Task TheBookIsProtectedThenUnlockedWithItsPasswordAfterARestartAndAWrongOneIsRefused()
+    {
+        AddressBookTests.ResetBook();
+        await new AddressBookApiService(service.Client).AddAddressBookEntry(AddressBookTests.Gateway("office"), null);
+        var (loader, module, window) = await LoadModule();
+        await Until(() => EntryNames(window, module) is ["office"]);
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+
+        Run(((dynamic)module.ViewModel!).OpenProtectAccessModalCommand);
+        Assert.Equal("ProtectAccessModal", popups.Content?.GetType().Name);
+        dynamic protect = popups.Content!.DataContext!;
+        protect.IsEncryptionActivated = true;
+        protect.NewPassword = "pw1";
+        protect.NewPasswordConfirmation = "other";
+        Run(protect.ProtectCommand);
+        await Until(() => protect.ErrorMessage is not null);
+        protect.NewPasswordConfirmation = "pw1";
+        Run(protect.ProtectCommand);
+        await Until(() => popups.Content is null && (bool)((dynamic)module.ViewModel!).IsEncryptionActivated);
+        await loader.UnloadModules();
+
+        var (loader2, module2, window2) = await LoadModule();
+        await Until(() => popups.Content?.GetType().Name == "AskPasswordModal");
+        dynamic ask = popups.Content!.DataContext!;
+        ask.Password = "wrong";
+        Run(ask.ValidateCommand);
+        await Until(() => ask.ErrorMessage is not null);
+        Assert.Equal("AskPasswordModal", popups.Content?.GetType().Name);
+        ask.Password = "pw1";
+        Run(ask.ValidateCommand);
+        await Until(() => popups.Content is null && EntryNames(window2, module2) is ["office"]);
+        await loader2.UnloadModules();
+    }
+
     [AvaloniaFact]
     public async Task TheAddressBookPageListsSearchesAndSortsEntriesAndTheErrorPageShowsWhileTheServiceIsDown()
     {
