@@ -27,7 +27,7 @@ public static class ShellTestApp
 
 /// <summary>The "ssl-vpn" module, loaded by the shell's loader from the folder the build lays out.</summary>
 [Collection(nameof(RunningService))]
-public class ModuleTests(RunningService service)
+public class ModuleTests(RunningService service, OpenvpnServer server)
 {
     private static async Task Until(Func<bool> condition, int seconds = 20)
     {
@@ -171,7 +171,57 @@ public class ModuleTests(RunningService service)
         ask.Password = "pw1";
         Run(ask.ValidateCommand);
         await Until(() => popups.Content is null && EntryNames(window2, module2) is ["office"]);
+
+        foreach (var (oldPassword, newPassword) in new[] { ("pw1", "pw2"), ("pw2", "") })
+        {
+            Run(((dynamic)module2.ViewModel!).OpenProtectAccessModalCommand);
+            dynamic change = popups.Content!.DataContext!;
+            change.OldPassword = "bad";
+            Run(change.ProtectCommand);
+            await Until(() => change.ErrorMessage is not null);
+            change.OldPassword = oldPassword;
+            change.IsEncryptionActivated = newPassword != "";
+            change.NewPassword = change.NewPasswordConfirmation = newPassword;
+            Run(change.ProtectCommand);
+            await Until(() => popups.Content is null);
+        }
+        Assert.False((bool)((dynamic)module2.ViewModel!).IsEncryptionActivated);
+        Assert.Single((await new AddressBookApiService(service.Client).GetAddressBook(null))!.Entries);
         await loader2.UnloadModules();
+    }
+
+    [AvaloniaFact]
+    public async Task GatewaySsoAndOpenVpnEntriesAreAddedThroughTheEditor()
+    {
+        AddressBookTests.ResetBook();
+        var (loader, module, window) = await LoadModule();
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+
+        Run(((dynamic)module.ViewModel!).OpenCreateEntryModalCommand);
+        dynamic editor = popups.Content!.DataContext!;
+        editor.FormEntry.Name = "sso";
+        editor.FormEntry.Address = "127.0.0.1";
+        editor.FormEntry.UseSso = true;
+        await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
+        Run(editor.SaveEntryCommand);
+        await Until(() => popups.Content is null && EntryNames(window, module) is ["sso"]);
+
+        Run(((dynamic)module.ViewModel!).OpenCreateEntryModalCommand);
+        editor = popups.Content!.DataContext!;
+        editor.IsCreatingBrivavikEntry = false;
+        editor.FormEntry.Name = "lab";
+        editor.FormEntry.OvpnFile = new SharedUi.Utils.Helpers.StorageFileDecorator
+            { FileLocalPath = server.ClientProfile, FileSize = new FileInfo(server.ClientProfile).Length };
+        editor.FormEntry.UserOvpn = OpenvpnServer.User;
+        editor.FormEntry.PasswordOvpn = OpenvpnServer.Password;
+        await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
+        Run(editor.SaveEntryCommand);
+        await Until(() => popups.Content is null && EntryNames(window, module) is ["sso", "lab"]);
+
+        var entries = (await new AddressBookApiService(service.Client).GetAddressBook(null))!.Entries;
+        Assert.Contains(entries, e => e is SSLVPNCommon.Models.AddressBook.BrivavikSsoEntry { Name: "sso", Port: 443 });
+        Assert.Contains(entries, e => e is SSLVPNCommon.Models.AddressBook.OpenVpnEntry { Name: "lab" });
+        await loader.UnloadModules();
     }
 
     [AvaloniaFact]
