@@ -62,6 +62,20 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         return (loader, module, window);
     }
 
+    /// <summary>
+    /// Unloads the module as the shell does at exit. The module's connection keeps polling the
+    /// service until its finalizer runs, which its own timers prevent; this process lives on, so
+    /// they are stopped here and do not act on the other tests' tunnels.
+    /// </summary>
+    private static async Task Unload(IModulesLoader loader, ModuleApi.IModuleApi module)
+    {
+        await loader.UnloadModules();
+        const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var connection = module.GetType().GetField("_connection", Private)!.GetValue(module)!;
+        foreach (var timer in new[] { "_connectionStatusTimer", "_connectingStatusTimer" })
+            ((Timer)connection.GetType().GetField(timer, Private)!.GetValue(connection)!).Dispose();
+    }
+
     private static string?[] EntryNames(Window window, ModuleApi.IModuleApi module)
     {
         window.Content = module.ViewModel;
@@ -98,7 +112,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         await Until(() => save.CanExecute(null));
         save.Execute(null);
         await Until(() => popups.Content is null && EntryNames(window, module) is ["office", "lab"]);
-        await loader.UnloadModules();
+        await Unload(loader, module);
     }
 
     private static dynamic Card(ModuleApi.IModuleApi module, string name) =>
@@ -136,7 +150,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         Assert.Equal("AlertModal", popups.Content?.GetType().Name);
         Run(((dynamic)popups.Content!.DataContext!).ConfirmCommand);
         await Until(() => popups.Content is null && EntryNames(window, module) is ["branch"]);
-        await loader.UnloadModules();
+        await Unload(loader, module);
     }
 
     [AvaloniaFact]
@@ -159,7 +173,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         protect.NewPasswordConfirmation = "pw1";
         Run(protect.ProtectCommand);
         await Until(() => popups.Content is null && (bool)((dynamic)module.ViewModel!).IsEncryptionActivated);
-        await loader.UnloadModules();
+        await Unload(loader, module);
 
         var (loader2, module2, window2) = await LoadModule();
         await Until(() => popups.Content?.GetType().Name == "AskPasswordModal");
@@ -187,7 +201,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         }
         Assert.False((bool)((dynamic)module2.ViewModel!).IsEncryptionActivated);
         Assert.Single((await new AddressBookApiService(service.Client).GetAddressBook(null))!.Entries);
-        await loader2.UnloadModules();
+        await Unload(loader2, module2);
     }
 
     [AvaloniaFact]
@@ -221,7 +235,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         var entries = (await new AddressBookApiService(service.Client).GetAddressBook(null))!.Entries;
         Assert.Contains(entries, e => e is SSLVPNCommon.Models.AddressBook.BrivavikSsoEntry { Name: "sso", Port: 443 });
         Assert.Contains(entries, e => e is SSLVPNCommon.Models.AddressBook.OpenVpnEntry { Name: "lab" });
-        await loader.UnloadModules();
+        await Unload(loader, module);
     }
 
     [AvaloniaFact]
@@ -252,6 +266,6 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
             service.Start();
         }
         await Until(() => Names() is ["home", "office"]);
-        await loader.UnloadModules();
+        await Unload(loader, module);
     }
 }
