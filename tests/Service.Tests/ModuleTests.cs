@@ -86,6 +86,8 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
     [AvaloniaFact]
     public async Task AnEntryAddedThroughTheEditorIsSavedAndListedAndInvalidInputBlocksSaving()
     {
+        // The module takes its texts from the UI culture.
+        System.Globalization.CultureInfo.CurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("en");
         AddressBookTests.ResetBook();
         await new AddressBookApiService(service.Client).AddAddressBookEntry(AddressBookTests.Gateway("office"), null);
         var (loader, module, window) = await LoadModule();
@@ -103,9 +105,13 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         form.User = "alice";
         form.Password = "secret";
         Assert.False((bool)form.IsBusinessFormValid);
+        string[] Errors(string property) =>
+            ((System.ComponentModel.INotifyDataErrorInfo)form).GetErrors(property).Cast<string>().ToArray();
+        Assert.Equal(["Name already exists. Please enter another name."], Errors("Name"));
         form.Name = "lab";
         form.Port = "70000";
         Assert.False((bool)form.IsBusinessFormValid);
+        Assert.Equal(["Enter a valid port number."], Errors("Port"));
         form.Port = "8443";
         Assert.True((bool)form.IsBusinessFormValid);
 
