@@ -133,6 +133,8 @@ public class CliTests
 
         var port = _gateways.Plain.Port.ToString();
         Assert.Contains("BadLoginOrPassword", (await Cli(["directconnect", "127.0.0.1", OpenvpnServer.User, "wrong", port, "-t"])).Output);
+        // The refused attempt waits for new credentials until it is stopped, as after the wrong OpenVPN password.
+        await Cli(["disconnect"]);
         var trusted = await Cli(["directconnect", "127.0.0.1", OpenvpnServer.User, OpenvpnServer.Password, port], "y");
         Assert.Contains($"Sha256 hash is {_gateways.Plain.CertificateHash}", trusted.Output);
         Assert.EndsWith("Connected\n", trusted.Output);
