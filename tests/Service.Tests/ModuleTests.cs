@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Platform.Storage;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -230,8 +231,9 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         editor = popups.Content!.DataContext!;
         editor.IsCreatingBrivavikEntry = false;
         editor.FormEntry.Name = "lab";
-        editor.FormEntry.OvpnFile = new SharedUi.Utils.Helpers.StorageFileDecorator
-            { FileLocalPath = server.ClientProfile, FileSize = new FileInfo(server.ClientProfile).Length };
+        using var mainWindow = PickedFile.AsMainWindow(window);
+        PickedFile.FilePath = server.ClientProfile;
+        Run(editor.FormEntry.SelectOvpnFileCommand);
         editor.FormEntry.UserOvpn = OpenvpnServer.User;
         editor.FormEntry.PasswordOvpn = OpenvpnServer.Password;
         await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
@@ -241,6 +243,107 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         var entries = (await new AddressBookApiService(service.Client).GetAddressBook(null))!.Entries;
         Assert.Contains(entries, e => e is SSLVPNCommon.Models.AddressBook.BrivavikSsoEntry { Name: "sso", Port: 443 });
         Assert.Contains(entries, e => e is SSLVPNCommon.Models.AddressBook.OpenVpnEntry { Name: "lab" });
+
+        // The .ovpn file of the entry is replaced through its editor.
+        Run(Card(module, "lab").EditEntryCommand, Card(module, "lab"));
+        Assert.Equal("EditOpenVpnEntryModal", popups.Content?.GetType().Name);
+        editor = popups.Content!.DataContext!;
+        PickedFile.FilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "other.ovpn");
+        File.WriteAllText(PickedFile.FilePath, "remote 127.0.0.2 1194\n");
+        Run(editor.FormEntry.SelectOvpnFileCommand);
+        await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
+        Run(editor.SaveEntryCommand);
+        await Until(() => popups.Content is null);
+        var lab = (SSLVPNCommon.Models.AddressBook.OpenVpnEntry)(await new AddressBookApiService(service.Client).GetAddressBook(null))!.Entries.Single(e => e.Name == "lab");
+        Assert.Equal("remote 127.0.0.2 1194\n", File.ReadAllText(lab.OvpnFilePath));
+        await Unload(loader, module);
+    }
+
+    /// <summary>
+    /// The shell window's file dialogs, which the headless platform lacks: each open or save
+    /// picker returns the file at <see cref="FilePath"/>, as a user picks it.
+    /// </summary>
+    public class PickedFile : System.Reflection.DispatchProxy
+    {
+        public static string FilePath = "";
+
+        /// <summary>Makes the window the shell's main window, with these dialogs, until disposed.</summary>
+        public static IDisposable AsMainWindow(Window window)
+        {
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            typeof(TopLevel).GetField("_storageProvider", Private)!.SetValue(window, Create<IStorageProvider, PickedFile>());
+            var lifetime = typeof(Application).GetField("_applicationLifetime", Private)!;
+            lifetime.SetValue(Application.Current, new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime { MainWindow = window });
+            return System.Reactive.Disposables.Disposable.Create(() => lifetime.SetValue(Application.Current, null));
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Create<IStorageFile, PickedFile>()]),
+            "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(Create<IStorageFile, PickedFile>()),
+            "OpenReadAsync" => Task.FromResult<Stream>(File.OpenRead(FilePath)),
+            "OpenWriteAsync" => Task.FromResult<Stream>(File.Create(FilePath)),
+            "get_Path" => new Uri(FilePath),
+            "Dispose" => null,
+            _ => throw new NotSupportedException(method.Name),
+        };
+    }
+
+    [AvaloniaFact]
+    public async Task TheBookIsExportedAndImportedBackAndAnUnreadableFileOrDuplicateNamesShowTheFailure()
+    {
+        AddressBookTests.ResetBook();
+        var api = new AddressBookApiService(service.Client);
+        await api.AddAddressBookEntry(AddressBookTests.Gateway("office"), null);
+        await api.AddAddressBookEntry(AddressBookTests.Gateway("home"), null);
+        var (loader, module, window) = await LoadModule();
+        await Until(() => EntryNames(window, module) is ["office", "home"]);
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+        using var mainWindow = PickedFile.AsMainWindow(window);
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            PickedFile.FilePath = Path.Combine(folder, "AddressBook.book");
+            Run(((dynamic)module.ViewModel!).OpenExportFilePickerCommand);
+            await Until(() => popups.Content?.GetType().Name == "AskPasswordForImportExportModal");
+            ((dynamic)popups.Content!.DataContext!).Password = "file secret";
+            Run(((dynamic)popups.Content!.DataContext!).ValidateCommand);
+            await Until(() => popups.Content is null && new FileInfo(PickedFile.FilePath).Length > 0);
+
+            await api.DeleteAddressBookEntry((await api.GetAddressBook(null))!.Entries.Single(e => e.Name == "home").Id, null);
+            Run(((dynamic)module.ViewModel!).OpenImportFilePickerCommand);
+            await Until(() => popups.Content?.GetType().Name == "AskPasswordForImportExportModal");
+            ((dynamic)popups.Content!.DataContext!).Password = "file secret";
+            Run(((dynamic)popups.Content!.DataContext!).ValidateCommand);
+            await Until(() => popups.Content is null);
+            Assert.Equal(["office", "home"], (await api.GetAddressBook("file secret"))!.Entries.Select(e => e.Name));
+            Assert.True((bool)((dynamic)module.ViewModel!).IsEncryptionActivated);
+
+            async Task<string> Failure(string path)
+            {
+                PickedFile.FilePath = path;
+                Run(((dynamic)module.ViewModel!).OpenImportFilePickerCommand);
+                await Until(() => popups.Content?.GetType().Name == "AlertModal");
+                string text = ((dynamic)popups.Content!.DataContext!).ExplanationText;
+                Run(((dynamic)popups.Content!.DataContext!).ConfirmCommand);
+                return text;
+            }
+            var duplicates = Path.Combine(folder, "duplicates.book");
+            File.WriteAllText(duplicates, """
+                {"EncryptedPassword":false,"Entries":[
+                  {"Id":0,"Name":"twice","Login":"a","Password":"p","Address":"127.0.0.1","Port":443},
+                  {"Id":1,"Name":"twice","Login":"a","Password":"p","Address":"127.0.0.1","Port":443}]}
+                """);
+            Assert.Contains("twice", await Failure(duplicates));
+            // A path the system refuses to read as a file.
+            Assert.DoesNotContain("twice", await Failure(Directory.CreateDirectory(Path.Combine(folder, "unreadable.book")).FullName));
+            await Until(() => popups.Content is null);
+            Assert.Equal(2, (await api.GetAddressBook("file secret"))!.Entries.Length);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
         await Unload(loader, module);
     }
 

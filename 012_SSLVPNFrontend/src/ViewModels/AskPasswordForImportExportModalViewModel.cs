@@ -17,7 +17,7 @@ public sealed class AskPasswordForImportExportModalViewModel : ViewModelBase, IM
     public AskPasswordForImportExportModalViewModel(ITranslations translations, Func<string?, Task> coreFunc)
     {
         Translations = translations;
-        ValidateCommand = ReactiveCommand.CreateFromTask(() => coreFunc(Password));
+        ValidateCommand = ReactiveCommand.CreateFromTask(() => coreFunc(Password is "" ? null : Password));
     }
 
     public ITranslations Translations { get; }

@@ -938,10 +938,10 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
                 return;
             }
 
-            // An imported book is treated as unencrypted, so the password is cleared before the
-            // manager re-initialises and loads the new entries.
-            AddressBookPassword = null;
-            IsEncryptionActivated = false;
+            // The service keeps an imported book under the password it was read with, so that
+            // password opens it when the manager re-initialises and loads the new entries.
+            AddressBookPassword = password;
+            IsEncryptionActivated = password != null;
             var cookiesByEntryId = await _addressBookManager.InitializeAsync(AddressBookPassword);
 
             MonitorCookies(cookiesByEntryId);
