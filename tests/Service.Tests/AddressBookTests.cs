@@ -55,11 +55,9 @@ public class AddressBookTests
     [Fact]
     public async Task EntriesOfEachKindAreAddedReadUpdatedAndDeleted()
     {
-        var before = await UpdateTime();
         var gateway = await _api.AddAddressBookEntry(Gateway("office"), null);
         var sso = await _api.AddAddressBookEntry(new BrivavikSsoEntry { Name = "portal", Description = "", Address = "sso.example", Port = 443, IsFavorite = true }, null);
         var ovpn = await _api.AddAddressBookEntry(await OpenVpn("lab", "remote 127.0.0.1 1194\n"), null);
-        Assert.True(await UpdateTime() > before);
 
         var book = await _api.GetAddressBook(null);
         Assert.Equal(["office", "portal", "lab"], book.Entries.Select(e => e.Name));
@@ -126,10 +124,12 @@ public class AddressBookTests
             var file = new MemoryStream();
             Assert.True(await _api.ExportAddressBook(exportPassword!, null, file));
             ResetBook();
+            var before = await UpdateTime();
 
             if (exportPassword is not null)
                 await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _api.ImportAddressBook(new MemoryStream(file.ToArray()), null));
             var imported = await _api.ImportAddressBook(new MemoryStream(file.ToArray()), exportPassword!);
+            Assert.True(await UpdateTime() > before);
 
             Assert.Equal(["office", "lab"], imported.Entries.Select(e => e.Name));
             Assert.Equal(exportPassword is not null, (await _api.GetAddressBookMetaData(CancellationToken.None)).IsEncrypted);

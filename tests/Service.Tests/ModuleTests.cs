@@ -28,7 +28,7 @@ public static class ShellTestApp
 
 /// <summary>The "ssl-vpn" module, loaded by the shell's loader from the folder the build lays out.</summary>
 [Collection(nameof(RunningService))]
-public class ModuleTests(RunningService service, OpenvpnServer server)
+public class ModuleTests(RunningService service, OpenvpnServer server, Gateways gateways)
 {
     private static async Task Until(Func<bool> condition, int seconds = 20)
     {
@@ -344,6 +344,135 @@ public class ModuleTests(RunningService service, OpenvpnServer server)
         {
             Directory.Delete(folder, true);
         }
+        await Unload(loader, module);
+    }
+
+    private async Task<int> AddGatewayEntry(Gateways.Gateway gateway, string password, string? certHash, bool favorite = false, bool otp = false)
+    {
+        var entry = await new AddressBookApiService(service.Client).AddAddressBookEntry(new SSLVPNCommon.Models.AddressBook.BrivavikEntry
+        {
+            Name = "gateway", Description = "", Address = "127.0.0.1", Port = (ushort)gateway.Port, FallbackAddress = "",
+            Login = OpenvpnServer.User, Password = password, CertHash = certHash, IsFavorite = favorite, Otp = otp,
+        }, null);
+        return entry!.Id;
+    }
+
+    private async Task<SSLVPNCommon.Models.Vpn.OpenvpnState?> TunnelState() =>
+        (await new SSLVPNCommon.ApiServices.Vpn.VpnApiService(service.Client).GetStatusAsync(CancellationToken.None))?.OpenvpnState;
+
+    /// <summary>Loads the module with the test window as the shell's main window, on a book with the one entry "gateway".</summary>
+    private async Task<(IModulesLoader, ModuleApi.IModuleApi, Window, IDisposable, SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel)> LoadForConnecting()
+    {
+        var (loader, module, window) = await LoadModule();
+        var mainWindow = PickedFile.AsMainWindow(window);
+        await Until(() => EntryNames(window, module) is ["gateway"]);
+        return (loader, module, window, mainWindow, ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>());
+    }
+
+    [AvaloniaFact]
+    public async Task AGatewayEntryConnectsFromItsCardRunsItsScriptsAndDisconnectsAndTheShellFollowsItsState()
+    {
+        AddressBookTests.ResetBook();
+        await AddGatewayEntry(gateways.Plain, OpenvpnServer.Password, gateways.Plain.CertificateHash);
+        var states = new List<ModuleApi.EModuleState>();
+        Action<ModuleApi.Messaging.Messages.ModuleStateMessage> record = m => states.Add(m.ModuleState);
+        ShellTestApp.Shell.GetRequiredService<ModuleApi.Messaging.IMessageSubscriber>().Subscribe(record);
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+
+        Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+        await Until(() => popups.Content?.GetType().Name == "ConnectionModal");
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
+        Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
+        Assert.Equal(ModuleApi.EModuleState.Running, states[^1]);
+        await Until(() => File.ReadAllLines(gateways.ScriptLog)[^1].StartsWith("connected alice"));
+
+        Run(Card(module, "gateway").DisconnectCommand);
+        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect" && File.ReadAllLines(gateways.ScriptLog)[^1].StartsWith("disconnected alice"), 30);
+        Assert.Equal(ModuleApi.EModuleState.Started, states[^1]);
+        ShellTestApp.Shell.GetRequiredService<ModuleApi.Messaging.IMessageSubscriber>().Unsubscribe(record);
+        mainWindow.Dispose();
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
+    public async Task AnUntrustedCertificateIsShownAcceptedAndPinnedThenTheTrayAndFlyoutConnectAndDisconnect()
+    {
+        AddressBookTests.ResetBook();
+        var id = await AddGatewayEntry(gateways.Plain, OpenvpnServer.Password, null, favorite: true);
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+
+        Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+        await Until(() => popups.Content?.DataContext is { } modal && (bool)((dynamic)modal).CertificateErrorForm.IsVisible, 30);
+        dynamic connection = popups.Content!.DataContext!;
+        Assert.NotEmpty((System.Collections.IEnumerable)connection.CertificateErrorForm.CertificateErrorChain);
+        Run(connection.ValidateCertificateCommand);
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
+        Assert.Equal(gateways.Plain.CertificateHash, ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)(await new AddressBookApiService(service.Client).GetAddressBookEntry(id, null))!).CertHash);
+
+        // The module's tray menu offers the disconnection, then the favourite entry.
+        NativeMenuItem TrayItem(string header) => module.RootMenuItem!.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == header);
+        await Until(() => module.RootMenuItem!.Menu!.Items.OfType<NativeMenuItem>().Any(i => i.Header == "Disconnect"));
+        TrayItem("Disconnect").Command!.Execute(null);
+        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+        await Until(() => module.RootMenuItem!.Menu!.Items.OfType<NativeMenuItem>().Any(i => i.Header == "gateway" && i.Command != null));
+        TrayItem("gateway").Command!.Execute(null);
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected, 60);
+
+        // The flyout's toggle disconnects, then connects its selected entry again.
+        dynamic flyout = ((Control)module.MenuFlyoutContent!).DataContext!;
+        await Until(() => flyout.ToggleViewData.ToggleCommand == flyout.DisconnectCommand);
+        Run(flyout.ToggleViewData.ToggleCommand);
+        await Until(() => flyout.ToggleViewData.ToggleCommand == flyout.ConnectCommand, 30);
+        Run(flyout.ToggleViewData.ToggleCommand);
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected, 60);
+        Run(Card(module, "gateway").DisconnectCommand);
+        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+        mainWindow.Dispose();
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
+    public async Task TheModalAsksTheOtpCodeShowsAWrongPasswordAndConnectsWithTheCorrectedOne()
+    {
+        AddressBookTests.ResetBook();
+        await AddGatewayEntry(gateways.WithOtp, "wrong", gateways.WithOtp.CertificateHash, otp: true);
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+
+        Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+        await Until(() => popups.Content?.DataContext is { } modal && (bool)((dynamic)modal).ErrorForm.IsVisible);
+        dynamic connection = popups.Content!.DataContext!;
+        Assert.Equal("NotComplete", connection.Connection.Status.ToString());
+        Assert.True((bool)connection.ErrorForm.FormOtp);
+        connection.ErrorForm.FormOtpPassword = Gateways.Otp;
+        Run(connection.ConnectCommand);
+
+        await Until(() => connection.Connection.Status.ToString() == "ErrorOnConnect" && (bool)connection.ErrorForm.IsVisible, 30);
+        Assert.Equal("Error", connection.StateDisplay.Level.ToString());
+        connection.ErrorForm.FormPassword = OpenvpnServer.Password;
+        connection.ErrorForm.FormOtpPassword = Gateways.Otp;
+        Run(connection.ConnectCommand);
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
+        Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
+        Run(Card(module, "gateway").DisconnectCommand);
+        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+        mainWindow.Dispose();
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
+    public async Task AConnectionIsAbortedFromTheModalWhileConnecting()
+    {
+        AddressBookTests.ResetBook();
+        await AddGatewayEntry(gateways.Plain, OpenvpnServer.Password, gateways.Plain.CertificateHash);
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+
+        Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+        await Until(() => popups.Content?.GetType().Name == "ConnectionModal");
+        Run(((dynamic)popups.Content!.DataContext!).AbortConnectionCommand);
+        await Until(() => popups.Content is null, 30);
+        Assert.NotEqual(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
+        Assert.Equal("Connect", (string)Card(module, "gateway").ActionLabel);
+        mainWindow.Dispose();
         await Unload(loader, module);
     }
 

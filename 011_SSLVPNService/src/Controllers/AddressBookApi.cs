@@ -46,19 +46,19 @@ public sealed class AddressBookApi : ControllerBase
     [HttpPost]
     public async Task<ActionResult> AddAddressBookEntry(AddressBookEntryPasswordRequest request)
     {
-        return Changed(await _addressBookService.CreateAddressBookEntry(request.AddressBookEntry, request.Password)).Match(entry => Ok(entry));
+        return (await _addressBookService.CreateAddressBookEntry(request.AddressBookEntry, request.Password)).Match(entry => Ok(entry));
     }
 
     [HttpPut("{id:int}")]
     public async Task<ActionResult> UpdateAddressBookEntry(int id, AddressBookEntryPasswordRequest request)
     {
-        return Changed(await _addressBookService.UpdateAddressBookEntry(id, request.AddressBookEntry, request.Password)).Match(entry => Ok(entry));
+        return (await _addressBookService.UpdateAddressBookEntry(id, request.AddressBookEntry, request.Password)).Match(entry => Ok(entry));
     }
 
     [HttpDelete("{id:int}")]
     public async Task<ActionResult> DeleteAddressBookEntry(int id, PasswordRequest request)
     {
-        return Changed(await _addressBookService.DeleteAddressBookEntry(id, request.Password)).Match(_ => Ok());
+        return (await _addressBookService.DeleteAddressBookEntry(id, request.Password)).Match(_ => Ok());
     }
 
     /// <summary>Sets, changes or (with an empty new password) removes the book's password.</summary>
@@ -105,7 +105,7 @@ public sealed class AddressBookApi : ControllerBase
         return (await _addressBookService.GetAddressBookMetaData()).Match(metadata => Ok(metadata));
     }
 
-    /// <summary>A change to the book moves the update time that GET /status reports.</summary>
+    /// <summary>A book brought in whole moves the update time that GET /status reports.</summary>
     private LanguageExt.Common.Result<T> Changed<T>(LanguageExt.Common.Result<T> result)
     {
         if (result.IsSuccess)

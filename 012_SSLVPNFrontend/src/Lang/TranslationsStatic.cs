@@ -28,6 +28,13 @@ internal static class TranslationsStatic
     public static string AddAccess => Instance.AddAccess;
     public static string AccessManagementTitle => Instance.AccessManagementTitle;
     public static string Cancel => Instance.Cancel;
+    public static string ConnectingTo => Instance.ConnectingTo;
+    public static string WaitingForAuthentication => Instance.WaitingForAuthentication;
+    public static string PasswordConnectionModal => Instance.PasswordConnectionModal;
+    public static string OtpCode => Instance.OtpCode;
+    public static string ShowCertificate => Instance.ShowCertificate;
+    public static string Connect => Instance.Connect;
+    public static string AcceptCertificate => Instance.AcceptCertificate;
     public static string DeAuthenticateAccess => Instance.DeAuthenticateAccess;
     public static string Delete => Instance.Delete;
     public static string Description => Instance.Description;

@@ -448,13 +448,14 @@ public class Connection
             else
             {
                 ResetLastErrorCodeAndMessage();
-                // Any OpenVPN state not listed here, including null, is shown as Connecting.
+                // Any OpenVPN state not listed here, including null, is shown as Connecting. The
+                // service reports None while no tunnel runs.
                 Status = status.OpenvpnState switch
                 {
                     OpenvpnState.Exiting => ConnectionStatus.Disconnecting,
-                    OpenvpnState.Exited => ConnectionStatus.Disconnected,
+                    OpenvpnState.Exited or OpenvpnState.None => ConnectionStatus.Disconnected,
                     OpenvpnState.Connected => ConnectionStatus.Connected,
-                    OpenvpnState.Stopped => ConnectionStatus.DisconnectedByUser,
+                    OpenvpnState.Stopped or OpenvpnState.ExitingUserChanged => ConnectionStatus.DisconnectedByUser,
                     _ => ConnectionStatus.Connecting
                 };
             }

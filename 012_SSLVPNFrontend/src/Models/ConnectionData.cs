@@ -42,6 +42,7 @@ public class ConnectionData
     public bool CanTryConnect => Status is
         ConnectionStatus.Disconnected
         or ConnectionStatus.DisconnectedByError
+        or ConnectionStatus.DisconnectedByUser
         or ConnectionStatus.ErrorOnConnect
         or ConnectionStatus.ErrorOnCertificateValidation
         or ConnectionStatus.NotComplete;
@@ -49,9 +50,9 @@ public class ConnectionData
     public bool IsConnected => Status is ConnectionStatus.Connected;
     public bool IsConnecting => Status is ConnectionStatus.Connecting;
     /// <summary>
-    /// DisconnectedByError also counts as disconnected here.
+    /// DisconnectedByError and DisconnectedByUser also count as disconnected here.
     /// </summary>
-    public bool IsDisconnected => Status is ConnectionStatus.Disconnected or ConnectionStatus.DisconnectedByError;
+    public bool IsDisconnected => Status is ConnectionStatus.Disconnected or ConnectionStatus.DisconnectedByError or ConnectionStatus.DisconnectedByUser;
     public bool IsErrorOnCertificateValidation => Status is ConnectionStatus.ErrorOnCertificateValidation;
     public bool IsErrorOnConnect => Status is ConnectionStatus.ErrorOnConnect;
     public bool IsNotComplete => Status is ConnectionStatus.NotComplete;

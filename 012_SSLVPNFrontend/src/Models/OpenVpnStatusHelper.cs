@@ -16,7 +16,7 @@ internal static class OpenVpnStatusHelper
         return status switch
         {
             OpenvpnState.Resolve => translations.ConnectingStatusResolve,
-            OpenvpnState.Connecting => translations.ConnectingStatusConnecting,
+            OpenvpnState.Connecting or OpenvpnState.PreConnect => translations.ConnectingStatusConnecting,
             OpenvpnState.Wait => translations.ConnectingStatusWait,
             OpenvpnState.Auth => translations.ConnectingStatusAuth,
             OpenvpnState.GetConfig => translations.ConnectingStatusGetConfig,
@@ -24,11 +24,11 @@ internal static class OpenVpnStatusHelper
             OpenvpnState.AddRoutes => translations.ConnectingStatusAddRoutes,
             OpenvpnState.Connected => translations.ConnectingStatusConnected,
             OpenvpnState.Reconnecting or OpenvpnState.ReconnectingPingRestart => translations.ConnectingStatusReconnecting,
-            OpenvpnState.Exiting => translations.ConnectingStatusExiting,
+            OpenvpnState.Exiting or OpenvpnState.ExitingUserChanged or OpenvpnState.Exited or OpenvpnState.Stopped => translations.ConnectingStatusExiting,
             OpenvpnState.None => translations.ConnectingStatusNone,
             OpenvpnState.TcpConnect => translations.ConnectingStatusTcpConnect,
             OpenvpnState.AuthFailed => translations.ConnectingStatusAuthFailed,
-            OpenvpnState.FatalError or OpenvpnState.TcpConnectError => translations.OpenVpnStartFailed,
+            OpenvpnState.FatalError or OpenvpnState.TcpConnectError or OpenvpnState.SocketError => translations.OpenVpnStartFailed,
             OpenvpnState.NoAvailableTapAdapterError => translations.OpenVpnNoMoreAvailableNetworkTapAdapter,
             OpenvpnState.Unknown => translations.ConnectingStatusNone
         };
