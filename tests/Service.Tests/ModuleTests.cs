@@ -460,6 +460,28 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
     }
 
     [AvaloniaFact]
+    public async Task AnOpenVpnEntryStaysConnectedPastTheWatchdogWhileTheModulePollsAndADroppedTunnelIsNoticed()
+    {
+        AddressBookTests.ResetBook();
+        var entry = await AddressBookTests.OpenVpn("gateway", File.ReadAllText(server.ClientProfile));
+        (entry.Login, entry.Password) = (OpenvpnServer.User, OpenvpnServer.Password);
+        await new AddressBookApiService(service.Client).AddAddressBookEntry(entry, null);
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+
+        Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
+        // The service closes a tunnel whose status nobody asks for within 15 s.
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(500))
+            Dispatcher.UIThread.RunJobs();
+        Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
+
+        System.Diagnostics.Process.Start("pkill", ["-f", "openvpn_client.ovpn"])!.WaitForExit();
+        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+        mainWindow.Dispose();
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
     public async Task AConnectionIsAbortedFromTheModalWhileConnecting()
     {
         AddressBookTests.ResetBook();
