@@ -460,7 +460,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
     }
 
     [AvaloniaFact]
-    public async Task AnOpenVpnEntryStaysConnectedPastTheWatchdogWhileTheModulePollsAndADroppedTunnelIsNoticed()
+    public async Task AnOpenVpnEntryStaysConnectedPastTheWatchdogAndAKilledOpenvpnAndShowsATunnelClosedElsewhere()
     {
         AddressBookTests.ResetBook();
         var entry = await AddressBookTests.OpenVpn("gateway", File.ReadAllText(server.ClientProfile));
@@ -475,7 +475,14 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
             Dispatcher.UIThread.RunJobs();
         Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
 
+        // A killed openvpn is started again by the service; a tunnel closed elsewhere (the CLI)
+        // shows on the card.
         System.Diagnostics.Process.Start("pkill", ["-f", "openvpn_client.ovpn"])!.WaitForExit();
+        await Task.Delay(1000);
+        for (var until = DateTime.UtcNow.AddSeconds(30); await TunnelState() != SSLVPNCommon.Models.Vpn.OpenvpnState.Connected; await Task.Delay(500))
+            Assert.True(DateTime.UtcNow < until, "not reconnected");
+        Assert.True((bool)Card(module, "gateway").IsCurrentEntryConnected);
+        (await new SSLVPNCommon.ApiServices.Vpn.VpnApiService(service.Client).DisconnectAsync()).Dispose();
         await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
         mainWindow.Dispose();
         await Unload(loader, module);

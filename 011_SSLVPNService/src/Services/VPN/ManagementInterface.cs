@@ -487,8 +487,8 @@ internal sealed class ManagementInterface : IAsyncDisposable
 
     /// <summary>
     /// Waits for readability with a zero-length receive, then reads exactly what Socket.Available
-    /// reports. A zero count after that wait means the peer closed; that is expected while
-    /// Closing, and in other states ends the listening as a lost socket. A message split across two reads is handled
+    /// reports. A zero count means the peer closed or nothing is buffered; that is expected while
+    /// Closing, and in other states a closed peer ends the listening as a lost socket. A message split across two reads is handled
     /// per chunk, so a line cut at the chunk boundary reaches ProcessLineAsync as two fragments.
     /// </summary>
     private async Task ReadFromSocketAsync(CancellationToken cancellationToken)
@@ -501,7 +501,9 @@ internal sealed class ManagementInterface : IAsyncDisposable
             if (GetInternalState() != ManagementInterfaceState.Closing)
             {
                 _logger.LogDebugDump("Invalid bytesAvailable.", ("BytesAvailable", bytesAvailable));
-                throw new SocketException((int)SocketError.ConnectionReset);
+                // Readable with nothing to read: the peer has closed.
+                if (_socket.Poll(0, SelectMode.SelectRead) && _socket.Available == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
             }
 
             return;
