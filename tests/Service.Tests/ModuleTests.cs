@@ -489,6 +489,35 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
     }
 
     [AvaloniaFact]
+    public async Task TheManualPageConnectsAnOvpnFileDirectly()
+    {
+        AddressBookTests.ResetBook();
+        var (loader, module, window) = await LoadModule();
+        using var mainWindow = PickedFile.AsMainWindow(window);
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+        dynamic flyout = ((Control)module.MenuFlyoutContent!).DataContext!;
+        Run(flyout.NavigateToManualMode);
+        window.Content = module.ViewModel;
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants(), v => v.GetType().Name == "SslVpnManualModeView");
+
+        dynamic manual = module.ViewModel!;
+        manual.FormEntry.IsBrivavikConnection = false;
+        PickedFile.FilePath = server.ClientProfile;
+        Run(manual.FormEntry.SelectOvpnFileCommand);
+        manual.FormEntry.UserOvpn = OpenvpnServer.User;
+        manual.FormEntry.PasswordOvpn = OpenvpnServer.Password;
+        await Until(() => ((System.Windows.Input.ICommand)manual.ConnectCommand).CanExecute(null));
+        Run(manual.ConnectCommand);
+        await Until(() => popups.Content?.GetType().Name == "ConnectionModal");
+        await Until(() => popups.Content is null && flyout.ToggleViewData.ToggleCommand == flyout.DisconnectCommand, 60);
+        Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
+        Run(flyout.ToggleViewData.ToggleCommand);
+        await Until(() => flyout.ToggleViewData.ToggleCommand == flyout.ConnectCommand, 30);
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
     public async Task AConnectionIsAbortedFromTheModalWhileConnecting()
     {
         AddressBookTests.ResetBook();

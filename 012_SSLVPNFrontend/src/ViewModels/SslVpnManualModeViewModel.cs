@@ -1,4 +1,6 @@
 using System.Reactive;
+using Avalonia.Threading;
+using ModuleApi;
 using ModuleApi.Messaging;
 using ReactiveUI;
 using SharedUi;
@@ -6,9 +8,12 @@ using SharedUi.Utils.Helpers;
 using SSLVPNCommon.ApiServices.Sessions;
 using SSLVPNCommon.Configuration;
 using SSLVPNCommon.Models.Session;
+using SSLVPNCommon.Models.Vpn;
+using SharedLogging.Abstractions;
 using SSLVPNFrontend.Lang;
 using SSLVPNFrontend.Messages;
 using SSLVPNFrontend.Models;
+using SSLVPNFrontend.ViewModels.ConnectionModal;
 
 namespace SSLVPNFrontend.ViewModels;
 
@@ -24,7 +29,8 @@ public sealed class SslVpnManualModeViewModel : ViewModelBase
     private SafeSessionCookie? _sessionCookie;
 
     public SslVpnManualModeViewModel(ITranslations translations, Connection connection, ISessionApiService sessionApiService,
-        CookieManager cookieManager, IMessageSubscriber messageSubscriber, FilePickerProvider filePickerProvider)
+        CookieManager cookieManager, IMessageSubscriber messageSubscriber, FilePickerProvider filePickerProvider,
+        INamedLoggerProvider loggerProvider, IMessagePublisher messagePublisher, IPopupManager popupManager)
     {
         Translations = translations;
         _connection = connection;
@@ -36,7 +42,32 @@ public sealed class SslVpnManualModeViewModel : ViewModelBase
         };
         ConnectCommand = ReactiveCommand.CreateFromTask(ExecuteConnect, this.WhenAnyValue(x => x.FormEntry.IsBusinessFormValid));
         messageSubscriber.Subscribe<UpdateManualModeSessionCookieMessage>(message => SessionCookie = message.SessionCookie);
+
+        // The connection modal of the connections started here; the address book page shows the
+        // one of its entries.
+        ConnectionModalViewModel = new ConnectionModalViewModel(connection, loggerProvider, ConnectFromModalForm, connection.Abort,
+            hash => { FormEntry.CertHash = hash!; return Task.CompletedTask; }, translations, messagePublisher, popupManager);
+        connection.ShowConnectionModalHandler += (data, force) =>
+        {
+            if (data.Source != ConnectionSource.Manual) return;
+            Dispatcher.UIThread.Post(() =>
+            {
+                popupManager.Show(ConnectionModalViewModel);
+                ConnectionModalViewModel.Open(data, force);
+            });
+        };
+        connection.CloseConnectionModalHandler += (data, withDelay) =>
+        {
+            if (data.Source != ConnectionSource.Manual) return;
+            Dispatcher.UIThread.Post(async () =>
+            {
+                await ConnectionModalViewModel.Close(withDelay);
+                popupManager.Remove();
+            });
+        };
     }
+
+    public ConnectionModalViewModel ConnectionModalViewModel { get; }
 
     public ITranslations Translations { get; }
 
@@ -57,6 +88,28 @@ public sealed class SslVpnManualModeViewModel : ViewModelBase
         {
             _cookieManager.MonitorSessionCookie(null, cookie, () => SessionCookie = null);
         }
+    }
+
+    /// <summary>Connects again with what the modal's form asked for.</summary>
+    private Task ConnectFromModalForm(ConnectionFormDataBag formData)
+    {
+        var data = formData.ConnectionData;
+        return data.Type switch
+        {
+            ConnectionType.Openvpn => _connection.ManualOpenVpnFileConnect(data.OvpnFilePath, formData.FormLogin,
+                formData.FormPassword ?? string.Empty, formData.FormOtpChecked ? formData.FormOtpPassword ?? string.Empty : null!),
+            ConnectionType.BrivavikSso => _connection.ManualBrivavikSsoConnect(data.Address, data.Port, data.Login, data.CertHash!, null),
+            _ => _connection.BrivavikManualConnect(new BrivavikManualConnectionParams
+            {
+                Address = formData.FormAddress,
+                Port = data.Port,
+                User = formData.FormLogin,
+                Password = formData.FormPassword,
+                IsOtpEnabled = formData.FormOtpChecked,
+                Otp = formData.FormOtpPassword,
+                CertHash = data.CertHash
+            })
+        };
     }
 
     private Task ExecuteConnect()

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SSLVPNFrontend.Views;
+
+public partial class SslVpnManualModeView : UserControl
+{
+    public SslVpnManualModeView()
+    {
+        InitializeComponent();
+    }
+}
