@@ -518,6 +518,51 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
     }
 
     [AvaloniaFact]
+    public async Task AnSsoEntryLogsInOnThePortalConnectsThroughTheCallbackUriAndIsDeAuthenticated()
+    {
+        AddressBookTests.ResetBook();
+        var sessions = new SSLVPNCommon.ApiServices.Sessions.SessionApiService(service.Client);
+        foreach (var cookie in await sessions.GetSessionCookies())
+            await sessions.DeleteSessionCookie(cookie);
+        await new AddressBookApiService(service.Client).AddAddressBookEntry(new SSLVPNCommon.Models.AddressBook.BrivavikSsoEntry
+            { Name = "gateway", Description = "", Address = "127.0.0.1", Port = (ushort)gateways.Plain.Port, CertHash = gateways.Plain.CertificateHash }, null);
+        // The browser is the stand-in of stubs/browser; the callback URI it opens comes back here,
+        // where the shell hands it to the module.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var opener = Path.Combine(folder, "open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > {folder}/callback\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/browser")) + ":" + path);
+        Environment.SetEnvironmentVariable("BROWSER_LOGIN", $"{OpenvpnServer.User}:{OpenvpnServer.Password}");
+        Environment.SetEnvironmentVariable("BROWSER_CALLBACK_OPENER", opener);
+        try
+        {
+            var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+            Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+            await Until(() => File.Exists(Path.Combine(folder, "callback")), 30);
+            Assert.True(await module.HandleCustomUriInvocation(new Uri(File.ReadAllText(Path.Combine(folder, "callback")).Trim())));
+            await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
+            Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
+            Run(Card(module, "gateway").DisconnectCommand);
+            await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+
+            Assert.Single(await sessions.GetSessionCookies());
+            Run(Card(module, "gateway").DeAuthenticateCommand);
+            Run(((dynamic)popups.Content!.DataContext!).ConfirmCommand);
+            await Until(() => popups.Content is null);
+            Assert.Empty(await sessions.GetSessionCookies());
+            mainWindow.Dispose();
+            await Unload(loader, module);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task AConnectionIsAbortedFromTheModalWhileConnecting()
     {
         AddressBookTests.ResetBook();

@@ -571,11 +571,12 @@ internal sealed class VpnService : IVpnService, IDisposable
 			}
 
 			if (openvpnStatus.OpenVpnHandlerState != OpenVpnHandlerState.RunningOpenVpn
-				&& openvpnStatus.LastException?.Error == Error.NoCookieSessionFound)
+				&& openvpnStatus.LastException?.Error is Error.NoCookieSessionFound or Error.SessionNoCookie)
 			{
 				_logger.LogDebugDump("No session cookie found",
 					"OpenVpnHandlerState", openvpnStatus.OpenVpnHandlerState);
-				throw new BadRequestException(Error.NoCookieSessionFound, "No session cookie found");
+				// The client answers this one by signing in through the browser.
+				throw new BadRequestException(Error.SessionNoCookie, "No session cookie found");
 			}
 
 			// If OpenVpnHandlerState is Stopped and LastException is not null, dump the exception and throw it
