@@ -39,6 +39,15 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         }
     }
 
+    private static async Task UntilAsync(Func<Task<bool>> condition, int seconds = 20)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !await condition(); await Task.Delay(100))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+        }
+    }
+
     private static bool _laidOut;
 
     /// <summary>Loads and starts the module as the shell does, from the folder its build lays out.</summary>
@@ -560,6 +569,76 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
             Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(folder, true);
         }
+    }
+
+    /// <summary>Shows a page of the module as the shell does, after choosing it in the flyout.</summary>
+    private static dynamic Navigate(ModuleApi.IModuleApi module, Window window, string command, string view)
+    {
+        var flyout = ((Control)module.MenuFlyoutContent!).DataContext!;
+        Run(flyout.GetType().GetProperty(command)!.GetValue(flyout)!);
+        window.Content = module.ViewModel;
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants(), v => v.GetType().Name == view);
+        return module.ViewModel!;
+    }
+
+    [AvaloniaFact]
+    public async Task TheDebugSwitchSetsTheServiceLogLevelAndShowsTheSavedSettingAtStart()
+    {
+        var settings = new SSLVPNCommon.ApiServices.SettingsApi.SettingsApiService(service.Client);
+        var before = (await settings.GetSettingsAsync()).LogLevel;
+        try
+        {
+            foreach (var debug in new[] { false, true })
+            {
+                var (loader, module, window) = await LoadModule();
+                dynamic parameters = Navigate(module, window, "NavigateToParameters", "SslVpnParametersView");
+                Assert.Equal(!debug, (bool)parameters.IsDebugMode);
+                parameters.IsDebugMode = debug;
+                var expected = debug ? Serilog.Events.LogEventLevel.Debug : Serilog.Events.LogEventLevel.Information;
+                await UntilAsync(async () => (await settings.GetSettingsAsync()).LogLevel == expected);
+                await Unload(loader, module);
+            }
+        }
+        finally
+        {
+            await settings.SetBackendLogLevelAsync(before);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TheLogPageFollowsAndFiltersTheEventsOfAConnectionAndABookChangedByTheCliShowsInThePage()
+    {
+        AddressBookTests.ResetBook();
+        await AddGatewayEntry(gateways.Plain, OpenvpnServer.Password, gateways.Plain.CertificateHash);
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+        var card = Card(module, "gateway");
+        var started = DateTime.Now;
+        dynamic log = Navigate(module, window, "NavigateToLog", "SslVpnLogView");
+
+        Run(card.ConnectCommand, card);
+        await Until(() => ((IEnumerable<dynamic>)log.FilteredLogs).Any(l => l.Name == "gateway" && l.Type.ToString() == "Up" && l.Date >= started), 60);
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants(), v => v.GetType().Name == "LogItem");
+        log.FilterText = "no such access";
+        await Until(() => ((IEnumerable<dynamic>)log.FilteredLogs).Count() == 0);
+        log.FilterText = "GATE";
+        await Until(() => ((IEnumerable<dynamic>)log.FilteredLogs).Any());
+        Assert.All((IEnumerable<dynamic>)log.FilteredLogs, l => Assert.Equal("gateway", (string)l.Name));
+
+        // A book imported by the CLI replaces the one shown, and the tunnel it held is closed.
+        var book = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.book");
+        File.WriteAllText(book, """
+            {"EncryptedPassword":false,"Entries":[
+              {"Id":0,"Name":"office","Login":"a","Password":"p","Address":"127.0.0.1","Port":443},
+              {"Id":1,"Name":"home","Login":"a","Password":"p","Address":"127.0.0.1","Port":443}]}
+            """);
+        Assert.Equal(0, (await CliTests.Cli(["import", book])).Code);
+        Navigate(module, window, "NavigateToAccessManagement", "SslVpnAccessManagementView");
+        await Until(() => EntryNames(window, module) is ["office", "home"], 30);
+        await UntilAsync(async () => await TunnelState() != SSLVPNCommon.Models.Vpn.OpenvpnState.Connected);
+        mainWindow.Dispose();
+        await Unload(loader, module);
     }
 
     [AvaloniaFact]

@@ -47,7 +47,7 @@ public class SettingsApi : ControllerBase
     /// </summary>
     /// <param name="level">
     /// <para>Уровень журналирования, который неоходимо установить.</para>
-    /// <para>Доступны только <see cref="LogEventLevel.Verbose" /> / <see cref="LogEventLevel.Debug" />.</para>
+    /// <para>Доступны только <see cref="LogEventLevel.Verbose" /> / <see cref="LogEventLevel.Debug" /> / <see cref="LogEventLevel.Information" />.</para>
     /// </param>
     /// <response code="200">Уровнь журналирования успешно установлен.</response>
     /// <response code="400">Недействительный уровень журналирования.</response>
@@ -60,12 +60,13 @@ public class SettingsApi : ControllerBase
     {
         _logger.LogDebugDump("Received LogLevel.", "Level", level);
 
-        // Only the two most verbose levels pass; Information and above get 400, so this endpoint
-        // can raise detail but never lower it below Debug.
+        // Only the debug levels and Information (debug logs off) pass; higher levels get 400, so
+        // this endpoint never lowers the detail below Information.
         switch (level)
         {
             case LogEventLevel.Verbose:
             case LogEventLevel.Debug:
+            case LogEventLevel.Information:
                 break;
 
             default:

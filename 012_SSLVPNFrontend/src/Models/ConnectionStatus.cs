@@ -20,7 +20,8 @@ public enum ConnectionStatus
     NotComplete
 }
 
-/// <summary>The kinds of connection log line.</summary>
+/// <summary>The kinds of connection log line, written by name in the log file.</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter<SslVpnLogType>))]
 public enum SslVpnLogType
 {
     Error,
