@@ -4,9 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using SSLVPNCommon.Models.AddressBook;
 using SSLVPNService.Controllers.Requests;
 using SSLVPNService.Extensions;
-using SSLVPNService.Helpers.Interfaces;
 using SSLVPNService.Services.AddressBook.Interfaces;
-using SSLVPNService.Services.Status;
 
 namespace SSLVPNService.Controllers;
 
@@ -20,14 +18,10 @@ namespace SSLVPNService.Controllers;
 public sealed class AddressBookApi : ControllerBase
 {
     private readonly IAddressBookService _addressBookService;
-    private readonly IStatusService _statusService;
-    private readonly ICurrentLoggedUser _currentLoggedUser;
 
-    public AddressBookApi(IAddressBookService addressBookService, IStatusService statusService, ICurrentLoggedUser currentLoggedUser)
+    public AddressBookApi(IAddressBookService addressBookService)
     {
         _addressBookService = addressBookService;
-        _statusService = statusService;
-        _currentLoggedUser = currentLoggedUser;
     }
 
     [HttpPost("get")]
@@ -95,7 +89,7 @@ public sealed class AddressBookApi : ControllerBase
     [HttpPost("migrate")]
     public async Task<ActionResult> MigrateAddressBook(PasswordRequest request)
     {
-        return Changed(await _addressBookService.MigrateAddressBook(request.Password))
+        return (await _addressBookService.MigrateAddressBook(request.Password))
             .Match(book => Ok(new JsonAddressBook { Entries = book.Entries.ToArray() }));
     }
 
@@ -103,13 +97,5 @@ public sealed class AddressBookApi : ControllerBase
     public async Task<ActionResult> GetAddressBookMetaData()
     {
         return (await _addressBookService.GetAddressBookMetaData()).Match(metadata => Ok(metadata));
-    }
-
-    /// <summary>A book brought in whole moves the update time that GET /status reports.</summary>
-    private LanguageExt.Common.Result<T> Changed<T>(LanguageExt.Common.Result<T> result)
-    {
-        if (result.IsSuccess)
-            _statusService.SetAddressBookUpdateTime(_currentLoggedUser.GetCurrentUser().ToString());
-        return result;
     }
 }

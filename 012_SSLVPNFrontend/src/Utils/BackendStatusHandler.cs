@@ -123,10 +123,11 @@ internal sealed class BackendStatusHandler : IDisposable
         }
         
         _cancelSource.Cancel();
-        // Waits for the loop to finish before its token source is disposed. The loop ends through
-        // the caught OperationCanceledException, so this wait does not throw.
-        _backendStatusTask?.GetAwaiter().GetResult();
-        _cancelSource.Dispose();
+        // The token source is disposed once the loop has ended (through the caught
+        // OperationCanceledException). Not waited on here: a reload the loop runs needs the UI
+        // thread this is called on.
+        var cancelSource = _cancelSource;
+        _backendStatusTask?.ContinueWith(_ => cancelSource.Dispose());
 
         NativeSystemEventManager.Current.SessionLogout -= Current_SessionLogout;
     }
