@@ -388,7 +388,9 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         ShellTestApp.Shell.GetRequiredService<ModuleApi.Messaging.IMessageSubscriber>().Subscribe(record);
         var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
 
-        Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
+        // The card's button, as a click runs it.
+        var connect = window.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && (b.Content as string) == "Connect");
+        connect.Command!.Execute(connect.CommandParameter);
         await Until(() => popups.Content?.GetType().Name == "ConnectionModal");
         await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
         Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
