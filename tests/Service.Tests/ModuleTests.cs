@@ -413,9 +413,9 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
 
         Run(Card(module, "gateway").ConnectCommand, Card(module, "gateway"));
-        await Until(() => popups.Content?.DataContext is { } modal && (bool)((dynamic)modal).CertificateErrorForm.IsVisible, 30);
+        await Until(() => popups.Content?.DataContext is { } modal && (bool)((dynamic)modal).CertificateErrorForm.IsVisible
+            && ((System.Collections.IEnumerable)((dynamic)modal).CertificateErrorForm.CertificateErrorChain).Cast<object>().Any(), 30);
         dynamic connection = popups.Content!.DataContext!;
-        Assert.NotEmpty((System.Collections.IEnumerable)connection.CertificateErrorForm.CertificateErrorChain);
         Run(connection.ValidateCertificateCommand);
         await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
         Assert.Equal(gateways.Plain.CertificateHash, ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)(await new AddressBookApiService(service.Client).GetAddressBookEntry(id, null))!).CertHash);

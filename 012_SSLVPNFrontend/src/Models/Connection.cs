@@ -221,9 +221,9 @@ public class Connection
 
         _logger.LogDebugDump("Generic connection failure", "Error code", errorCode, "Error message", errorMessage);
 
-        Status = ConnectionStatus.ErrorOnConnect;
         _connectionErrorCode = errorCode;
         _connectionErrorMessage = errorMessage;
+        Status = ConnectionStatus.ErrorOnConnect;
 
         _otpCode = string.Empty;
 
@@ -257,10 +257,11 @@ public class Connection
 
         _logger.LogDebugDump("Certificate validation error", "Message", certificateError.Message);
 
-        Status = ConnectionStatus.ErrorOnCertificateValidation;
+        // The details are set before the status, so every snapshot with this status carries them.
         _certificateValidationErrors = certificateError.Message;
         _certificateErrorChain = certificateError.CertificateChain.ConvertAll(x => new SSLVPNCommon.Utils.Certificate.CertificateDetails(new(x)));
         _connectionErrorCode = Error.BrivavikCertificateVerificationFailed;
+        Status = ConnectionStatus.ErrorOnCertificateValidation;
 
         _businessLogger.LogInformation("Error during certificate validation {@SslVpnLogModel}: {Error}", BusinessLog(_translations.CertificateValidationError, SslVpnLogType.Error), certificateError.Message);
 
