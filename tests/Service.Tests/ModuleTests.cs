@@ -416,6 +416,13 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         await Until(() => popups.Content?.DataContext is { } modal && (bool)((dynamic)modal).CertificateErrorForm.IsVisible
             && ((System.Collections.IEnumerable)((dynamic)modal).CertificateErrorForm.CertificateErrorChain).Cast<object>().Any(), 30);
         dynamic connection = popups.Content!.DataContext!;
+        // Its details show over the modal, which closing them brings back.
+        Run(connection.CertificateErrorForm.ShowCertificatesModalCommand);
+        await Until(() => popups.Content?.GetType().Name == "CertificatesModal");
+        dynamic details = popups.Content!.DataContext!;
+        Assert.Equal(gateways.Plain.CertificateHash, (string)details.CertificateErrorChain[0].Fingerprint.Sha256);
+        Run(details.CloseCommand);
+        await Until(() => popups.Content?.DataContext == connection);
         Run(connection.ValidateCertificateCommand);
         await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
         Assert.Equal(gateways.Plain.CertificateHash, ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)(await new AddressBookApiService(service.Client).GetAddressBookEntry(id, null))!).CertHash);
@@ -436,6 +443,28 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         await Until(() => flyout.ToggleViewData.ToggleCommand == flyout.ConnectCommand, 30);
         Run(flyout.ToggleViewData.ToggleCommand);
         await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected, 60);
+        Run(Card(module, "gateway").DisconnectCommand);
+        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+        mainWindow.Dispose();
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
+    public async Task ACertificateRefusedBeforeTheModuleStartedIsAcceptedFromTheModalItOpensThenConnectsAndIsPinned()
+    {
+        AddressBookTests.ResetBook();
+        var id = await AddGatewayEntry(gateways.Plain, OpenvpnServer.Password, null);
+        var entry = await new AddressBookApiService(service.Client).GetAddressBookEntry(id, null);
+        using (await new SSLVPNCommon.ApiServices.Vpn.VpnApiService(service.Client).ConnectAsync(entry!, null, null))
+        {
+        }
+        var (loader, module, window, mainWindow, popups) = await LoadForConnecting();
+
+        // The module finds the refusal in the service's status and opens the modal on the entry.
+        await Until(() => popups.Content?.DataContext is { } modal && (bool)((dynamic)modal).CertificateErrorForm.IsVisible, 30);
+        Run(((dynamic)popups.Content!.DataContext!).ValidateCertificateCommand);
+        await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
+        Assert.Equal(gateways.Plain.CertificateHash, ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)(await new AddressBookApiService(service.Client).GetAddressBookEntry(id, null))!).CertHash);
         Run(Card(module, "gateway").DisconnectCommand);
         await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
         mainWindow.Dispose();

@@ -13,6 +13,7 @@ internal static class TranslationsStatic
     public static string AccessName => Instance.AccessName;
     public static string AuthenticationError => Instance.AuthenticationError;
     public static string Auto => Instance.Auto;
+    public static string CertificateDetails => Instance.CertificateDetails;
     public static string ChoseAFile => Instance.ChoseAFile;
     public static string Close => Instance.Close;
     public static string ImportOvpn => Instance.ImportOvpn;
@@ -40,12 +41,16 @@ internal static class TranslationsStatic
     public static string Description => Instance.Description;
     public static string EditAccess => Instance.EditAccess;
     public static string FirewallAddress => Instance.FirewallAddress;
+    public static string FormEntry_PasswordHandling_Option_SavePassword => Instance.FormEntry_PasswordHandling_Option_SavePassword;
+    public static string From => Instance.From;
+    public static string IssuerName => Instance.IssuerName;
     public static string FirewallPort => Instance.FirewallPort;
     public static string GatewayUnreachable => Instance.GatewayUnreachable;
     public static string InvalidConfiguration => Instance.InvalidConfiguration;
     public static string LogBreadcrumb => Instance.LogBreadcrumb;
     public static string LogTitle => Instance.LogTitle;
     public static string Modify => Instance.Modify;
+    public static string NumericFingerprint => Instance.NumericFingerprint;
     public static string Otp => Instance.Otp;
     public static string PasswordBrivavik => Instance.PasswordBrivavik;
     public static string PasswordOvpn => Instance.PasswordOvpn;
@@ -53,9 +58,12 @@ internal static class TranslationsStatic
     public static string SeeMore => Instance.SeeMore;
     public static string ServiceUnreachable => Instance.ServiceUnreachable;
     public static string SSO => Instance.SSO;
+    public static string SubjectName => Instance.SubjectName;
+    public static string To => Instance.To;
     public static string UntrustedCertificate => Instance.UntrustedCertificate;
     public static string Username => Instance.Username;
     public static string Validation => Instance.Validation;
+    public static string Validity => Instance.Validity;
 }
 
 /// <summary>

@@ -416,6 +416,10 @@ public class Connection
                 return;
             }
 
+            // A connection this module did not start (found at start, or started by the CLI)
+            // takes its entry's details from the address book, as a connection from a card does.
+            if (status.Id != _entryId && _addressBookManager.Entries.FirstOrDefault(e => e.Id == status.Id) is { } entry)
+                SetEntryFields(entry);
             _entryId = status.Id;
             // A status without an Id comes from a manual connection, not from an address book
             // entry.
@@ -757,6 +761,33 @@ public class Connection
     public async Task AddressBookEntryConnect(IAddressBookEntry entry, string? addressBookPassword)
     {
         _source = ConnectionSource.Entry;
+        if (!SetEntryFields(entry))
+            return;
+
+        Status = ConnectionStatus.Connecting;
+
+        // An incomplete entry is not sent to the service. The modal asks for the missing values,
+        // and the fast poll started by the pause keeps running.
+        if (!AddressBookEntryHelper.IsEntryComplete(entry))
+        {
+            PauseConnectionStatePolling();
+
+            Status = ConnectionStatus.NotComplete;
+
+            ShowConnectionModalHandler.Invoke(CollectData(), true);
+        }
+        else
+        {
+            await Connect(() =>
+                _vpnApiService.ConnectAsync(entry, addressBookPassword));
+        }
+    }
+
+    /// <summary>
+    /// Takes the connection's details from the entry; false for an entry kind it does not handle.
+    /// </summary>
+    private bool SetEntryFields(IAddressBookEntry entry)
+    {
         switch (entry)
         {
             case BrivavikEntry brivavikEntry:
@@ -793,26 +824,10 @@ public class Connection
                 break;
             default:
                 _logger.LogDebugDump("Not handled entry", "Type", entry.GetType());
-                return;
+                return false;
         }
 
-        Status = ConnectionStatus.Connecting;
-
-        // An incomplete entry is not sent to the service. The modal asks for the missing values,
-        // and the fast poll started by the pause keeps running.
-        if (!AddressBookEntryHelper.IsEntryComplete(entry))
-        {
-            PauseConnectionStatePolling();
-
-            Status = ConnectionStatus.NotComplete;
-
-            ShowConnectionModalHandler.Invoke(CollectData(), true);
-        }
-        else
-        {
-            await Connect(() =>
-                _vpnApiService.ConnectAsync(entry, addressBookPassword));
-        }
+        return true;
     }
 
     public async Task ManualOpenVpnFileConnect(string ovpnFilePath, string login, string password, string otp)
