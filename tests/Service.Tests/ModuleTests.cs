@@ -170,6 +170,53 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
     }
 
     [AvaloniaFact]
+    public async Task TheEditorsStoreATypedPasswordWhenChosenAndEraseTheSavedOneWhenUnticked()
+    {
+        AddressBookTests.ResetBook();
+        var api = new AddressBookApiService(service.Client);
+        var gateway = AddressBookTests.Gateway("hq");
+        gateway.Password = null;
+        await api.AddAddressBookEntry(gateway, null);
+        var openVpn = await AddressBookTests.OpenVpn("lab", "remote 127.0.0.1 1194\n");
+        openVpn.Password = null;
+        await api.AddAddressBookEntry(openVpn, null);
+        var (loader, module, window) = await LoadModule();
+        await Until(() => EntryNames(window, module) is ["hq", "lab"]);
+        var popups = ShellTestApp.Shell.GetRequiredService<SSLVPNClientFrontend.Services.ViewManagement.PopupContainerViewModel>();
+
+        // Through the editor's view, as typed and ticked; returns the info line shown before saving.
+        async Task<string?> Edit(string name, string? typed, bool store)
+        {
+            Run(Card(module, name).EditEntryCommand, Card(module, name));
+            var editor = new Window { Content = popups.Content };
+            editor.Show();
+            T Part<T>(string part) where T : Control => editor.GetVisualDescendants().OfType<T>().Single(c => c.Name == part && c.IsEffectivelyVisible);
+            if (typed != null)
+                Part<TextBox>(name == "hq" ? "PART_Password" : "PART_PasswordOvpn").Text = typed;
+            Part<CheckBox>("PART_StorePassword").IsChecked = store;
+            editor.UpdateLayout();
+            var info = editor.GetVisualDescendants().OfType<TextBlock>().SingleOrDefault(t => t.IsEffectivelyVisible && t.GetVisualAncestors().Any(a => a.GetType().Name == "PasswordHandlerInfoView"))?.Text;
+            dynamic viewModel = popups.Content!.DataContext!;
+            await Until(() => ((System.Windows.Input.ICommand)viewModel.SaveEntryCommand).CanExecute(null));
+            Run(viewModel.SaveEntryCommand);
+            await Until(() => popups.Content is null);
+            editor.Close();
+            return info;
+        }
+
+        async Task<string?> SavedPassword(string name) =>
+            ((SSLVPNCommon.Models.AddressBook.Interfaces.IAddressBookEntryWithCredentials)(await api.GetAddressBook(null))!.Entries.Single(e => e.Name == name)).Password;
+
+        Assert.Null(await Edit("hq", "secret", store: true));
+        Assert.Equal("secret", await SavedPassword("hq"));
+        await Edit("lab", "secret", store: true);
+        Assert.Equal("secret", await SavedPassword("lab"));
+        Assert.Contains("deleted", await Edit("hq", null, store: false));
+        Assert.Null(await SavedPassword("hq"));
+        await Unload(loader, module);
+    }
+
+    [AvaloniaFact]
     public async Task TheBookIsProtectedThenUnlockedWithItsPasswordAfterARestartAndAWrongOneIsRefused()
     {
         AddressBookTests.ResetBook();

@@ -6,8 +6,8 @@ namespace SSLVPNFrontend.Utils.Controls
     {
         public PasswordHandlerInfoView()
         {
-            // Loads the XAML layout, whose bindings read InfoMessage from the inherited
-            // DataContext.
+            // Loads the XAML layout, whose bindings read PasswordStateInfo from the password
+            // handler set as its DataContext.
             this.InitializeComponent();
         }
     }
