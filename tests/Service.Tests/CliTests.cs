@@ -131,12 +131,11 @@ public class CliTests
         await Cli(["disconnect"]);
         Assert.Contains("Connected", (await Cli(["directconnectovpn", _server.ClientProfile, OpenvpnServer.User, OpenvpnServer.Password])).Output);
 
-        var port = _gateways.Plain.Port.ToString();
-        Assert.Contains("BadLoginOrPassword", (await Cli(["directconnect", "127.0.0.1", OpenvpnServer.User, "wrong", port, "-t"])).Output);
-        // The refused attempt waits for new credentials until it is stopped, as after the wrong OpenVPN password.
-        await Cli(["disconnect"]);
-        var trusted = await Cli(["directconnect", "127.0.0.1", OpenvpnServer.User, OpenvpnServer.Password, port], "y");
-        Assert.Contains($"Sha256 hash is {_gateways.Plain.CertificateHash}", trusted.Output);
+        // A refused OTP code, then the right one at once: the new attempt gets the certificate question again.
+        var port = _gateways.WithOtp.Port.ToString();
+        Assert.Contains("BadLoginOrPassword", (await Cli(["directconnect", "127.0.0.1", OpenvpnServer.User, OpenvpnServer.Password, port, "-o", "000000", "-t"])).Output);
+        var trusted = await Cli(["directconnect", "127.0.0.1", OpenvpnServer.User, OpenvpnServer.Password, port, "-o", Gateways.Otp], "y");
+        Assert.Contains($"Sha256 hash is {_gateways.WithOtp.CertificateHash}", trusted.Output);
         Assert.EndsWith("Connected\n", trusted.Output);
         Assert.Contains("Disconnected", (await Cli(["disconnect"])).Output);
     }

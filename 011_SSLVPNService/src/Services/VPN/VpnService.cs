@@ -73,15 +73,17 @@ internal sealed class VpnService : IVpnService, IDisposable
 		lock (_syncRoot)
 		{
 			// The tunnel is rebuilt when there is no previous peer or handler, the stored user
-			// name is empty, the peer user differs, the configuration differs, or the credential
-			// user differs. Only a repeated request with the same peer user, configuration and
-			// credential user reuses the running handler. User names are compared ordinally, so a
-			// change in letter case counts as a new user.
+			// name is empty, the peer user differs, the configuration differs, the credential
+			// user differs, or the gateway refused the handler's login (that attempt is over).
+			// Only a repeated request with the same peer user, configuration and credential user
+			// reuses the running handler. User names are compared ordinally, so a change in
+			// letter case counts as a new user.
 			if (_currentPeerData == null || _openVpnHandler == null
 				|| string.IsNullOrEmpty(_currentPeerData.UserName) || _configuration == null
 				|| !string.Equals(_currentPeerData.UserName, peerData.UserName, StringComparison.Ordinal)
 				|| !_configuration.IsEqual(config)
-				|| !string.Equals(_configuration.Credentials?.User, config.Credentials?.User, StringComparison.Ordinal))
+				|| !string.Equals(_configuration.Credentials?.User, config.Credentials?.User, StringComparison.Ordinal)
+				|| _openVpnHandler.GetOpenvpnStatus().LastException?.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
 			{
 				mustReplaceVpnConnection = true;
 
