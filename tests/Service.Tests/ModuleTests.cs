@@ -7,6 +7,7 @@ using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using System.Reactive.Linq;
 using SSLVPNClientFrontend;
 using SSLVPNClientFrontend.Modules;
 using SSLVPNCommon.ApiServices.AddressBook;
@@ -667,14 +668,26 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         var before = (await settings.GetSettingsAsync()).LogLevel;
         try
         {
+            await settings.SetBackendLogLevelAsync(Serilog.Events.LogEventLevel.Debug);
             foreach (var debug in new[] { false, true })
             {
                 var (loader, module, window) = await LoadModule();
                 dynamic parameters = Navigate(module, window, "NavigateToParameters", "SslVpnParametersView");
                 Assert.Equal(!debug, (bool)parameters.IsDebugMode);
+                // The service's answer to the switch's own request: read before it, the settings
+                // file the service is writing could be met (it is locked while open).
+                var answered = new TaskCompletionSource();
+                using var subscription = System.Diagnostics.DiagnosticListener.AllListeners
+                    .Where(listener => listener.Name == "HttpHandlerDiagnosticListener")
+                    .SelectMany(listener => listener)
+                    .Where(e => e.Key == "System.Net.Http.HttpRequestOut.Stop")
+                    .Select(e => (HttpRequestMessage)e.Value!.GetType().GetProperty("Request")!.GetValue(e.Value)!)
+                    .Where(request => request.RequestUri!.AbsolutePath.EndsWith("/settings/loglevel"))
+                    .Subscribe(_ => answered.TrySetResult());
                 parameters.IsDebugMode = debug;
+                await Until(() => answered.Task.IsCompleted);
                 var expected = debug ? Serilog.Events.LogEventLevel.Debug : Serilog.Events.LogEventLevel.Information;
-                await UntilAsync(async () => (await settings.GetSettingsAsync()).LogLevel == expected);
+                Assert.Equal(expected, (await settings.GetSettingsAsync()).LogLevel);
                 await Unload(loader, module);
             }
         }
