@@ -192,6 +192,9 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
             var editor = new Window { Content = popups.Content };
             editor.Show();
             T Part<T>(string part) where T : Control => editor.GetVisualDescendants().OfType<T>().Single(c => c.Name == part && c.IsEffectivelyVisible);
+            // The OpenVPN editor names the entry's file beside its file button.
+            if (name == "lab")
+                Assert.Contains(Path.GetFileName(openVpn.OvpnFilePath), editor.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
             if (typed != null)
                 Part<TextBox>(name == "hq" ? "PART_Password" : "PART_PasswordOvpn").Text = typed;
             Part<CheckBox>("PART_StorePassword").IsChecked = store;
@@ -308,6 +311,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         PickedFile.FilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "other.ovpn");
         File.WriteAllText(PickedFile.FilePath, "remote 127.0.0.2 1194\n");
         Run(editor.FormEntry.SelectOvpnFileCommand);
+        Assert.Equal("other.ovpn", (string)editor.FormEntry.OpenVpnFileNameDisplay);
         await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
         Run(editor.SaveEntryCommand);
         await Until(() => popups.Content is null);

@@ -30,6 +30,7 @@ public static class EntryViewModelHelper
         target.User = source.User;
         target.UserOvpn = source.UserOvpn;
         target.OvpnFile = source.OvpnFile;
+        target.OpenVpnFileNameDisplay = source.OpenVpnFileNameDisplay;
         target.PasswordHandler.PasswordBackup = source.PasswordHandler.PasswordBackup;
         target.UseOtp = source.UseOtp;
 
