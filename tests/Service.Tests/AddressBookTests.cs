@@ -74,6 +74,12 @@ public class AddressBookTests
         newProfile.HasOvpnFileChanged = true;
         var replaced = Assert.IsType<OpenVpnEntry>(await _api.UpdateAddressBookEntry(newProfile, null));
         Assert.Equal("remote 127.0.0.2 1194\n", await File.ReadAllTextAsync(replaced.OvpnFilePath));
+        // A new file under a name no site can take is refused, and the entry keeps its file.
+        var refused = await OpenVpn("lab/2", "remote 127.0.0.3 1194\n");
+        refused.Id = ovpn.Id;
+        refused.HasOvpnFileChanged = true;
+        Assert.Null(await _api.UpdateAddressBookEntry(refused, null));
+        Assert.Equal("remote 127.0.0.2 1194\n", await File.ReadAllTextAsync(Assert.IsType<OpenVpnEntry>(await _api.GetAddressBookEntry(ovpn.Id, null)).OvpnFilePath));
 
         Assert.True((await _api.SetEntryAsLastConnection(gateway.Id, null)).IsLastConnection);
         var metadata = await _api.GetAddressBookMetaData(CancellationToken.None);
@@ -111,6 +117,10 @@ public class AddressBookTests
         using var answer = await _service.Client.Post("/addressbook", new { AddressBookEntry = Gateway("office"), Password = (string?)null });
 
         Assert.Equal(HttpStatusCode.Conflict, answer.StatusCode);
+        // An OpenVPN entry under a used name leaves no site folder behind.
+        await _api.AddAddressBookEntry(await OpenVpn("lab", "remote 127.0.0.1 1194\n"), null);
+        Assert.Null(await _api.AddAddressBookEntry(await OpenVpn("lab", "remote 127.0.0.2 1194\n"), null));
+        Assert.Single(Directory.GetDirectories(FilesLocation.GetUserSitesDirPath("root")));
     }
 
     [Fact]
@@ -123,6 +133,12 @@ public class AddressBookTests
         {
             var file = new MemoryStream();
             Assert.True(await _api.ExportAddressBook(exportPassword!, null, file));
+            if (exportPassword is null)
+            {
+                // The profile travels gzipped and whole: its trailer ends with the profile's length.
+                var profile = Convert.FromBase64String(System.Text.Json.JsonDocument.Parse(file.ToArray()).RootElement.GetProperty("Entries")[1].GetProperty("OvpnFileContent").GetString()!);
+                Assert.Equal(22, BitConverter.ToInt32(profile, profile.Length - 4));
+            }
             ResetBook();
             var before = await UpdateTime();
 

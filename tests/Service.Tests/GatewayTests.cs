@@ -107,6 +107,14 @@ public class GatewayTests
 
         Assert.Null(await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, Gateways.Otp, hash)));
         Assert.Equal(OpenvpnState.Connected, (await _vpn.GetStatusAsync(CancellationToken.None))!.OpenvpnState);
+
+        // Connecting again hands the running tunnel the new code: it is opened again with it.
+        var firstClient = OpenvpnClientPid();
+        Assert.Null(await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, Gateways.Otp, hash)));
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (OpenvpnClientPid() is var pid && (pid == firstClient || pid is null) && DateTime.UtcNow < deadline)
+            await Task.Delay(500);
+        Assert.NotEqual(firstClient, OpenvpnClientPid());
         await _vpn.DisconnectAsync();
     }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using SharedFilesLocation;
 using SSLVPNCommon.ApiServices.Vpn;
 using SSLVPNCommon.Models.Vpn;
 
@@ -19,6 +20,14 @@ public class SessionMonitorTests
     [Fact]
     public async Task AnotherUsersSessionStopsTheTunnelTheSameUsersDoesNot()
     {
+        // An empty settings file keeps neither the service nor its session monitor from starting.
+        var settings = Path.Combine(FilesLocation.GetCommonStorageDirPath(), "ssl-vpn-settings.json");
+        var saved = File.Exists(settings) ? await File.ReadAllTextAsync(settings) : "";
+        _service.Stop();
+        await File.WriteAllTextAsync(settings, "");
+        _service.Start();
+        await File.WriteAllTextAsync(settings, saved);
+
         var vpn = new VpnApiService(_service.Client);
         _service.ActivateSession("c1");
         using (var connect = await vpn.DirectConnectOpenVpnAsync(_server.ClientProfile, OpenvpnServer.User, OpenvpnServer.Password, null))

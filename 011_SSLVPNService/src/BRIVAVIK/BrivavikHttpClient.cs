@@ -105,9 +105,9 @@ public sealed class BrivavikHttpClient : HttpClient
         }
 
         // GetCertHashString yields uppercase hex without separators, so the pinned value has to be
-        // in the same form to match.
+        // in the same form to match. Without a certificate there is nothing to compare.
         var certHash = certificate?.GetCertHashString(HashAlgorithmName.SHA256);
-        if (_certHash == certHash)
+        if (certHash is not null && _certHash == certHash)
         {
             return true;
         }

@@ -82,10 +82,9 @@ internal class HostCheckService : IHostCheck
         var os = Environment.OSVersion;
         
         var build = os.Version.Build;
-        // A build number above 22000 is reported as "11". Any other major version 10 is reported
-        // as "10", and every other version gets null. Build 22000 itself is therefore reported as
-        // "10".
-        string? majorVersion = (build > 22000 ? "11" : os.Version.Major == 10 ? "10" : null);
+        // Build 22000 (the first release of Windows 11) and above is reported as "11". Any other
+        // major version 10 is reported as "10", and every other version gets null.
+        string? majorVersion = (build >= 22000 ? "11" : os.Version.Major == 10 ? "10" : null);
 
         string? currentVersion = null;
         string? currentBuildNumber = null;
@@ -383,6 +382,7 @@ internal class HostCheckService : IHostCheck
         }
         
         var version = sesKey?.GetValue("ProductVersion") as string;
+        sesKey?.Dispose();
         
         // A blank or missing ProductVersion means SES is not installed. The returned SesInfos
         // keeps SesVersion unset.

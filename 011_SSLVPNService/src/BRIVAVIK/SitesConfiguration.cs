@@ -185,6 +185,7 @@ public class SitesConfiguration : ISitesConfiguration
         if (!FilesLocation.IsSafeFileName(siteOpenvpnConfigFileName))
         {
             _logger.LogDump(ELogSeverity.Warning, "Invalid file name.", "FileName", siteOpenvpnConfigFileName);
+            Directory.Delete(siteDirPath, true);
             return null;
         }
 
@@ -204,6 +205,7 @@ public class SitesConfiguration : ISitesConfiguration
                 "ConfFilePath", confFilePath,
                 "Site", site);
 
+            Directory.Delete(siteDirPath, true);
             return null;
         }
 
@@ -261,6 +263,7 @@ public class SitesConfiguration : ISitesConfiguration
         {
             _logger.LogDump(ELogSeverity.Warning, ex, "Failed to uncompress content to file.",
                 "File", siteOpenvpnConfigFile);
+            Directory.Delete(siteDirPath, true);
             return null;
         }
 

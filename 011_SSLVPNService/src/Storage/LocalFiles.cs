@@ -67,15 +67,15 @@ public class LocalFiles : ILocalFiles
         var suffix = 1;
         while (Directory.Exists(uniquePath))
         {
+            // The limit is reached once "(49)" was tried too, after 50 tries with the base path.
+            // This is the check that stops the loop from running forever.
+            if (suffix >= maxSuffix) // something went catastrophically wrong!
+                throw new InvalidOperationException($"Could not find a unique directory name after {maxSuffix} tries.");
+
             // Suffixes are appended to the original basePath. For "C:\x", this gives "C:\x(1)",
             // then "C:\x(2)", and so on.
             uniquePath = $"{basePath}({suffix})";
             suffix++;
-
-            // The limit is reached at suffix 50, after trying up to "(49)". This is the check that
-            // stops the loop from running forever.
-            if (suffix >= maxSuffix) // something went catastrophically wrong!
-                throw new InvalidOperationException($"Could not find a unique directory name after {maxSuffix} tries.");
         }
 
         return uniquePath;

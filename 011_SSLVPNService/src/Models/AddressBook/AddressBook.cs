@@ -110,7 +110,7 @@ namespace SSLVPNService.Models.AddressBook
 		public static AddressBook FromIxdator(Ixdator ixdator)
 		{
 			// Clients with no address are dropped before numbering, so Ids are 0, 1, 2… over the
-			// kept clients only.
+			// kept clients only. The entries are built once, so later flag changes stay on them.
 			IEnumerable<Client> source = ixdator.Clients.Where((Client c) => !string.IsNullOrEmpty(c.Address));
 			return new AddressBook
 			{
@@ -129,7 +129,7 @@ namespace SSLVPNService.Models.AddressBook
 						Otp = c.Otp == 1,
 						Port = ixdatorAddress.Port
 					};
-				}),
+				}).ToList(),
 				EncryptedPassword = ixdator.General.EncryptedPassword,
 				EncryptedPasswordSalt = ixdator.General.Eps
 			};

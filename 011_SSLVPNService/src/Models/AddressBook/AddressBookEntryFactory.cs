@@ -6,11 +6,11 @@ namespace SSLVPNService.Models.AddressBook;
 
 public static class AddressBookEntryFactory
 {
-    public static IAddressBookEntry ConvertTo(IAddressBookEntry entry)
+    public static IAddressBookEntry ConvertTo<TDestination>(IAddressBookEntry entry) where TDestination : IAddressBookEntry
     {
         // A null entry throws NullReferenceException here, before any type comparison or
         // conversion is reached.
-        Type destType = entry.GetType();
+        Type destType = typeof(TDestination);
         if (entry.GetType() == destType)
         {
             return entry;

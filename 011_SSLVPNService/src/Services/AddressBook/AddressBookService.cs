@@ -131,6 +131,13 @@ namespace SSLVPNService.Services.AddressBook
             }
             var addressBook = addressBookRes.Match(addrBook => addrBook, _ => (SSLVPNService.Models.AddressBook.AddressBook?)null) ?? new SSLVPNService.Models.AddressBook.AddressBook();
 
+            // A duplicate name is rejected before any site file is written for the entry.
+            if (addressBook.Entries.Any(e => e.Name == addressBookEntry.Name))
+            {
+                return new Result<IAddressBookEntry>(new ConflictException(Error.EntryNameAlreadyUsed,
+                    $"Address book entry with name {addressBookEntry.Name} already exists"));
+            }
+
             if (addressBookEntry is OpenVpnEntry ovpnEntry)
             {
                 // An OpenVPN entry must carry its config as content; without it no site file can
@@ -165,14 +172,6 @@ namespace SSLVPNService.Services.AddressBook
                     _logger.LogDump(ELogSeverity.Error, e, "Failed to copy config file to site directory.", new { Entry = ovpnEntry });
                     return new Result<IAddressBookEntry>(new InternalException(Error.FailedToCopyConfigFile, "Failed to copy config file to site directory"));
                 }
-            }
-
-            // The site file is already written when this name check runs. A duplicate name is
-            // rejected after that file has been created.
-            if (addressBook.Entries.Any(e => e.Name == addressBookEntry.Name))
-            {
-                return new Result<IAddressBookEntry>(new ConflictException(Error.EntryNameAlreadyUsed,
-                    $"Address book entry with name {addressBookEntry.Name} already exists"));
             }
 
             // AddEntry returns the stored entry; that object, not the argument, is returned so the
@@ -231,15 +230,15 @@ namespace SSLVPNService.Services.AddressBook
 
                     try
                     {
-                        // The old site is removed before the new file is written, so if the write
-                        // fails the entry keeps a path whose folder is already gone.
-                        DeleteSiteRelatedTo(formerOvpnEntry);
+                        // The old site is removed only once the new file is written, so a failed
+                        // write leaves the stored entry and its config as they were.
                         ovpnEntry.OvpnFilePath = await _openVpnFileManager.UncompressFileToSiteAsync(
                             _username,
                             ovpnEntry.Name,
                             ovpnEntry.OvpnFileName!,
                             ovpnEntry.OvpnFileContent
                         );
+                        DeleteSiteRelatedTo(formerOvpnEntry);
                         ovpnEntry.HasOvpnFileChanged = false;
                         if (!string.IsNullOrEmpty(ovpnEntry.OvpnFilePath))
                         {

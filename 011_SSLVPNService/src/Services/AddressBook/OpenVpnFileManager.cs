@@ -35,10 +35,9 @@ namespace SSLVPNService.Services.AddressBook
 				using MemoryStream memoryStream = new MemoryStream();
 				using GZipStream gzipStream = new GZipStream(memoryStream, CompressionMode.Compress);
 				await inputFileStream.CopyToAsync(gzipStream);
-				// Flushes the gzip stream before the buffer is read so the compressed bytes
-				// written so far are in memory; ToArray is taken while the gzip stream is still
-				// open.
-				await gzipStream.FlushAsync();
+				// Closing the gzip stream writes its last block and trailer before the buffer is
+				// read; MemoryStream.ToArray still works once it is closed.
+				await gzipStream.DisposeAsync();
 				content = Convert.ToBase64String(memoryStream.ToArray());
 			}
 			catch (Exception exception)

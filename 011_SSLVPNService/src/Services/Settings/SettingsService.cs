@@ -42,9 +42,8 @@ public class SettingsService : ISettingsService
 	{
 		var settingsFilePath = Storage.LocalFiles.GetSslVpnModuleSettingsPath();
 
-		// Only a missing file triggers writing defaults. An existing empty or malformed file goes
-		// through deserialization and may throw a JsonException, which the IOException handler
-		// does not catch.
+		// Only a missing file triggers writing defaults. An existing empty or malformed file is a
+		// failed read, like an unreadable one.
 		if(!_fileSystem.File.Exists(settingsFilePath))
 		{
 			_logger.Log(ELogSeverity.Information, "Settings file does not exist or is empty, creating default settings.");
@@ -66,7 +65,7 @@ public class SettingsService : ISettingsService
 
 			return new Result<SslVpnSettings>(settings);
 		}
-		catch (IOException ioEx) {
+		catch (Exception ioEx) when (ioEx is IOException or JsonException) {
 			_logger.Log(ELogSeverity.Error, ioEx, "Failed to read settings file.");
 			return new Result<SslVpnSettings>(new InternalException(Error.SettingsRead, "Could not read settings file."));
 		}
@@ -96,8 +95,14 @@ public class SettingsService : ISettingsService
 	public async Task ApplySavedSettingsAsync()
 	{
 		_logger.LogDebugDump("Applying saved settings to application.");
-		// Any read or parse failure falls back to the default level rather than failing startup.
-		_loggingLevel = (await GetSettingsAsync()).Match((settings) => settings.LogLevel, (_) => new SslVpnSettings().LogLevel);
+		// Any read or parse failure, or defaults that cannot be written, falls back to the default
+		// level rather than failing startup.
+		try {
+			_loggingLevel = (await GetSettingsAsync()).Match((settings) => settings.LogLevel, (_) => new SslVpnSettings().LogLevel);
+		}
+		catch (InternalException) {
+			_loggingLevel = new SslVpnSettings().LogLevel;
+		}
 	}
 
 	private async Task SaveSettingsAsync(SslVpnSettings settings)

@@ -123,7 +123,14 @@ sealed class OpenVpnHandler : IAsyncDisposable
 			_keysAreAboutToExpire = true;
 			_keysExpirationTime = keysExpirationTime;
 		}
-		await _openvpnDataNewEvent.SetAsync(_processTokenSource.Token);
+		try
+		{
+			await _openvpnDataNewEvent.SetAsync(_processTokenSource.Token);
+		}
+		catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
+		{
+			// The handler is being disposed: there is no tunnel left to renew.
+		}
 	}
 
 	private void ResetKeyExpirationTimer()
@@ -645,14 +652,14 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		return AskForReconnection(cancellationToken);
 	}
 
-	private Task AskForReconnection(CancellationToken cancellationToken)
+	private async Task AskForReconnection(CancellationToken cancellationToken)
 	{
 		lock (_syncRoot)
 		{
 			// The request is skipped while keys are nearing expiry, since a restart is already
-			// due, and while RunningOpenVpn, where SetServiceState would clear it anyway. The
-			// expiry timer is reset in every case.
-			if (!_keysAreAboutToExpire && _openVpnHandlerState != OpenVpnHandlerState.RunningOpenVpn)
+			// due, and outside RunningOpenVpn, where SetServiceState would clear it anyway and the
+			// next start takes the new configuration. The expiry timer is reset in every case.
+			if (!_keysAreAboutToExpire && _openVpnHandlerState == OpenVpnHandlerState.RunningOpenVpn)
 			{
 				_logger.LogDebugDump("Ask for a reconnection (force key renegociation)");
 				_askForReconnection = true;
@@ -662,10 +669,9 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		}
 		ResetKeyExpirationTimer();
 
-		// The linked source is disposed when this method returns, but the returned SetAsync task
-		// may still be using its token.
+		// The linked source is disposed only once SetAsync is done with its token.
 		using var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _processTokenSource.Token);
-		return _openvpnDataNewEvent.SetAsync(tokenSource.Token);
+		await _openvpnDataNewEvent.SetAsync(tokenSource.Token);
 	}
 
 	private async Task StopMainLoopAsync()

@@ -165,10 +165,12 @@ internal sealed class VpnService : IVpnService, IDisposable
 				_logger.Log(ELogSeverity.Error, "Connection type not implemented");
 				return
 					new LanguageExt.Common.Result<VpnStatus>(
-						new BadRequestException(Error.MissingCredential, "Connection type not implemented."));
+						new BadRequestException(Error.UnsupportedVpnConnectionType, "Connection type not implemented."));
 			}
 
-			_openVpnHandler =
+			// A concurrent connect may have set its own handler since the shutdown above; that one
+			// is closed rather than left running.
+			var previousHandler = Interlocked.Exchange(ref _openVpnHandler,
 				new OpenVpnHandler(_logProvider,
 					peerData.UserName,
 					_serviceCredentials,
@@ -179,7 +181,11 @@ internal sealed class VpnService : IVpnService, IDisposable
 					_settingsService,
 					_filesPermissions,
 					new OpenVpnTunnelHandlerEvents(OnOpenvpnTunnelUp, OnOpenvpnTunnelDown),
-					new ConnectionHandlerEvents(OnConnectionUp, OnConnectionDown));
+					new ConnectionHandlerEvents(OnConnectionUp, OnConnectionDown)));
+			if (previousHandler != null)
+			{
+				await previousHandler.DisposeAsync();
+			}
 		}
 
 		// If the config contains a user and password, enqueue them to OpenVpnHandler

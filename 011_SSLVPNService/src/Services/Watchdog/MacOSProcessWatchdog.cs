@@ -117,6 +117,7 @@ public class MacOSProcessWatchdog : IMacOSProcessWatchDog
 
                 // The process is fetched again each round so the path check sees the current owner
                 // of the PID, not the cached object.
+                process.Dispose();
                 process = System.Diagnostics.Process.GetProcessById(processId);
                 if (process.MainModule?.FileName != initialProcessPath)
                 {

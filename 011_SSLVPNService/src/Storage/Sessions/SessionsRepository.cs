@@ -92,9 +92,17 @@ public class SessionsRepository : Interfaces.ISessionsRepository
         foreach (var cookieFilePath in cookieFilesPaths)
         {
             var cookieFileContent = await File.ReadAllTextAsync(cookieFilePath);
-            // Every file in the directory is read as a cookie; a file holding JSON null is
-            // skipped.
-            var sc = JsonSerializer.Deserialize<SessionCookie>(cookieFileContent);
+            // Every file in the directory is read as a cookie; a file holding JSON null or no
+            // valid JSON is skipped.
+            SessionCookie? sc;
+            try
+            {
+                sc = JsonSerializer.Deserialize<SessionCookie>(cookieFileContent);
+            }
+            catch (JsonException)
+            {
+                continue;
+            }
 
             if (sc != null)
             {
