@@ -31,11 +31,12 @@ public class LoggerConfigurationHelper
             .MinimumLevel.Override("Microsoft", _microsoftLevelSwitch)
             .MinimumLevel.Override("System", _systemLevelSwitch);
 
-        // The directory is created with restricted permissions only when log.txt does not exist
-        // yet; existing directories are left as they are.
+        // The directory is created with restricted permissions only when it does not exist yet
+        // (the daily files carry the date in their names); existing directories are left as they
+        // are.
         var logPath = GetLogPath("log.txt");
 
-        if (!File.Exists(logPath))
+        if (!Directory.Exists(Path.GetDirectoryName(logPath)))
         {
             if (adminOnly) // No access for the current user
                 FilesPermissions.GlobalInstance.CreateDirectoryWithAdminOnlyPermissions(Path.GetDirectoryName(logPath));

@@ -12,11 +12,11 @@ internal static class ProcessResponse
 
     public static async Task<MeshTechnicalException?> Process(HttpResponseMessage response, IConsoleInteraction console, string? successMessage = null)
     {
-        // Success without a success message falls through and is parsed as an error body, so
-        // callers wanting silence on success still get output.
-        if (response.IsSuccessStatusCode && successMessage != null)
+        // Success prints the success message, if any; only a failure's body is read as an error.
+        if (response.IsSuccessStatusCode)
         {
-            console.WriteLine(successMessage);
+            if (successMessage != null)
+                console.WriteLine(successMessage);
             return null;
         }
         

@@ -45,4 +45,14 @@ public class SessionApiTests
         Assert.Equal(certificate.GetCertHashString(HashAlgorithmName.SHA256), details.Fingerprint.Sha256);
         Assert.Equal("CN=gw.example", details.Subject);
     }
+
+    [Fact]
+    public async Task AnErrorWithoutAJsonBodyGivesNoCookie()
+    {
+        await using var service = new FakeService().Reply(500).Reply(502, "null");
+        var api = new SessionApiService(service.Client);
+
+        Assert.Null(await api.UpdateSessionCookie(Request(), _ => throw new InvalidOperationException()));
+        Assert.Null(await api.UpdateSessionCookie(Request(), _ => throw new InvalidOperationException()));
+    }
 }

@@ -159,12 +159,12 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         editor.FormEntry.Name = "branch";
         editor.FormEntry.Port = "9443";
         await Until(() => ((System.Windows.Input.ICommand)editor.SaveEntryCommand).CanExecute(null));
+        // The delete alert asked for meanwhile waits behind the editor, and shows once it is saved.
+        Run(Card(module, "home").DeleteEntryCommand, Card(module, "home"));
         Run(editor.SaveEntryCommand);
-        await Until(() => popups.Content is null && EntryNames(window, module) is ["branch", "home"]);
+        await Until(() => popups.Content?.GetType().Name == "AlertModal" && EntryNames(window, module) is ["branch", "home"]);
         Assert.Contains((await api.GetAddressBook(null))!.Entries, e => e.Name == "branch" && ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)e).Port == 9443);
 
-        Run(Card(module, "home").DeleteEntryCommand, Card(module, "home"));
-        Assert.Equal("AlertModal", popups.Content?.GetType().Name);
         Run(((dynamic)popups.Content!.DataContext!).ConfirmCommand);
         await Until(() => popups.Content is null && EntryNames(window, module) is ["branch"]);
         await Unload(loader, module);
@@ -517,8 +517,20 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         Run(((dynamic)popups.Content!.DataContext!).ValidateCertificateCommand);
         await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
         Assert.Equal(gateways.Plain.CertificateHash, ((SSLVPNCommon.Models.AddressBook.BrivavikEntry)(await new AddressBookApiService(service.Client).GetAddressBookEntry(id, null))!).CertHash);
-        Run(Card(module, "gateway").DisconnectCommand);
-        await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect", 30);
+        mainWindow.Dispose();
+        await Unload(loader, module);
+
+        // A tunnel whose entry left the book before the module started is found, and closed from the tray.
+        var book = new AddressBookApiService(service.Client);
+        using (await new SSLVPNCommon.ApiServices.Vpn.VpnApiService(service.Client).ConnectAsync((await book.GetAddressBookEntry(id, null))!, null, null))
+        {
+        }
+        Assert.True(await book.DeleteAddressBookEntry(id, null));
+        (loader, module, window) = await LoadModule();
+        mainWindow = PickedFile.AsMainWindow(window);
+        await Until(() => module.RootMenuItem!.Menu!.Items.OfType<NativeMenuItem>().Any(i => i.Header == "Disconnect"), 30);
+        module.RootMenuItem!.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == "Disconnect").Command!.Execute(null);
+        await UntilAsync(async () => await TunnelState() != SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, 30);
         mainWindow.Dispose();
         await Unload(loader, module);
     }

@@ -16,11 +16,11 @@ internal static class ExceptionFormatter
         {
             messageBuilder.Append(FormatSingleException(currentException));
 
-            // An AggregateException with two or more inner exceptions has each one written out as
-            // well. The first of them is also its InnerException, so the loop writes it again.
+            // An AggregateException with two or more inner exceptions has the others written out
+            // as well. The first of them is also its InnerException, which the loop writes next.
             if (currentException is AggregateException { InnerExceptions.Count: >= 2 } aggregateInnerException)
             {
-                foreach (var subException in aggregateInnerException.InnerExceptions)
+                foreach (var subException in aggregateInnerException.InnerExceptions.Skip(1))
                 {
                     messageBuilder.Append(FormatSingleException(subException));
                 }

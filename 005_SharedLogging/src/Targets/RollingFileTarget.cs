@@ -49,7 +49,7 @@ public sealed class RollingFileTarget : ITarget
                     outputTemplate: "{Message}",
                     formatProvider: CultureInfo.InvariantCulture,
                     rollingInterval: RollingInterval.Day,
-                    retainedFileCountLimit: 31, // This value must greater than or equal to 'retainedFileTimeLimit' to be able to delete files older than 'retainedFileTimeLimit'. See serilog code : https://github.com/serilog/serilog-sinks-file/blob/84587ccdc6179b9cebcff46fd9e8fd3f8e9c7593/src/Serilog.Sinks.File/Sinks/File/FileSink.cs#L299
+                    retainedFileCountLimit: null, // No count limit: 'retainedFileTimeLimit' alone decides, so files rolled on size within the retention are kept.
                     fileSizeLimitBytes: FileSizeLimit,
                     rollOnFileSizeLimit: true))
             .CreateLogger();

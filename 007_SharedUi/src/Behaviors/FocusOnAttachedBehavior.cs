@@ -11,7 +11,15 @@ public class FocusOnAttachedBehavior : Behavior<InputElement>
     {
         base.OnAttached();
         // Focuses every time the control is attached to the visual tree, not only the first time.
-        AssociatedObject.AttachedToVisualTree += (_, _) => 
-            AssociatedObject.Focus();
+        AssociatedObject.AttachedToVisualTree += AssociatedObjectAttachedToVisualTree;
     }
+
+    protected override void OnDetaching()
+    {
+        AssociatedObject.AttachedToVisualTree -= AssociatedObjectAttachedToVisualTree;
+        base.OnDetaching();
+    }
+
+    private void AssociatedObjectAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e) =>
+        AssociatedObject?.Focus();
 }

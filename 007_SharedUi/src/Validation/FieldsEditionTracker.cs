@@ -25,8 +25,9 @@ public class FieldsEditionTracker : IDisposable
 
     private void NotifiablePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // A null PropertyName is passed on as is, which makes the dictionary lookup throw.
-        EditField(e.PropertyName!);
+        // A null PropertyName (all properties changed) names no single field, so nothing is marked.
+        if (e.PropertyName is not null)
+            EditField(e.PropertyName);
     }
 
     public bool Edited(string pName)

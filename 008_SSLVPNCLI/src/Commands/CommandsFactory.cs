@@ -19,8 +19,8 @@ public class CommandsFactory
     {
         var command = new Command("import", "Import the address book from a .book file");
 
-        command.AddOption(OptionsFactory.CreatePasswordOption());
-        command.AddOption(OptionsFactory.CreatePasswordInputOption());
+        command.AddOption(OptionsFactory.Password());
+        command.AddOption(OptionsFactory.PasswordInput());
 
         var fileArgument = new Argument<string>("file", "The JSON file to import");
 
@@ -38,9 +38,9 @@ public class CommandsFactory
     {
         var command = new Command("export", "Export the address book to a JSON file");
 
-        command.AddOption(OptionsFactory.CreatePasswordOption());
+        command.AddOption(OptionsFactory.Password());
         command.AddOption(OptionsFactory.CreateExportPasswordOption());
-        command.AddOption(OptionsFactory.CreatePasswordInputOption());
+        command.AddOption(OptionsFactory.PasswordInput());
 
         var pathArgument = new Argument<string>("path", "The path to the JSON file to export");
 
@@ -57,8 +57,8 @@ public class CommandsFactory
     {
         var command = new Command("connect", "Connect to an address book entry by its ID");
 
-        command.AddOption(OptionsFactory.CreatePasswordOption());
-        command.AddOption(OptionsFactory.CreatePasswordInputOption());
+        command.AddOption(OptionsFactory.Password());
+        command.AddOption(OptionsFactory.PasswordInput());
         command.AddOption(OptionsFactory.CreateCertificateBypassTrustOption());
 
         var idArgument = new Argument<int>("id", "The ID of the address book entry");
@@ -94,8 +94,8 @@ public class CommandsFactory
     {
         var command = new Command("list", "List the address book entries");
 
-        command.AddOption(OptionsFactory.CreatePasswordOption());
-        command.AddOption(OptionsFactory.CreatePasswordInputOption());
+        command.AddOption(OptionsFactory.Password());
+        command.AddOption(OptionsFactory.PasswordInput());
 
         command.Handler = CommandHandler.Create<string, bool>(_handlerFactory.ListHandler);
 
@@ -106,8 +106,8 @@ public class CommandsFactory
     {
         var command = new Command("migrate", "Migrate data from the old format to the new format");
 
-        command.AddOption(OptionsFactory.CreatePasswordOption());
-        command.AddOption(OptionsFactory.CreatePasswordInputOption());
+        command.AddOption(OptionsFactory.Password());
+        command.AddOption(OptionsFactory.PasswordInput());
 
         command.Handler = CommandHandler.Create<string, bool>(_handlerFactory.MigrateHandler);
 

@@ -29,9 +29,12 @@ internal sealed class ExportCommand : ICliCommand
             exportPassword = console.ReadPassword();
         }
 
-        // Create truncates an existing file, so no bytes of an older export are left behind.
-        await using var fileStream = file.Create();
-        var success = await addressBookApiService.ExportAddressBook(exportPassword, password, fileStream);
+        // The file is replaced whole only once the export succeeded, so no bytes of an older
+        // export are left behind and a failed export leaves the file as it was.
+        var exported = new MemoryStream();
+        var success = await addressBookApiService.ExportAddressBook(exportPassword, password, exported);
+        if (success)
+            await File.WriteAllBytesAsync(file.FullName, exported.ToArray());
 
         this.console.WriteLine(success ? $"Address book exported successfully to {file}" : "Failed to export address book");
     }

@@ -17,8 +17,8 @@ public static class RootCommandExtensions
 
     private static RootCommand AddOptions(this RootCommand rootCommand)
     {
-        rootCommand.AddOption(OptionsFactory.CreatePasswordOption());
-        rootCommand.AddOption(OptionsFactory.CreatePasswordInputOption());
+        rootCommand.AddOption(OptionsFactory.Password());
+        rootCommand.AddOption(OptionsFactory.PasswordInput());
 
         return rootCommand;
     }

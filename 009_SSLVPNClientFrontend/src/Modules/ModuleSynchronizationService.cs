@@ -71,10 +71,10 @@ namespace SSLVPNClientFrontend.Modules
 				value.Behaviors.Add(new ConditionBehavior(setBehavior, unsetBehavior));
 				if (value.IsSet)
 				{
-					_logger.LogDebugDump("Condition is set, executing registered set behaviors.", "Condition", condition);
-					// Runs every registered set callback again, not only the new one, so earlier
-					// ones run once more.
-					await Task.WhenAll(value.Behaviors.Select(b => b.SetBehavior()));
+					_logger.LogDebugDump("Condition is set, executing the new set behavior.", "Condition", condition);
+					// Only the new callback runs; the earlier ones already ran when the condition
+					// was set.
+					await setBehavior();
 				}
 			}
 		}

@@ -132,6 +132,8 @@ namespace SSLVPNFrontend.Models {
 
             Entries.Add(newAddressBookEntry);
             this.RaisePropertyChanged(nameof(AddEntry));
+
+            MetaData = await _addressBookApiService.GetAddressBookMetaData(CancellationToken.None);
         }
 
         public async Task SetEntryAsLastConnection(int id, string password) {

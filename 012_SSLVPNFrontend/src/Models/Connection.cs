@@ -182,9 +182,10 @@ public class Connection
             ConnectionSuccess?.Invoke(_entryId.Value);
 
             // Entry details are refreshed from the address book, because a connection started
-            // elsewhere, for example from the CLI, is only known here by its Id.
-            var entry = _addressBookManager.Entries.First(x => x.Id == _entryId);
-            _name = entry.Name;
+            // elsewhere, for example from the CLI, is only known here by its Id. An entry no longer
+            // in the book keeps the details already known.
+            var entry = _addressBookManager.Entries.FirstOrDefault(x => x.Id == _entryId);
+            _name = entry?.Name ?? _name;
             switch (entry)
             {
                 case BrivavikEntry brivavikEntry:
@@ -588,10 +589,11 @@ public class Connection
             // below and ignored.
             await _cancellationToken.CancelAsync();
             _cancellationToken = new CancellationTokenSource();
+            var attemptToken = _cancellationToken.Token;
             using var response = await connectFunc.Invoke();
             // Set when Disconnect or a newer Connect cancelled this attempt while the request was
             // pending. The response is dropped so it cannot overwrite the newer state.
-            if (_cancellationToken.Token.IsCancellationRequested)
+            if (attemptToken.IsCancellationRequested)
             {
                 return false;
             }

@@ -263,11 +263,6 @@ public abstract partial class EntryEditorModalViewModel : ViewModelBase, IModalC
                 default:
                     throw new InvalidOperationException("Invalid edit mode");
             }
-
-            if (hasError == false)
-            {
-                _popupManager.Remove();
-            }
         }
     }
 

@@ -888,6 +888,9 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
             }
 
             JsonAddressBook? addressBook = null;
+            // Each attempt, a retry with a password included, releases the stream when it ends,
+            // unless it asks for the password again.
+            _keepImportFile = false;
 
             try
             {
@@ -963,6 +966,7 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
             {
                 _importExportFile?.Dispose();
                 _importExportFile = null;
+                _silentFailImport = false;
             }
         }
     }

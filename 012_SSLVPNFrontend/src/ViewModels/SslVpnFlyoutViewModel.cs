@@ -295,8 +295,16 @@ public class SslVpnFlyoutViewModel : ViewModelBase
             return;
         }
 
-        // Logs are loaded before the flyout is hidden, so the log screen opens filled.
-        await _viewService.SetCurrentContent<SslVpnLogViewModel>().LoadLogs();
+        // Logs are loaded before the flyout is hidden, so the log screen opens filled. A failed
+        // load is logged; the log screen stays, with what it already holds.
+        try
+        {
+            await _viewService.SetCurrentContent<SslVpnLogViewModel>().LoadLogs();
+        }
+        catch (Exception e)
+        {
+            _logger.Log(ELogSeverity.Error, e, "Failed to load the logs.");
+        }
         _messagePublisher.Publish(new HideCurrentFlyoutMessage());
     }
 

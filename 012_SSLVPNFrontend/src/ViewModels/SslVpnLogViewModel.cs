@@ -77,6 +77,8 @@ public class SslVpnLogViewModel : ViewModelBase
 
     private void InitWatcher()
     {
+        // The previous day's watcher, if any, stops before the new one starts.
+        _watcher?.Dispose();
         _watcher = new FileSystemWatcher
         {
             Path = Path.GetDirectoryName(_logFile),
@@ -126,7 +128,11 @@ public class SslVpnLogViewModel : ViewModelBase
         using var sr = new StreamReader(fs);
         // Seeking resumes where the last read stopped, so earlier records are not added twice.
         fs.Seek(_lastProcessedPosition, SeekOrigin.Begin);
-        while (await sr.ReadLineAsync() is { } jsonLine)
+        // Only whole lines are read: a line the logger has not finished writing is left for the
+        // next load.
+        var text = await sr.ReadToEndAsync();
+        var completeLines = text[..(text.LastIndexOf('\n') + 1)];
+        foreach (var jsonLine in completeLines.Split('\n'))
         {
             try
             {
@@ -147,9 +153,8 @@ public class SslVpnLogViewModel : ViewModelBase
                 _logger.Log(ELogSeverity.Error, jsonException, "Failed to deserialize SslVpnLogModel.");
             }
         }
-        // Saves the offset for the next read; the file may have grown since the last line was
-        // read.
-        _lastProcessedPosition = fs.Position;
+        // Saves the offset for the next read, just after the last whole line.
+        _lastProcessedPosition += System.Text.Encoding.UTF8.GetByteCount(completeLines);
         
         FilterLogs();
     }

@@ -11,9 +11,9 @@ namespace SSLVPNFrontend.ViewModels;
 public class ViewBrivavikEntryEditorViewModel : EntryEditorModalViewModel
 {
     /// <summary>
-    /// Never assigned, so this read-only editor always reports false here.
+    /// Always true: this read-only editor only ever shows BRIVAVIK entries.
     /// </summary>
-    private readonly bool _isCreatingBrivavikEntry;
+    private readonly bool _isCreatingBrivavikEntry = true;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ViewBrivavikEntryEditorViewModel" /> class.

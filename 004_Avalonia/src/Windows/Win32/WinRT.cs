@@ -15,7 +15,16 @@ namespace Windows.Win32
 	{
 		private protected static abstract unsafe void PopulateVTable(TVTable* vtable);
 
-		unsafe static IUnknown.Vtbl* IVTable.VTable { get; }
+		unsafe static IUnknown.Vtbl* IVTable.VTable { get; } = (IUnknown.Vtbl*)CreateVTable();
+
+		// One table per implementing type: IUnknown's slots first, then the interface's own.
+		private static unsafe TVTable* CreateVTable()
+		{
+			TVTable* vtbl = (TVTable*)RuntimeHelpers.AllocateTypeAssociatedMemory(typeof(TVTable), sizeof(TVTable));
+			ComHelpers.PopulateIUnknown<TComInterface>((IUnknown.Vtbl*)vtbl);
+			TComInterface.PopulateVTable(vtbl);
+			return vtbl;
+		}
 	}
 
 	[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.106+a37a0b4b70")]

@@ -67,7 +67,7 @@ public sealed class RollingFileTarget : ITarget
                 shared: allowMultipleWritersOnLogFile,
                 fileSizeLimitBytes: FileSizeLimit,
                 rollOnFileSizeLimit: true,
-                retainedFileCountLimit: DefaultRollingLogFileMaxDayRetention + 1,
+                retainedFileCountLimit: null,
                 rollingInterval: RollingInterval.Day,
                 retainedFileTimeLimit: TimeSpan.FromDays(retainedFileMaxDayLimit)
             )).CreateLogger();

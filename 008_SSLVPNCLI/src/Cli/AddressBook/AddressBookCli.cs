@@ -41,10 +41,12 @@ public class AddressBookCli : IAddressBookCli
 
     public async Task ExportAddressBookHandler(string? password, string exportPassword, string path)
     {
-        // File.Create truncates an existing file before the export runs, so a failed export still
-        // leaves the target file empty or partial.
-        await using var fileStream = File.Create(path);
-        var result = await _addressBookApiService.ExportAddressBook(exportPassword, password, fileStream);
+        // The file is replaced whole only once the export succeeded, so a failed export leaves the
+        // target file as it was.
+        var exported = new MemoryStream();
+        var result = await _addressBookApiService.ExportAddressBook(exportPassword, password, exported);
+        if (result)
+            await File.WriteAllBytesAsync(path, exported.ToArray());
         Console.WriteLine(result ? $"Address book exported successfully to {path}" : "Failed to export address book");
     }
 

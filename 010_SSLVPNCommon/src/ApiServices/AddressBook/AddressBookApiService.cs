@@ -55,9 +55,9 @@ namespace SSLVPNCommon.ApiServices.AddressBook
                 throw new UnauthorizedAccessException("Address book is encrypted and password is incorrect");
             }
 
-            // NotFound means no address book exists yet and comes back as null. Other error
-            // statuses fall through to the body parse.
-            if (result.StatusCode == HttpStatusCode.NotFound)
+            // NotFound means no address book exists yet and comes back as null, as does any other
+            // error status.
+            if (!result.IsSuccessStatusCode)
             {
                 return null;
             }

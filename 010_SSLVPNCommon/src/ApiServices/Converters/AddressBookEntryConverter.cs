@@ -13,7 +13,7 @@ namespace SSLVPNCommon.ApiServices.Converters
     {
         public override IAddressBookEntry? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            var doc = JsonDocument.ParseValue(ref reader);
+            using var doc = JsonDocument.ParseValue(ref reader);
             var root = doc.RootElement;
 
             // Détection basée sur les propriétés existantes

@@ -35,10 +35,17 @@ namespace SSLVPNCommon.ApiServices.Sessions
             if (!result.IsSuccessStatusCode)
             {
                 var content = await result.Content.ReadAsStringAsync();
-                // This assumes the error body always deserializes to a non-null exception object;
-                // a non-JSON body throws here instead of returning null.
-                MeshTechnicalException ex = JsonSerializer.Deserialize<MeshTechnicalException>(content, JsonSerializerOptions);
-                if (ex.Error == Error.BrivavikCertificateVerificationNeedValidation)
+                // An error body that is not JSON, or JSON null, is a failure like any other.
+                MeshTechnicalException? ex;
+                try
+                {
+                    ex = JsonSerializer.Deserialize<MeshTechnicalException>(content, JsonSerializerOptions);
+                }
+                catch (JsonException)
+                {
+                    return null;
+                }
+                if (ex?.Error == Error.BrivavikCertificateVerificationNeedValidation)
                 {
                     try
                     {

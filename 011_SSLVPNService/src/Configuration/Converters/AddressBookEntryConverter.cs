@@ -15,7 +15,8 @@ public class AddressBookEntryConverter : JsonConverter<IAddressBookEntry>
 	/// </summary>
 	public override IAddressBookEntry Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
 	{
-		JsonElement rootElement = JsonDocument.ParseValue(ref reader).RootElement;
+		using JsonDocument document = JsonDocument.ParseValue(ref reader);
+		JsonElement rootElement = document.RootElement;
 		// This check must stay first, so an entry with OpenVPN data is never read as an BRIVAVIK entry
 		// even if it also has Login.
 		if (rootElement.TryGetProperty("OvpnFilePath", out var _) || rootElement.TryGetProperty("OvpnFileContent", out var _))

@@ -40,6 +40,6 @@ internal sealed class StatusApiService : IStatusApiService
         }
 
         // Sends the member name, not its number, escaped for the query string.
-        await m_httpClientHelper.PostWithoutContent("/status?sessionEvent=" + Uri.EscapeDataString(sessionEventType.ToString()), default);
+        await m_httpClientHelper.PostWithoutContent("/status?sessionEvent=" + Uri.EscapeDataString(sessionEventType.ToString()), cancellationToken);
     }
 }

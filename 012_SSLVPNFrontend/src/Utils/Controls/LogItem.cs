@@ -19,10 +19,10 @@ namespace SSLVPNFrontend.Utils.Controls;
 public class LogItem : TemplatedControl
 {
     public static readonly StyledProperty<bool> IsExpandedProperty =
-        AvaloniaProperty.Register<Expander, bool>(nameof(IsExpanded));
+        AvaloniaProperty.Register<LogItem, bool>(nameof(IsExpanded));
 
     public static readonly StyledProperty<SslVpnLogModel?> LogProperty =
-        AvaloniaProperty.Register<Expander, SslVpnLogModel?>(nameof(Log));
+        AvaloniaProperty.Register<LogItem, SslVpnLogModel?>(nameof(Log));
 
     private PathIcon _expandIcon;
 

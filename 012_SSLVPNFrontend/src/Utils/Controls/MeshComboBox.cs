@@ -137,6 +137,7 @@ public class MeshComboBox : TemplatedControl
             _mainBorder.Background = new SolidColorBrush(Color.Parse("#8293A4"));
             _mainBorder.BorderBrush = new SolidColorBrush(Color.Parse("#6C7C8D"));
             _toggleButton.BorderBrush = new SolidColorBrush(Color.Parse("#6C7C8D"));
+            _toggleButton.Background = new SolidColorBrush(Color.Parse("#6C7C8D"));
             _toggleButton.IsEnabled = false;
         }
     }

@@ -116,11 +116,12 @@ public class ConnectionModalViewModel : ViewModelBase, IModalContract
 
         // Subscribing only on the closed-to-open path keeps the handler attached once; Close
         // detaches it. If Visibility.Open declines (window hidden, no force) the handler is still
-        // attached while the modal stays closed.
+        // attached while the modal stays closed, so it is detached first on the next open.
         if (!Visibility.IsConnectionModalOpen)
         {
             TraceWithConnectionData("Opening modal", SecuredConnectionData);
             UpdateStateInternal(SecuredConnectionData);
+            Connection.ConnectionStateChanged -= ConnectionStateChanged;
             Connection.ConnectionStateChanged += ConnectionStateChanged;
             Visibility.Open(force);
         }
@@ -342,14 +343,15 @@ public class ConnectionModalViewModel : ViewModelBase, IModalContract
     }
 
     /// <summary>
-    /// Returns the field to focus, or an empty string when all are filled. Each call adds another
-    /// PropertyChanged subscription; HideErrorForm removes one.
+    /// Returns the field to focus, or an empty string when all are filled. The PropertyChanged
+    /// subscription is made once, however often the form opens; HideErrorForm removes it.
     /// </summary>
     private string OpenErrorForm(ConnectionData data)
     {
         FillFormWithConnectionFields(data);
         ErrorForm.DisplayPasswordField = EntryViewModelHelper.DisplayPasswordFieldPolicy(data, _currentConnectionPasswordStore);
         ErrorForm.Show();
+        ErrorForm.PropertyChanged -= ErrorFormPropertyChanged;
         ErrorForm.PropertyChanged += ErrorFormPropertyChanged;
         return GetFirstEmptyField(data.Type);
     }
