@@ -48,8 +48,7 @@ namespace SharedWebTransport
             {
                 // The response is still undisposed here, so the body can be read before the using
                 // scope ends.
-                var model = await ReadModelFromResponseStream<TOut>(response, cancellationToken).ConfigureAwait(false);
-                return model;
+                return await ReadModelFromResponseStream<TOut>(response, cancellationToken).ConfigureAwait(false);
             }
             throw new HttpClientException($"Response does not indicate success error code: {response.StatusCode}");
         }
@@ -60,8 +59,7 @@ namespace SharedWebTransport
             using var response = await _client.PutAsync(url, content: null, cancellationToken ?? CancellationToken.None).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var model = await ReadModelFromResponseStream<TOut>(response, cancellationToken).ConfigureAwait(false);
-                return model;
+                return await ReadModelFromResponseStream<TOut>(response, cancellationToken).ConfigureAwait(false);
             }
             throw new HttpClientException($"Response does not indicate success error code: {response.StatusCode}");
         }
@@ -74,8 +72,7 @@ namespace SharedWebTransport
             using var response = await _client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken ?? CancellationToken.None).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
-                var model = await ReadModelFromResponseStream<T>(response, cancellationToken).ConfigureAwait(false);
-                return model;
+                return await ReadModelFromResponseStream<T>(response, cancellationToken).ConfigureAwait(false);
             }
             throw new HttpClientException($"Response does not indicate success error code: {response.StatusCode}");
         }
