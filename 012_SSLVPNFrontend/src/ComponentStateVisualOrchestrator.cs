@@ -87,7 +87,7 @@ internal class ComponentStateVisualOrchestrator : DisposableBase
         if (isAvailable)
         {
             _logger.LogDebugDump(" --> Service is up, notifying agent shell");
-            NotifyState(EModuleState.Started);
+            NotifyState(EModuleState.Idle);
         }
         else
         {
@@ -114,9 +114,9 @@ internal class ComponentStateVisualOrchestrator : DisposableBase
         // falls back to Started.
         var state = connectionData.Status switch
         {
-            Models.ConnectionStatus.Disconnecting or Models.ConnectionStatus.Connecting => EModuleState.Starting,
-            Models.ConnectionStatus.Connected => EModuleState.Running,
-            _ => EModuleState.Started,
+            Models.ConnectionStatus.Disconnecting or Models.ConnectionStatus.Connecting => EModuleState.Processing,
+            Models.ConnectionStatus.Connected => EModuleState.UpAndRunning,
+            _ => EModuleState.Idle,
         };
         NotifyState(state);
         // Sent after the mapped state so that, with the service down, Error is the last state the

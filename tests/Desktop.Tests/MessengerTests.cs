@@ -26,7 +26,7 @@ public class MessengerTests
         Assert.True(messenger.Subscribe<RequestShowMainWindowMessage>(_ => Interlocked.Increment(ref shown)));
         Assert.Throws<InvalidOperationException>(() => messenger.Subscribe<ModuleStateMessage>(OnState));
 
-        messenger.Publish(new ModuleStateMessage { ModuleKey = ModulesKeys.VpnSsl, ModuleState = EModuleState.Running });
+        messenger.Publish(new ModuleStateMessage { ModuleKey = ModulesKeys.VpnSsl, ModuleState = EModuleState.UpAndRunning });
         Assert.True(await received.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.Equal([EModuleState.UpAndRunning], states);
 

@@ -63,7 +63,7 @@ public class ShellTests
         Assert.Equal(["ssl-vpn", "-", "Open", "Exit"],
             icon.Menu!.Items.Select(i => (i as NativeMenuItem)?.Header ?? "-"));
 
-        await tray.UpdateSystrayGlobalState("ssl-vpn", EModuleState.Running);
+        await tray.UpdateSystrayGlobalState("ssl-vpn", EModuleState.UpAndRunning);
         await tray.UpdateSystrayGlobalState("other", EModuleState.Error);
         Assert.EndsWith("(Error)", icon.ToolTipText);
         await tray.UpdateSystrayGlobalState("other", EModuleState.Idle);

@@ -446,12 +446,12 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
         await Until(() => popups.Content?.GetType().Name == "ConnectionModal");
         await Until(() => (bool)Card(module, "gateway").IsCurrentEntryConnected && popups.Content is null, 60);
         Assert.Equal(SSLVPNCommon.Models.Vpn.OpenvpnState.Connected, await TunnelState());
-        Assert.Equal(ModuleApi.EModuleState.Running, states[^1]);
+        Assert.Equal(ModuleApi.EModuleState.UpAndRunning, states[^1]);
         await Until(() => File.ReadAllLines(gateways.ScriptLog)[^1].StartsWith("connected alice"));
 
         Run(Card(module, "gateway").DisconnectCommand);
         await Until(() => (string)Card(module, "gateway").ActionLabel == "Connect" && File.ReadAllLines(gateways.ScriptLog)[^1].StartsWith("disconnected alice"), 30);
-        Assert.Equal(ModuleApi.EModuleState.Started, states[^1]);
+        Assert.Equal(ModuleApi.EModuleState.Idle, states[^1]);
         ShellTestApp.Shell.GetRequiredService<ModuleApi.Messaging.IMessageSubscriber>().Unsubscribe(record);
         mainWindow.Dispose();
         await Unload(loader, module);

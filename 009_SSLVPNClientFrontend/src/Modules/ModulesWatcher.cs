@@ -44,7 +44,7 @@ namespace SSLVPNClientFrontend.Modules
 					_ = _systemTrayService.AddModuleToTrayIcon(mod);
 				}
 				// "shell" is the key under which the shell's own state is reported to the tray.
-				_ = _systemTrayService.UpdateSystrayGlobalState("shell", EModuleState.Disconnected);
+				_ = _systemTrayService.UpdateSystrayGlobalState("shell", EModuleState.Idle);
 				_ = _messageSubscriber.Subscribe<ModuleStateMessage>(OnModuleStateChanged);
 				_ = _messageSubscriber.Subscribe<RequestShowMainWindowMessage>(OnModuleRequestOpeningMainWindow);
 				_ = _messageSubscriber.Subscribe<ModuleContentChangedMessage>(OnModuleContentChanged);

@@ -10,10 +10,4 @@ public enum EModuleState
     Processing,
     Warning,
     Error,
-
-    // The names the shell and the modules give the same states.
-    Disconnected = Idle,
-    Started = Idle,
-    Starting = Processing,
-    Running = UpAndRunning,
 }

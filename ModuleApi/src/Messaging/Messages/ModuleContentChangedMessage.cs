@@ -1,6 +1,6 @@
 namespace ModuleApi.Messaging.Messages
 {
-    /// <param name="ModuleKey"><see cref="IOvmModule.Key"/></param>
+    /// <param name="ModuleKey"><see cref="IModuleApi.ModuleKey"/></param>
     public record ModuleContentChangedMessage : Message
     {
         /// <summary>

@@ -14,7 +14,7 @@ namespace ModuleApi
         
         /// <summary>
         /// A way for modules to execute synchronization tasks on the main app's core.
-        /// By default, the main app runn'a MUM without the Talnerel module, thus the stuff Talnerel requires to do
+        /// By default, the main app runs MUM without the Talnerel module, thus the stuff Talnerel requires to do
         /// might need to be synchronized by other modules at specific points in time.
         /// </summary>
         IModuleSynchronizationService SyncService { get; }
