@@ -1,4 +1,3 @@
-using Serilog.Debugging;
 using System.Text;
 
 namespace SharedLogging.Formatters;
@@ -18,9 +17,9 @@ internal static class ExceptionFormatter
 
             // An AggregateException with two or more inner exceptions has the others written out
             // as well. The first of them is also its InnerException, which the loop writes next.
-            if (currentException is AggregateException { InnerExceptions.Count: >= 2 } aggregateInnerException)
+            if (currentException is AggregateException { InnerExceptions.Count: >= 2 } aggregateException)
             {
-                foreach (var subException in aggregateInnerException.InnerExceptions.Skip(1))
+                foreach (var subException in aggregateException.InnerExceptions.Skip(1))
                 {
                     messageBuilder.Append(FormatSingleException(subException));
                 }
@@ -38,9 +37,8 @@ internal static class ExceptionFormatter
     {
         var resultBuilder = new StringBuilder(message.Length);
         var spaces = new string(' ', indentSize);
-        // True means nothing has been written yet; it becomes false once the first line is
-        // written.
-        var firstLineWritten = true;
+        // Becomes false once the first line is written.
+        var isFirstLine = true;
 
         using (var reader = new StringReader(message))
         {
@@ -48,14 +46,14 @@ internal static class ExceptionFormatter
             {
                 if (line.Length > 0)
                 {
-                    if (!firstLineWritten)
+                    if (!isFirstLine)
                         resultBuilder.AppendLine();
                     
-                    if (!firstLineWritten || indentFirstLine)
+                    if (!isFirstLine || indentFirstLine)
                         resultBuilder.Append(spaces);
                     
                     resultBuilder.Append(line);
-                    firstLineWritten = false;
+                    isFirstLine = false;
                 }
             }
         }

@@ -9,11 +9,11 @@ namespace SharedLogging;
 /// Serilog file hook that sets ownership permissions whenever a log file is opened, including files
 /// created by a roll.
 /// </summary>
-class FileLifecycleHooksExtensions : FileLifecycleHooks
+class PermissionsFileLifecycleHooks : FileLifecycleHooks
 {
     private bool _adminOnly;
 
-    public FileLifecycleHooksExtensions(bool adminOnly)
+    public PermissionsFileLifecycleHooks(bool adminOnly)
     {
         _adminOnly = adminOnly;
     }

@@ -62,7 +62,7 @@ public class LoggerConfigurationHelper
             rollingInterval: RollingInterval.Day,
             rollOnFileSizeLimit: true,
             retainedFileCountLimit: 31,
-            hooks: new FileLifecycleHooksExtensions(adminOnly),
+            hooks: new PermissionsFileLifecycleHooks(adminOnly),
             flushToDiskInterval: TimeSpan.FromMilliseconds(1000));
 
         return loggerConfiguration;

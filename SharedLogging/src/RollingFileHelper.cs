@@ -74,7 +74,7 @@ public static class RollingFileHelper
             .OrderByDescending(rf => rf.Period)
             .ThenByDescending(rf => rf.SeqNumber)
             .Where(rf => !rf.Filename.Equals(currentFilename, StringComparison.OrdinalIgnoreCase))
-            .Skip(31 - 2);
+            .Skip(Targets.RollingFileTarget.DefaultRollingLogFileMaxDayRetention - 1);
 
         foreach (var file in filesToTidy)
         {
@@ -141,7 +141,7 @@ public static class RollingFileHelper
         {
             File.Delete(filename);
         }
-        catch (Exception exception) // NOSONAR
+        catch (Exception) // NOSONAR
         {
             // Nothing to do
         }

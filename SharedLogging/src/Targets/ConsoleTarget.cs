@@ -34,16 +34,15 @@ public sealed class ConsoleTarget : ITarget
         // cannot take each other's color.
         lock (_writerLock)
         {
-            // Holds the color to apply, not the previous one. Null means no color is set and no
-            // reset is done.
-            var oldColor = ComputeForegroundColor(eventLog);
+            // Null means no color is set and no reset is done.
+            var textColor = ComputeForegroundColor(eventLog);
 
-            if (oldColor is not null)
-                Console.ForegroundColor = oldColor.Value;
+            if (textColor is not null)
+                Console.ForegroundColor = textColor.Value;
 
             Console.Write(_formatter.FormatMessage(eventLog));
 
-            if (oldColor is not null)
+            if (textColor is not null)
                 Console.ResetColor();
         }
     }

@@ -1,7 +1,4 @@
 namespace SharedLogging.Formatters;
-using Serilog;
-
-using SharedLogging;
 
 internal static class LogSeverityConverter
 {
@@ -15,7 +12,7 @@ internal static class LogSeverityConverter
         SharedLogging.Abstractions.ELogSeverity.Warn => Serilog.Events.LogEventLevel.Warning,
         SharedLogging.Abstractions.ELogSeverity.Error => Serilog.Events.LogEventLevel.Error,
         SharedLogging.Abstractions.ELogSeverity.Fatal => Serilog.Events.LogEventLevel.Fatal,
-        _ => throw new System.NotImplementedException("Unexpected value for EApplicationLogSeverity"),
+        _ => throw new System.NotImplementedException("Unexpected value for ELogSeverity"),
     };
 
 }

@@ -16,7 +16,7 @@ public static class LogSeverityConverter
             ELogSeverity.Info => LogEventLevel.Information,
             ELogSeverity.Warn => LogEventLevel.Warning,
             ELogSeverity.Error => LogEventLevel.Error,
-            _ => throw new NotImplementedException("Unexpected value for EApplicationLogSeverity")
+            _ => throw new NotImplementedException("Unexpected value for ELogSeverity")
         };
     }
 }
