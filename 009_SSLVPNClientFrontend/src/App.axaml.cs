@@ -108,12 +108,12 @@ internal class App : Application
     {
         if (e.ExceptionObject is Exception ex)
         {
-            _logger.Log(ELogSeverity.Critical, ex, "An unhandled error occurred");
+            _logger.Log(ELogSeverity.Fatal, ex, "An unhandled error occurred");
         }
         else
         {
             _logger.LogFormat(
-                ELogSeverity.Critical,
+                ELogSeverity.Fatal,
                 "An unhandled error occurred",
                 "ExceptionObject", e.ExceptionObject?.ToString() ?? "null");
         }
@@ -126,7 +126,7 @@ internal class App : Application
         }
         catch (Exception exitEx)
         {
-            _logger.Log(ELogSeverity.Critical, exitEx, "Fatal error during modules unload after unhandled exception.");
+            _logger.Log(ELogSeverity.Fatal, exitEx, "Fatal error during modules unload after unhandled exception.");
         }
     }
     /// <summary>
@@ -156,7 +156,7 @@ internal class App : Application
         if (!uriHandled)
         {
             _logger.LogDump(
-                ELogSeverity.Warning,
+                ELogSeverity.Warn,
                 "Uri was not handled by any module.",
                 "Uri", customUri);
         }

@@ -82,7 +82,7 @@ internal static class Program {
 			Environment.ExitCode = 1;
 		}
 
-		log.LogDump(ELogSeverity.Information, "Exiting GUI.");
+		log.LogDump(ELogSeverity.Info, "Exiting GUI.");
 	}
 
 	private static void LoadDynamicAssemblyFromDirectory(DirectoryInfo directory) {

@@ -14,10 +14,10 @@ public class LoggingTests
         {
             var log = logManager.GetLogger("Core");
             log.Info("service started");
-            log.Log(ELogSeverity.Warning, "certificate untrusted");
+            log.Log(ELogSeverity.Warn, "certificate untrusted");
             log.Error(new InvalidOperationException("boom"), "connection failed");
-            log.Log(ELogSeverity.Critical, "openvpn missing");
-            log.Log(ELogSeverity.DEBUG, "details");
+            log.Log(ELogSeverity.Fatal, "openvpn missing");
+            log.Log(ELogSeverity.Debug, "details");
         }
 
         var text = File.ReadAllText(Assert.Single(dir.GetFiles("client-*.txt")).FullName);

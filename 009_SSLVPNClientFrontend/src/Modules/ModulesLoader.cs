@@ -154,7 +154,7 @@ namespace SSLVPNClientFrontend.Modules
 			{
 				var moduleInstance = ctor.Invoke([ctorContext]) as IModuleApi 
 					?? throw new InvalidOperationException($"Failed to cast instance of {candidate.FullName} to {nameof(IModuleApi)}");
-				_logger.LogDump(ELogSeverity.Information, "Module instance created.", "ModuleName", moduleInstance.Name);
+				_logger.LogDump(ELogSeverity.Info, "Module instance created.", "ModuleName", moduleInstance.Name);
 				return moduleInstance;
 			}
 			catch (Exception e)

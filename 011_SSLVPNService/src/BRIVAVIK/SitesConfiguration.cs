@@ -150,7 +150,7 @@ public class SitesConfiguration : ISitesConfiguration
     {
         if (string.IsNullOrWhiteSpace(site) || string.IsNullOrWhiteSpace(confFilePath))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Cannot process empty strings.", "site", site, "confFilePath",
+            _logger.LogDump(ELogSeverity.Warn, "Cannot process empty strings.", "site", site, "confFilePath",
                 confFilePath);
             return null;
         }
@@ -158,7 +158,7 @@ public class SitesConfiguration : ISitesConfiguration
         // Check if site is safe and no path operation
         if (!FilesLocation.IsSafeFileName(site))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Invalid characters in site name.", "Site", site);
+            _logger.LogDump(ELogSeverity.Warn, "Invalid characters in site name.", "Site", site);
             return null;
         }
 
@@ -168,7 +168,7 @@ public class SitesConfiguration : ISitesConfiguration
         // or the part after the last backslash, so "DOMAIN\alice" also tries "alice".
         if (!FileIsSafe(user, confFilePath) && !FileIsSafe(sanitizedUser, confFilePath))
         {
-            _logger.LogDump(ELogSeverity.Warning, "OpenVPN config file is not considered safe.",
+            _logger.LogDump(ELogSeverity.Warn, "OpenVPN config file is not considered safe.",
                 "ConfFilePath", confFilePath);
             return null;
         }
@@ -184,7 +184,7 @@ public class SitesConfiguration : ISitesConfiguration
         // Check if file name is safe and no path operation
         if (!FilesLocation.IsSafeFileName(siteOpenvpnConfigFileName))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Invalid file name.", "FileName", siteOpenvpnConfigFileName);
+            _logger.LogDump(ELogSeverity.Warn, "Invalid file name.", "FileName", siteOpenvpnConfigFileName);
             Directory.Delete(siteDirPath, true);
             return null;
         }
@@ -201,7 +201,7 @@ public class SitesConfiguration : ISitesConfiguration
         }
         catch (Exception ex)
         {
-            _logger.LogDump(ELogSeverity.Warning, ex, "Cannot copy OpenVPN config file.",
+            _logger.LogDump(ELogSeverity.Warn, ex, "Cannot copy OpenVPN config file.",
                 "ConfFilePath", confFilePath,
                 "Site", site);
 
@@ -222,19 +222,19 @@ public class SitesConfiguration : ISitesConfiguration
         if (string.IsNullOrWhiteSpace(fileName) ||
             string.IsNullOrWhiteSpace(compressedContent))
         {
-            _logger.Log(ELogSeverity.Warning, "Cannot process empty strings for filename or compressedContent");
+            _logger.Log(ELogSeverity.Warn, "Cannot process empty strings for filename or compressedContent");
             return null;
         }
 
         if (!FilesLocation.IsSafeFileName(site))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Invalid characters in site name.", "Site", site);
+            _logger.LogDump(ELogSeverity.Warn, "Invalid characters in site name.", "Site", site);
             return null;
         }
 
         if (!FilesLocation.IsSafeFileName(fileName))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Invalid file name.", "FileName", fileName);
+            _logger.LogDump(ELogSeverity.Warn, "Invalid file name.", "FileName", fileName);
             return null;
         }
 
@@ -261,7 +261,7 @@ public class SitesConfiguration : ISitesConfiguration
         }
         catch (Exception ex)
         {
-            _logger.LogDump(ELogSeverity.Warning, ex, "Failed to uncompress content to file.",
+            _logger.LogDump(ELogSeverity.Warn, ex, "Failed to uncompress content to file.",
                 "File", siteOpenvpnConfigFile);
             Directory.Delete(siteDirPath, true);
             return null;
@@ -292,14 +292,14 @@ public class SitesConfiguration : ISitesConfiguration
         }
         catch (Exception ex)
         {
-            _logger.LogDump(ELogSeverity.Warning, ex, "Invalid path provided.");
+            _logger.LogDump(ELogSeverity.Warn, ex, "Invalid path provided.");
             return false; // Invalid path, unsafe.
         }
         
         // Check the absolute path of the file is under the user temp directory
         if (!fullFilePath.StartsWith(userTempDirPath))
         {
-            _logger.LogDump(ELogSeverity.Warning, "File is not in the user temp directory.",
+            _logger.LogDump(ELogSeverity.Warn, "File is not in the user temp directory.",
                 "File", filePath,
                 "UserTempDir", userTempDirPath);
 
@@ -309,7 +309,7 @@ public class SitesConfiguration : ISitesConfiguration
         // Check the file exists
         if (!File.Exists(fullFilePath))
         {
-            _logger.LogDump(ELogSeverity.Warning, "File does not exist",
+            _logger.LogDump(ELogSeverity.Warn, "File does not exist",
                 "File", filePath);
             return false;
         }
@@ -319,7 +319,7 @@ public class SitesConfiguration : ISitesConfiguration
         // 1048576 bytes = 1024 * 1024, i.e. 1 MiB.
         if (fileInfo.Length > 1048576L)
         {
-            _logger.LogDump(ELogSeverity.Warning, "OpenVPN config file is too large.",
+            _logger.LogDump(ELogSeverity.Warn, "OpenVPN config file is too large.",
                 "ConfFilePath", filePath,
                 "Length", fileInfo.Length);
 
@@ -369,7 +369,7 @@ public class SitesConfiguration : ISitesConfiguration
             }
             catch (Exception ex)
             {
-                _logger.LogDump(ELogSeverity.Information, ex, "Config file cannot be written.", "ConfigFile", filePath);
+                _logger.LogDump(ELogSeverity.Info, ex, "Config file cannot be written.", "ConfigFile", filePath);
             }
         });
 
@@ -437,7 +437,7 @@ public class SitesConfiguration : ISitesConfiguration
         }
         catch (Exception ex)
         {
-            _logger.LogDump(ELogSeverity.Warning, ex, "Fail to extract config files from http zip.", "Site", site);
+            _logger.LogDump(ELogSeverity.Warn, ex, "Fail to extract config files from http zip.", "Site", site);
             return false;
         }
 

@@ -72,7 +72,7 @@ public class SettingsApi : ControllerBase
             default:
                 // A rejected level is logged as a warning before returning, so refused attempts
                 // leave a trace.
-                _logger.LogDump(ELogSeverity.Warning, "Not acceptable log level.", "Level", level);
+                _logger.LogDump(ELogSeverity.Warn, "Not acceptable log level.", "Level", level);
                 return BadRequest();
         }
 

@@ -242,7 +242,7 @@ public class Connection
     private async Task LogConnectionLostAsync()
     {
         _businessLogger.LogError("Loss of the connection with {@SslVpnLogModel}", BusinessLog(_translations.ConnectionLost, SslVpnLogType.Error));
-        _logger.LogDump(ELogSeverity.Warning, "Connection lost.");
+        _logger.LogDump(ELogSeverity.Warn, "Connection lost.");
     }
 
     private async Task LogDisconnectedFromCLI()
@@ -476,7 +476,7 @@ public class Connection
         }
         catch (OperationCanceledException timeoutEx) when (timeoutEx.CancellationToken == cancelSource.Token)
         {
-            _logger.LogDump(ELogSeverity.Warning, "Could not retrieve the status in the allotted time.",
+            _logger.LogDump(ELogSeverity.Warn, "Could not retrieve the status in the allotted time.",
                 "Max time", retrieveStatusTimeout);
             // A single timeout is only logged. The service is declared down on the third one in a
             // row.
@@ -560,7 +560,7 @@ public class Connection
         {
             // On any failure the progress indicator falls back to the START state.
             ConnectingStatus = OpenvpnState.Connecting;
-            _logger.LogDump(ELogSeverity.Warning, e, "Getting status was canceled.");
+            _logger.LogDump(ELogSeverity.Warn, e, "Getting status was canceled.");
         }
         catch (Exception e)
         {

@@ -64,7 +64,7 @@ internal sealed class BackendStatusHandler : IDisposable
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
                 {
-                    _logger.LogFormat(ELogSeverity.Warning, e, "An error occurred when getting backend status.");
+                    _logger.LogFormat(ELogSeverity.Warn, e, "An error occurred when getting backend status.");
                 }
 
                 if (currentStatus is not null)
@@ -111,7 +111,7 @@ internal sealed class BackendStatusHandler : IDisposable
         }
         catch (Exception e)
         {
-            _logger.LogFormat(ELogSeverity.Warning, e, "An error occurred when fetching address book.");
+            _logger.LogFormat(ELogSeverity.Warn, e, "An error occurred when fetching address book.");
         }
     }
 

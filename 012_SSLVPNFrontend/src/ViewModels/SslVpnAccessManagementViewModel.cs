@@ -465,7 +465,7 @@ public partial class SslVpnAccessManagementViewModel : ViewModelBase, IShortcutC
             }
             else
             {
-                _logger.LogDump(ELogSeverity.Warning,
+                _logger.LogDump(ELogSeverity.Warn,
                     "Models referential does not contain entry view model id",
                     "Missing entry id", entryViewModel.Id);
             }

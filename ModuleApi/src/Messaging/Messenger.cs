@@ -73,7 +73,7 @@ public class Messenger : IMessageSubscriber, IMessagePublisher
         // A missing subscription only logs a warning and never throws, unlike a duplicate
         // Subscribe.
         if (!wasRemoved)
-            _logger.Log(ELogSeverity.Warning,
+            _logger.Log(ELogSeverity.Warn,
                 "Did not remove any subscription, no subscriptions exist for that message type and action.");
 
         return wasRemoved;

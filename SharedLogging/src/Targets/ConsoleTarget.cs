@@ -55,7 +55,7 @@ public sealed class ConsoleTarget : ITarget
         return ShowSeverityColors
             ? evt.Severity switch
             {
-                ELogSeverity.Warning => ConsoleColor.Yellow,
+                ELogSeverity.Warn => ConsoleColor.Yellow,
                 ELogSeverity.Error => ConsoleColor.Red,
                 ELogSeverity.Debug => ConsoleColor.DarkGray,
                 _ => default(ConsoleColor?)

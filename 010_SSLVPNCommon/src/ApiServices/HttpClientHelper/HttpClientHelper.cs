@@ -103,19 +103,19 @@ namespace SSLVPNCommon.ApiServices.HttpClientHelper
             }
             catch (OperationCanceledException e) when (e.CancellationToken == token)
             {
-                _logger.LogFormat(ELogSeverity.DEBUG, e, "Http request cancelled by custom cancellation token (manual or timeout)", 
+                _logger.LogFormat(ELogSeverity.Debug, e, "Http request cancelled by custom cancellation token (manual or timeout)", 
                     "Method", method, "Route", subUrl);
                 throw;
             }
             catch (OperationCanceledException e)
             {
-                _logger.LogFormat(ELogSeverity.DEBUG, e, "Http request cancelled", 
+                _logger.LogFormat(ELogSeverity.Debug, e, "Http request cancelled", 
                     "Method", method, "Route", subUrl);
                 throw;
             }
             catch(HttpRequestException e) when (e.InnerException is SocketException se)
             {
-                _logger.LogFormat(ELogSeverity.DEBUG, e, "Http request failed", 
+                _logger.LogFormat(ELogSeverity.Debug, e, "Http request failed", 
                     "Method", method, "Route", subUrl);
                 // Socket failures, such as the service not listening, are rethrown as the bare
                 // socket exception so callers can tell the service is unreachable.
@@ -123,7 +123,7 @@ namespace SSLVPNCommon.ApiServices.HttpClientHelper
             }
             catch (Exception e)
             {
-                _logger.LogFormat(ELogSeverity.DEBUG, e, "Http request failed",
+                _logger.LogFormat(ELogSeverity.Debug, e, "Http request failed",
                     "Method", method, "Route", subUrl);
                 return new HttpResponseMessage(System.Net.HttpStatusCode.InternalServerError);
             }

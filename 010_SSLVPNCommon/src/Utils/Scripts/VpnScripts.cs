@@ -62,7 +62,7 @@ public static class VpnScripts
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
-        logger.LogDump(process.ExitCode == 0 ? ELogSeverity.Info : ELogSeverity.Warning, "Script executed.",
+        logger.LogDump(process.ExitCode == 0 ? ELogSeverity.Info : ELogSeverity.Warn, "Script executed.",
             "Path", scriptPath, "ExitCode", process.ExitCode, "Output", await output, "Errors", await errors);
     }
 }

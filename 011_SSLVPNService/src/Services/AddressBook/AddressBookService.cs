@@ -283,7 +283,7 @@ namespace SSLVPNService.Services.AddressBook
             bool isParentOfSitesDir = modulesDirPath == _userSitesDirPath;
             if (!isParentOfSitesDir)
             {
-                _logger.LogDump(ELogSeverity.Warning, $"Could not find the site to delete.", new { Entry = openVpnEntry });
+                _logger.LogDump(ELogSeverity.Warn, $"Could not find the site to delete.", new { Entry = openVpnEntry });
                 return;
             }
             _sitesConfiguration.RemoveSite(_username, openVpnDirPath);
@@ -322,7 +322,7 @@ namespace SSLVPNService.Services.AddressBook
                     }
                     else
                     {
-                        _logger.LogDump(ELogSeverity.Warning, $"Could not find the site to delete for config file.", new { ConfigFilePath = openVpnEntry.OvpnFilePath });
+                        _logger.LogDump(ELogSeverity.Warn, $"Could not find the site to delete for config file.", new { ConfigFilePath = openVpnEntry.OvpnFilePath });
                     }
                     break;
 
@@ -537,7 +537,7 @@ namespace SSLVPNService.Services.AddressBook
                 }
                 else
                 {
-                    _logger.LogDump(ELogSeverity.Warning, "Cannot export entry, no OpenVPN config found.", new { Entry = openVpnEntry });
+                    _logger.LogDump(ELogSeverity.Warn, "Cannot export entry, no OpenVPN config found.", new { Entry = openVpnEntry });
                 }
             }
 

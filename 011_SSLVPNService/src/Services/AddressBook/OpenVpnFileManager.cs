@@ -42,7 +42,7 @@ namespace SSLVPNService.Services.AddressBook
 			}
 			catch (Exception exception)
 			{
-				_logger.LogDump(ELogSeverity.Critical, exception, "Cannot retrieve and compress content from file.", "File", path);
+				_logger.LogDump(ELogSeverity.Fatal, exception, "Cannot retrieve and compress content from file.", "File", path);
 			}
 
 			return content;
@@ -56,7 +56,7 @@ namespace SSLVPNService.Services.AddressBook
 		{
 			if (string.IsNullOrWhiteSpace(ovpnCompressFileContent))
 			{
-				_logger.LogDump(ELogSeverity.Critical, "Cannot uncompress content, no content.", "Entry", entryName);
+				_logger.LogDump(ELogSeverity.Fatal, "Cannot uncompress content, no content.", "Entry", entryName);
 				return null;
 			}
 
@@ -67,7 +67,7 @@ namespace SSLVPNService.Services.AddressBook
 			string text2 = await _sitesConfiguration.AddSiteAsync(username, entryName, text, ovpnCompressFileContent);
 			if (text2 == null)
 			{
-				_logger.LogDump(ELogSeverity.Critical, "Failed to uncompress config file to site directory", "Entry", entryName);
+				_logger.LogDump(ELogSeverity.Fatal, "Failed to uncompress config file to site directory", "Entry", entryName);
 				throw new ArgumentNullException("finalSitePath", "Open vpn file site cannot be created");
 			}
 

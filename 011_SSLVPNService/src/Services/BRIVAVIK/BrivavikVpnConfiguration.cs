@@ -98,7 +98,7 @@ internal sealed class BrivavikVpnConfiguration : IBrivavikVpnConfiguration
         }
         catch (HttpRequestException e)
         {
-            _logger.LogDump(ELogSeverity.Warning, e, "The gateway cannot be reached.", "Address", siteInfo.Address);
+            _logger.LogDump(ELogSeverity.Warn, e, "The gateway cannot be reached.", "Address", siteInfo.Address);
             throw new InternalException(Error.BrivavikConnectionFailure, $"The gateway {siteInfo.Address} cannot be reached.");
         }
     }

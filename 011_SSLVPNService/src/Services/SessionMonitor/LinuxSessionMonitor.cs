@@ -52,7 +52,7 @@ public sealed class LinuxSessionMonitor : ISessionMonitor, IDisposable
         }
         catch (Exception ex)
         {
-            _logger.LogDump(ELogSeverity.Warning, ex, "The active session cannot be followed (no logind on the system bus).");
+            _logger.LogDump(ELogSeverity.Warn, ex, "The active session cannot be followed (no logind on the system bus).");
         }
     }
 

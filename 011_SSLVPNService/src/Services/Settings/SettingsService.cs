@@ -46,7 +46,7 @@ public class SettingsService : ISettingsService
 		// failed read, like an unreadable one.
 		if(!_fileSystem.File.Exists(settingsFilePath))
 		{
-			_logger.Log(ELogSeverity.Information, "Settings file does not exist or is empty, creating default settings.");
+			_logger.Log(ELogSeverity.Info, "Settings file does not exist or is empty, creating default settings.");
 			var defaultSettings = new SslVpnSettings();
 			// A write failure here throws instead of returning a failed Result.
 			await SaveSettingsAsync(defaultSettings);

@@ -387,7 +387,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
         catch (OperationCanceledException)
         {
             // Harmless. Listening was canceled.
-            _logger.LogDump(ELogSeverity.Information, "Listening canceled.");
+            _logger.LogDump(ELogSeverity.Info, "Listening canceled.");
         }
         catch (SocketException e)
         {
@@ -435,7 +435,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
         }
         else
         {
-            _logger.Log(ELogSeverity.Warning, "User/password needed for auth but no password specified, sending empty password.");
+            _logger.Log(ELogSeverity.Warn, "User/password needed for auth but no password specified, sending empty password.");
             await SendCommandAndWaitAsync("password \"Auth\" \"\"", null);
         }
 
@@ -560,7 +560,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
     /// </summary>
     private async Task HandleManagementPasswordPromptAsync()
     {
-        _logger.Log(ELogSeverity.Information, "Sending management password");
+        _logger.Log(ELogSeverity.Info, "Sending management password");
         await SendCommandAsync(_managementPassword, "********", async data =>
         {
             if (data == "password is correct")
@@ -691,7 +691,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
         }
         catch (ArgumentOutOfRangeException e)
         {
-            _logger.LogDump(ELogSeverity.Warning, e, "Could not parse OpenVPN fatal error message", ("Message", message));
+            _logger.LogDump(ELogSeverity.Warn, e, "Could not parse OpenVPN fatal error message", ("Message", message));
         }
 
         // Special case for missing TAP adapter
@@ -857,7 +857,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
     {
         if (string.IsNullOrWhiteSpace(command))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Trying to send an empty command", ("HasHandler", handler != null));
+            _logger.LogDump(ELogSeverity.Warn, "Trying to send an empty command", ("HasHandler", handler != null));
             return;
         }
 
@@ -897,7 +897,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
     {
         if (string.IsNullOrWhiteSpace(command))
         {
-            _logger.LogDump(ELogSeverity.Warning, "Trying to send an empty command", ("HasHandler", handler != null));
+            _logger.LogDump(ELogSeverity.Warn, "Trying to send an empty command", ("HasHandler", handler != null));
             return;
         }
 
@@ -942,7 +942,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
     /// </summary>
     private async Task DisconnectManagementInterface()
     {
-        _logger.Log(ELogSeverity.Information, "Disconnecting ManagementInterface.");
+        _logger.Log(ELogSeverity.Info, "Disconnecting ManagementInterface.");
 
         ManagementInterfaceState previousState = await SetInternalStateIf(
             ManagementInterfaceState.Closing,
@@ -951,7 +951,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
         // Ask openvpn to terminate
         if (previousState != ManagementInterfaceState.Closing && IsConnected() && _canSendCommand)
         {
-            _logger.Log(ELogSeverity.Information, "Sending disconnect signals.");
+            _logger.Log(ELogSeverity.Info, "Sending disconnect signals.");
             await SendCommandAsync(
                 command: "signal SIGTERM",
                 handler: async (_) =>
@@ -971,11 +971,11 @@ internal sealed class ManagementInterface : IAsyncDisposable
     {
         if (_process.HasExited)
         {
-            _logger.Log(ELogSeverity.Information, "OpenVPN process is already stopped.");
+            _logger.Log(ELogSeverity.Info, "OpenVPN process is already stopped.");
             return;
         }
 
-        _logger.Log(ELogSeverity.Information, "Terminating OpenVPN process.");
+        _logger.Log(ELogSeverity.Info, "Terminating OpenVPN process.");
 
         // In case the process is not terminating
         using (var sourceFirstAttempt = new CancellationTokenSource(OpenvpnSettings.OpenvpnShutdownTimeout))
@@ -991,14 +991,14 @@ internal sealed class ManagementInterface : IAsyncDisposable
 
             if (!_process.HasExited)
             {
-                _logger.Log(ELogSeverity.Information, "OpenVPN process did not exit by itself. Terminate it");
+                _logger.Log(ELogSeverity.Info, "OpenVPN process did not exit by itself. Terminate it");
                 try
                 {
                     _process.Kill();
                 }
                 catch (Exception ex)
                 {
-                    _logger.Log(ELogSeverity.Information, ex, "Exception occurred while terminating OpenVPN process");
+                    _logger.Log(ELogSeverity.Info, ex, "Exception occurred while terminating OpenVPN process");
                 }
 
                 using (var sourceSecondAttempt = new CancellationTokenSource(TimeSpan.FromSeconds(1)))
@@ -1015,14 +1015,14 @@ internal sealed class ManagementInterface : IAsyncDisposable
                 }
             }
 
-            _logger.Log(ELogSeverity.Information, "OpenVPN process is stopped.");
+            _logger.Log(ELogSeverity.Info, "OpenVPN process is stopped.");
         }
     }
 
     private async Task StopListeningThread()
     {
         // Terminate listening thread.
-        _logger.Log(ELogSeverity.Information, "Canceling listening thread.");
+        _logger.Log(ELogSeverity.Info, "Canceling listening thread.");
         _listeningTokenSource.Cancel();
         try
         {
@@ -1036,7 +1036,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
             _logger.Log(ELogSeverity.Error, ex, "Exception occurred while joining listening thread.");
         }
 
-        _logger.Log(ELogSeverity.Information, "Listening thread canceled.");
+        _logger.Log(ELogSeverity.Info, "Listening thread canceled.");
     }
 
     private void KillOpenVpnProcess()
@@ -1049,7 +1049,7 @@ internal sealed class ManagementInterface : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                _logger.Log(ELogSeverity.Information, ex, "Exception occurred while terminating OpenVPN process");
+                _logger.Log(ELogSeverity.Info, ex, "Exception occurred while terminating OpenVPN process");
             }
         }
     }
@@ -1076,16 +1076,16 @@ internal sealed class ManagementInterface : IAsyncDisposable
         }
         catch (Exception e)
         {
-            _logger.Log(ELogSeverity.Information, e, "An exception occurred.");
+            _logger.Log(ELogSeverity.Info, e, "An exception occurred.");
         }
         finally
         {
-            _logger.Log(ELogSeverity.Information, "Disposing socket.");
+            _logger.Log(ELogSeverity.Info, "Disposing socket.");
             _socket.Dispose();
         }
 
         // Release management files.
-        _logger.Log(ELogSeverity.Information, "Disposing process.");
+        _logger.Log(ELogSeverity.Info, "Disposing process.");
         _managementPasswordFile.Dispose();
         _tunnelUpDownHandler.Dispose();
 

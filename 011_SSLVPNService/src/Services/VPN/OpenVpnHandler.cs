@@ -502,7 +502,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		}
 		catch (OperationCanceledException operationCanceledException) when (operationCanceledException.CancellationToken == cancelToken)
 		{
-			_logger.Log(ELogSeverity.Warning, "OpenVpn Execution has been interrupted");
+			_logger.Log(ELogSeverity.Warn, "OpenVpn Execution has been interrupted");
 		}
 		catch (MeshTechnicalException vpnException)
 		{
@@ -625,7 +625,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		{
 			if (_lastException == null)
 			{
-				_logger.Log(ELogSeverity.Information, lastException, "Updating last exception");
+				_logger.Log(ELogSeverity.Info, lastException, "Updating last exception");
 				_lastException = lastException;
 			}
 		}
@@ -676,7 +676,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 
 	private async Task StopMainLoopAsync()
 	{
-		_logger.Log(ELogSeverity.Information, "Canceling main loop thread.");
+		_logger.Log(ELogSeverity.Info, "Canceling main loop thread.");
 		_processTokenSource.Cancel();
 
 		try
@@ -690,7 +690,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		{
 			_logger.Log(ELogSeverity.Error, exception , "Exception occurred while joining main loop thread.");
 		}
-		_logger.Log(ELogSeverity.Information, "Main loop thread canceled.");
+		_logger.Log(ELogSeverity.Info, "Main loop thread canceled.");
 	}
 
 	/// <summary>
@@ -736,14 +736,14 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		// DisposeAsync raises the matching ConnectionDown.
 		if (_tunnelMountedAtLeastOnce) return;
 
-		_logger.Log(ELogSeverity.Information, "First time the tunnel is mounted for this vpn connection");
+		_logger.Log(ELogSeverity.Info, "First time the tunnel is mounted for this vpn connection");
 		_connectionUpDownEvents.ConnectionUp(_sessionUser);
 		_tunnelMountedAtLeastOnce = true;
 	}
 
 	public async ValueTask DisposeAsync()
 	{
-		_logger.Log(ELogSeverity.Information, "Closing service, stopping VPN connection if any.");
+		_logger.Log(ELogSeverity.Info, "Closing service, stopping VPN connection if any.");
 		// The _disposedValue flag makes repeated disposal a no-op. The main loop is awaited before
 		// the token source and task are disposed, so that no callback from it is still using them.
 		if (!_disposedValue)
@@ -752,7 +752,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 			await StopMainLoopAsync();
 			if (_tunnelMountedAtLeastOnce)
 			{
-				_logger.Log(ELogSeverity.Information, "Last time the tunnel is mounted for this vpn connection");
+				_logger.Log(ELogSeverity.Info, "Last time the tunnel is mounted for this vpn connection");
 				_connectionUpDownEvents.ConnectionDown(_sessionUser);
 			}
 			_keyExpiration?.Dispose();

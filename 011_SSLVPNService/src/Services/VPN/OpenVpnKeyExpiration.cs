@@ -81,7 +81,7 @@ namespace SSLVPNService.Services.VPN
             {
                 // On any failure the timer is disarmed and the callback dropped, so no notice from
                 // an older schedule fires.
-                _logger.Log(ELogSeverity.Information, ex, "Cannot reset expiration key timer");
+                _logger.Log(ELogSeverity.Info, ex, "Cannot reset expiration key timer");
                 _callback = null;
                 _ = _keyExpirationTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             }
@@ -119,7 +119,7 @@ namespace SSLVPNService.Services.VPN
 
         private void Dispose(bool disposing)
         {
-            _logger.Log(ELogSeverity.Information, "Closing service, stopping VPN connection if any.");
+            _logger.Log(ELogSeverity.Info, "Closing service, stopping VPN connection if any.");
 
             if (!_disposedValue)
             {

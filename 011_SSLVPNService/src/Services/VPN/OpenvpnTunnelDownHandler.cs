@@ -87,7 +87,7 @@ namespace SSLVPNService.Services.VPN
 
         private void Dispose(bool disposing)
         {
-            _logger.Log(ELogSeverity.Information, "Closing handler, call tunnel down handler if any.");
+            _logger.Log(ELogSeverity.Info, "Closing handler, call tunnel down handler if any.");
 
             if (!_disposedValue)
             {

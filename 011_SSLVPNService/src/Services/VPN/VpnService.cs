@@ -100,11 +100,11 @@ internal sealed class VpnService : IVpnService, IDisposable
 		// Because a warning will be displayed, and user action will be needed).
 		if (mustReplaceVpnConnection)
 		{
-			_logger.Log(ELogSeverity.Information, "Closing any previous connection");
+			_logger.Log(ELogSeverity.Info, "Closing any previous connection");
 			// Resetting the returned status drops the previous tunnel's error, TOTP and expiry
 			// flags, so they are not reported for the new connection.
 			await ShutdownOpenVpnAsync(OpenvpnState.ExitingUserChanged, resettingReturnedStatus: true);
-			_logger.Log(ELogSeverity.Information, "previous connection has been closed");
+			_logger.Log(ELogSeverity.Info, "previous connection has been closed");
 
 			OpenvpnSettings.CleanConfiguration();
 
@@ -147,7 +147,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 			if (config.ConnectionType == ConnectionType.Brivavik
 				|| config.ConnectionType == ConnectionType.BrivavikSsoConnection)
 			{
-				_logger.Log(ELogSeverity.Information, "Checking BRIVAVIK input config");
+				_logger.Log(ELogSeverity.Info, "Checking BRIVAVIK input config");
 				getConfigFallbackClass = new VpnServiceGetConfigFromBrivavik(_logProvider, peerData.UserName, _brivavikService);
 				getOpenVpnCredentialsFallbackClass = new VpnServiceGetOpenVpnPasswordFromHostCheck(_logProvider,
 					_brivavikService,
@@ -203,7 +203,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 			}
 			catch (BadRequestException ex)
 			{
-				_logger.LogDump(ELogSeverity.Warning,
+				_logger.LogDump(ELogSeverity.Warn,
 					"Failed to enqueue credential",
 					"Error",
 					ex.Error,
@@ -460,7 +460,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 
 	public async Task<LanguageExt.Common.Result<LanguageExt.Unit>> CloseVpn()
 	{
-		_logger.Log(ELogSeverity.Information, "Shutting down OpenVPN connection");
+		_logger.Log(ELogSeverity.Info, "Shutting down OpenVPN connection");
 		// _currentPeerData is kept, so GetVpnOwner still returns the last user. With
 		// _configuration null, the next connect always rebuilds the tunnel.
 		await ShutdownOpenVpnAsync(OpenvpnState.ExitingUserChanged, true);
@@ -475,7 +475,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 	private async Task MonitorFirstVpnConnectionAsync(CancellationToken token)
 	{
 		// openvpn just launched, so these are default values
-		_logger.Log(ELogSeverity.Information, "Monitor first vpn connection.");
+		_logger.Log(ELogSeverity.Info, "Monitor first vpn connection.");
 		OpenvpnHandlerStatus previousStatus = new OpenvpnHandlerStatus(
 			OpenvpnState.NotConnected,
 			ManagementInterfaceState.Idle,
@@ -500,7 +500,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 
 			if (token.IsCancellationRequested)
 			{
-				_logger.Log(ELogSeverity.Information,
+				_logger.Log(ELogSeverity.Info,
 					"VPN tunnel stopped while waiting for connected status.");
 				await ShutdownOpenVpnAsync(OpenvpnState.NotConnected, true);
 				throw new RequestTimeoutException(Error.VpnTunnelCancelled,
@@ -541,7 +541,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				&& openvpnStatus.LastException?.Error is Error.CertificateTooNew or Error.EkuNotAllowed or Error.BrivavikMustCheckCertificate)
 			{
 				// An untrusted gateway certificate goes back to the user, who may accept it.
-				_logger.LogDump(ELogSeverity.Warning, openvpnStatus.LastException, "An error occurred with certificate");
+				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "An error occurred with certificate");
 				throw openvpnStatus.LastException;
 			}
 
@@ -552,14 +552,14 @@ internal sealed class VpnService : IVpnService, IDisposable
 				Error.AuthenticationError or Error.VpnHostCheckError or Error.VpnHostCheckSubstitutionParams
 				or Error.UserChanged or Error.CertificateTooNew or Error.EkuNotAllowed)
 			{
-				_logger.LogDump(ELogSeverity.Warning, openvpnStatus.LastException, "Failed to connect");
+				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "Failed to connect");
 				throw openvpnStatus.LastException;
 			}
 
 			// The gateway refused the login: the user has to give it again.
 			if (openvpnStatus.LastException?.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
 			{
-				_logger.LogDump(ELogSeverity.Warning, openvpnStatus.LastException, "The gateway refused the login");
+				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "The gateway refused the login");
 				throw openvpnStatus.LastException;
 			}
 
@@ -605,13 +605,13 @@ internal sealed class VpnService : IVpnService, IDisposable
 					if (openvpnStatus.OpenVpnHandlerState == OpenVpnHandlerState.RunningOpenVpn
 						&& openvpnStatus.ManagementState == ManagementInterfaceState.Running)
 					{
-						_logger.Log(ELogSeverity.Information, "VPN tunnel started successfully.");
+						_logger.Log(ELogSeverity.Info, "VPN tunnel started successfully.");
 						return;
 					}
 
 					break;
 				case OpenvpnState.TcpConnectError:
-					_logger.Log(ELogSeverity.Warning, "TCP connection failed, closing and retrying in a few seconds.");
+					_logger.Log(ELogSeverity.Warn, "TCP connection failed, closing and retrying in a few seconds.");
 					await ShutdownOpenVpnAsync();
 					throw new BadRequestException(Error.FailedToOpenVpnTcpConnection,
 						"TCP connection failed, closing and retrying in a few seconds");
@@ -656,7 +656,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 	{
 		if (_openVpnHandler == null)
 		{
-			_logger.Log(ELogSeverity.Information, "Management interface not connected, nothing to close.");
+			_logger.Log(ELogSeverity.Info, "Management interface not connected, nothing to close.");
 			return;
 		}
 
@@ -786,7 +786,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 	/// </summary>
 	private void Dispose(bool disposing)
 	{
-		_logger.Log(ELogSeverity.Information, "Closing service, stopping VPN connection if any.");
+		_logger.Log(ELogSeverity.Info, "Closing service, stopping VPN connection if any.");
 
 		if (!_disposedValue)
 		{

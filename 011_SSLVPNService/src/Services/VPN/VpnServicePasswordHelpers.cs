@@ -41,7 +41,7 @@ internal sealed class VpnServiceGetConfigFromBrivavik : IVpnServiceGetConfig
     public async Task InitialCheck(IVpnConfiguration config, CancellationToken token)
     {
         _brivavikService.CheckBrivavikConfig(config);
-        _logger.Log(ELogSeverity.Information, "Setting up BRIVAVIK config locally");
+        _logger.Log(ELogSeverity.Info, "Setting up BRIVAVIK config locally");
         await _brivavikService.CheckBrivavikIsJoinable(config, _hostUsername, token);
     }
 
@@ -52,7 +52,7 @@ internal sealed class VpnServiceGetConfigFromBrivavik : IVpnServiceGetConfig
     public async Task<bool> GetConfiguration(IVpnConfiguration config, CancellationToken token)
     {
         _brivavikService.CheckBrivavikConfig(config);
-        _logger.Log(ELogSeverity.Information, "Setting up BRIVAVIK config locally");
+        _logger.Log(ELogSeverity.Info, "Setting up BRIVAVIK config locally");
         var result = await _brivavikService.SetupBrivavik(config, _hostUsername, token);
         return result.ConfigurationUpdated;
     }
@@ -92,7 +92,7 @@ internal sealed class VpnServiceGetConfigOpenVpn : IVpnServiceGetConfig
         // to the error branch.
         if (ovpnConfig.ConfigFileContent != null && !ovpnConfig.Id.HasValue)
         {
-            _logger.Log(ELogSeverity.Information, "Using simple OpenVPN config file from query");
+            _logger.Log(ELogSeverity.Info, "Using simple OpenVPN config file from query");
             if (!await _openVpnConfiguration.UpdateWithOvpnFileContent(ovpnConfig.ConfigFileContent))
                 throw new BadRequestException(Error.BadRequestOpenVpnNotCopied, "Could not copy OpenVPN file to working dir.");
 
@@ -102,7 +102,7 @@ internal sealed class VpnServiceGetConfigOpenVpn : IVpnServiceGetConfig
         }
         else if (ovpnConfig.ConfigPath != null && ovpnConfig.Id.HasValue)
         {
-            _logger.Log(ELogSeverity.Information, "Using OpenVPN config from addressbook");
+            _logger.Log(ELogSeverity.Info, "Using OpenVPN config from addressbook");
             if (!_openVpnConfiguration.UpdateWithOvpnFile(ovpnConfig.ConfigPath))
                 throw new BadRequestException(Error.BadRequestOpenVpnNotCopied, "Could not copy OpenVPN file to working dir.");
         }
@@ -158,7 +158,7 @@ internal sealed class VpnServiceGetCredentialsCookieSession : IVpnServiceGetCred
         // cookie accepted here is not rejected at once on read.
         if (sessionCookie is null || sessionCookie.IsAboutToExpire(5))
         {
-            _logger.Log(ELogSeverity.Warning, "No session cookie found");
+            _logger.Log(ELogSeverity.Warn, "No session cookie found");
             throw new BadRequestException(Error.BadRequestSessionCookieNotFound, "No session cookie found");
         }
         _logger.LogDebugDump("Got cookie session");
@@ -248,17 +248,17 @@ internal sealed class VpnServiceGetCredentialsPassword : IVpnServiceGetCredentia
         // We warn user if creds change
         if(!string.Equals(_credentials.Username, credentials.User))
         {
-            _logger.Log(ELogSeverity.Warning, "Username have changed");
+            _logger.Log(ELogSeverity.Warn, "Username have changed");
         }
         if(!string.Equals(_credentials.Password, credentials.Password))
         {
-            _logger.Log(ELogSeverity.Warning, "Password have changed. It should not happens");
+            _logger.Log(ELogSeverity.Warn, "Password have changed. It should not happens");
         }
         // OTP must match how the tunnel first started; a tunnel built for password only refuses
         // OTP later.
         if (credentials.OneTimePasswordEnabled)
         {
-            _logger.Log(ELogSeverity.Warning, "OTP should not been enabled");
+            _logger.Log(ELogSeverity.Warn, "OTP should not been enabled");
             throw new BadRequestException(Error.BadRequestPromptHasDisappeared,
                 "OTP is enabled but it was not on the first connection of this tunnel");
         }
@@ -342,15 +342,15 @@ internal sealed class VpnServiceGetCredentialsPasswordWithOtp : IVpnServiceGetCr
         // We warn user if creds change
         if (!string.Equals(_credentials.Username, credentials.User))
         {
-            _logger.Log(ELogSeverity.Warning, "Username have changed. It should not happens");
+            _logger.Log(ELogSeverity.Warn, "Username have changed. It should not happens");
         }
         if (!string.Equals(_credentials.Password, credentials.Password))
         {
-            _logger.Log(ELogSeverity.Warning, "Password have changed. It should not happens");
+            _logger.Log(ELogSeverity.Warn, "Password have changed. It should not happens");
         }
         if (!credentials.OneTimePasswordEnabled)
         {
-            _logger.Log(ELogSeverity.Warning, "OTP should been enabled");
+            _logger.Log(ELogSeverity.Warn, "OTP should been enabled");
             throw new BadRequestException(Error.BadRequestPromptHasDisappeared,
                 "OTP is not enabled but it was on the first connection of this tunnel");
         }

@@ -133,7 +133,7 @@ public class MacOSProcessWatchdog : IMacOSProcessWatchDog
         }
         catch (Exception e)
         {
-            _logger.LogDump(ELogSeverity.Warning,
+            _logger.LogDump(ELogSeverity.Warn,
                 "Stopped watching process.",
                 ("Reason", e.Message)
             );

@@ -104,7 +104,7 @@ internal sealed class WatchdogService : IWatchdogService, IWatchdog
     /// </summary>
     private async void OnWatchdogElapsed(object? sender, ElapsedEventArgs e)
     {
-        _logger.Log(ELogSeverity.Warning, "Interval elapsed, closing VPN connection.");
+        _logger.Log(ELogSeverity.Warn, "Interval elapsed, closing VPN connection.");
         // Removed before stopping the keep-alive so a later ResetWatchdog or tunnel event finds no
         // timer to restart.
         RemoveWatchdog();

@@ -13,8 +13,4 @@ public enum ELogSeverity
     Warn = 2,
     Error = 3,
     Fatal = 4,
-    DEBUG = Debug,
-    Information = Info,
-    Warning = Warn,
-    Critical = Fatal,
 };
