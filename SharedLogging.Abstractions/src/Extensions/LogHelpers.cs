@@ -56,11 +56,11 @@ public static class LogHelpers
         {
             builder.Append(RemoveCRLF(str));
         }
-        else if (value is IEnumerable)
+        else if (value is IEnumerable enumerable)
         {
             builder.Append('[');
             var second = false;
-            foreach(var item in (value as IEnumerable) !)
+            foreach(var item in enumerable)
             {
                 if (second)
                     builder.Append(", ");
