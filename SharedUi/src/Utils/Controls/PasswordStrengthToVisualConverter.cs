@@ -9,13 +9,8 @@ internal class PasswordStrengthToVisualConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        int level;
         // A value that is not an int hides the segment.
-        if (value is int v)
-        {
-            level = v;
-        }
-        else
+        if (value is not int level)
         {
             return false;
         }
@@ -41,9 +36,9 @@ internal class PasswordStrengthToVisualConverter : IValueConverter
         }
 
         // A plain int parameter is a minimum level, as with a numeric string.
-        if (parameter is int minLevel2)
+        if (parameter is int minimumLevel)
         {
-            return level >= minLevel2;
+            return level >= minimumLevel;
         }
 
         return false;
