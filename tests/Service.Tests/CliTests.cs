@@ -28,7 +28,7 @@ public class CliTests
     /// <summary>Runs the CLI; the input lines are typed one by one, a second apart.</summary>
     internal static async Task<(int Code, string Output)> Cli(string[] arguments, params string[] input)
     {
-        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../008_SSLVPNCLI/bin",
+        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../SSLVPNCLI/bin",
             new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/SSLVPNCLI.dll"));
         using var cli = Process.Start(new ProcessStartInfo("dotnet", [dll, .. arguments])
         {

@@ -128,7 +128,7 @@ namespace SSLVPNCLI
         /// <summary>
         /// Code returned when an unknown / unmanaged exception is thrown somewhere
         /// </summary>
-        UnknowError = 999
+        UnknownError = 999
     }
 
     /// <summary>

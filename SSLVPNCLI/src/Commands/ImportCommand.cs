@@ -35,14 +35,14 @@ internal abstract class ImportBaseCommand
             if (!file.Exists)
             {
                 console.WriteLine("Provided file does not exist");
-                return 1;
+                return (int)EErrorCodes.FileNotFound;
             }
 
             await using var fileStream = file.OpenRead();
             var addressBook = await addressBookApiService.ImportAddressBook(fileStream, password);
 
             console.WriteLine(addressBook != null ? "Address book imported successfully" : "Failed to import address book");
-            result = addressBook != null ? 0 : 2;
+            result = addressBook != null ? 0 : (int)EErrorCodes.InvalidAddressBook;
         }
         catch (InvalidAddressBookException e)
         {
@@ -60,17 +60,17 @@ internal abstract class ImportBaseCommand
                 errorMessage += Environment.NewLine + "Multiple automount entries: " + string.Join(", ", e.AutomountEntries);
 
             console.WriteLine(errorMessage);
-            return 2;
+            return (int)EErrorCodes.InvalidAddressBook;
         }
         catch (UnauthorizedAccessException)
         {
             this.console.WriteLine("The address book is encrypted and password is incorrect");
-            return 3;
+            return (int)EErrorCodes.EncryptedAddressBook;
         }
         catch
         {
             this.console.WriteLine("Unknow exception occured");
-            result = 999;
+            result = (int)EErrorCodes.UnknownError;
         }
 
         return result;

@@ -36,7 +36,7 @@ internal sealed class MigrateCommand : ICliCommand
     {
         // When set, the stdin password replaces any value given with --password, so stdin takes
         // precedence if both options are passed.
-        if (readPasswordFromStdin == true)
+        if (readPasswordFromStdin)
         {
             password = _console.ReadPassword();
         }

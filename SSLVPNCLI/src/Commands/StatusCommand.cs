@@ -13,7 +13,7 @@ internal sealed class StatusCommand : ICliCommand
     /// <summary>
     /// The interface used to interact with the VPN
     /// </summary>
-    private readonly IVpnApiService _vpnApiservice;
+    private readonly IVpnApiService _vpnApiService;
 
     /// <summary>
     /// The interface used to interact with the console
@@ -30,7 +30,7 @@ internal sealed class StatusCommand : ICliCommand
     /// </summary>
     public StatusCommand(IVpnApiService vpnApiService, IConsoleInteraction console, INamedLoggerProvider loggerProvider)
     {
-        _vpnApiservice = vpnApiService;
+        _vpnApiService = vpnApiService;
         _console = console;
         _loggerProvider = loggerProvider;
     }
@@ -43,14 +43,14 @@ internal sealed class StatusCommand : ICliCommand
         // The status request is cancelled after two seconds, so the command cannot block
         // indefinitely when the service does not answer.
         using var cancelSource = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-        var vpnStatus = await _vpnApiservice.GetStatusAsync(cancelSource.Token);
+        var vpnStatus = await _vpnApiService.GetStatusAsync(cancelSource.Token);
 
         // A null status, such as when the service cannot be reached, skips running a script.
         if (vpnStatus?.HaveScriptToExecute == true)
         {
             // Any waiting script is run before the state is printed, so the printed line comes
             // after the script finishes.
-            await VpnScripts.RetrieveAndExecuteScript(_vpnApiservice, _loggerProvider.GetLogger("StatusCommand"));
+            await VpnScripts.RetrieveAndExecuteScript(_vpnApiService, _loggerProvider.GetLogger("StatusCommand"));
         }
 
         // A null status prints an empty line instead of throwing.
