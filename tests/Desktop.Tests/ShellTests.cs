@@ -82,7 +82,7 @@ public class ShellTests
         var received = new TaskCompletionSource<Uri>();
         first.UriInvocation += (_, uri) => received.TrySetResult(uri);
 
-        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../009_SSLVPNClientFrontend/bin",
+        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../SSLVPNClientFrontend/bin",
             new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/SSLVPNClientFrontend.dll"));
         using var second = Process.Start("dotnet", [dll, "velrabex://sslvpn/?user=alice&code=42"]);
         await second.WaitForExitAsync();

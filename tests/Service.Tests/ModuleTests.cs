@@ -54,7 +54,7 @@ public class ModuleTests(RunningService service, OpenvpnServer server, Gateways 
     /// <summary>Loads and starts the module as the shell does, from the folder its build lays out.</summary>
     private static async Task<(IModulesLoader, ModuleApi.IModuleApi, Window)> LoadModule()
     {
-        var built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../009_SSLVPNClientFrontend/bin",
+        var built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../SSLVPNClientFrontend/bin",
             new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/Modules/ssl-vpn"));
         // Once per run: the files of a loaded module stay in use.
         foreach (var file in _laidOut ? [] : Directory.GetFiles(built, "*", SearchOption.AllDirectories))

@@ -66,7 +66,7 @@ internal static class Program {
 		try {
 			// Because of how a macOS app bundle works, we overcome some issue associated
 			// with this application by changing the working directory on startup.
-			// We mostly neeed to set this because of multi-part upgrade.
+			// We mostly need to set this because of multi-part upgrade.
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 			
 			// For other instance to launch a URI:

@@ -110,12 +110,12 @@ internal sealed class CustomEventListener : EventListener
             case IEnumerable enumerable:
                 // A separator goes before every element except the first. For example, [1, 2]
                 // prints "1, 2".
-                bool first = false;
+                bool second = false;
                 foreach (object elem in enumerable)
                 {
-                    if (first) builder.Append(", ");
+                    if (second) builder.Append(", ");
                     DumpThing(builder, elem);
-                    first = true;
+                    second = true;
                 }
                 break;
             default:

@@ -135,6 +135,6 @@ internal static class Bootstrapper
         return new LogManager(
             new SharedLogging.Targets.RollingFileTarget(
                 logFile: logFile,
-                daysToRetain: 30));
+                daysToRetain: SharedLogging.Targets.RollingFileTarget.DefaultRollingLogFileMaxDayRetention));
     }
 }
