@@ -100,9 +100,9 @@ public class GatewayTests
     public async Task GatewayChecksThePasswordAndTheOtpCode()
     {
         var hash = _gateways.WithOtp.CertificateHash;
-        Assert.Equal(SSLVPNCommon.Extensions.Exceptions.Error.CredentialsNoAccess, (await Error(await Connect(_gateways.WithOtp, "wrong", "654321", hash)))!.Error);
+        Assert.Equal(SSLVPNCommon.Extensions.Exceptions.Error.BrivavikAuthenticationFailed, (await Error(await Connect(_gateways.WithOtp, "wrong", "654321", hash)))!.Error);
         await _vpn.DisconnectAsync();
-        Assert.Equal(SSLVPNCommon.Extensions.Exceptions.Error.CredentialsNoAccess, (await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, "000000", hash)))!.Error);
+        Assert.Equal(SSLVPNCommon.Extensions.Exceptions.Error.BrivavikAuthenticationFailed, (await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, "000000", hash)))!.Error);
         await _vpn.DisconnectAsync();
 
         Assert.Null(await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, Gateways.Otp, hash)));

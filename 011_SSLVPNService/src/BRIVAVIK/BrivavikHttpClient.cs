@@ -115,11 +115,11 @@ public sealed class BrivavikHttpClient : HttpClient
         if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateNotAvailable)
         {
             _logger.LogDebugDump("No remote certificate");
-            _certError = Error.WebRemoteCertificatesNotAvailable;
+            _certError = Error.BrivavikCertificateVerificationFailed;
         }
         else if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)
         {
-            _certError = Error.WebServerCertError;
+            _certError = Error.BrivavikCertificateVerificationNeedValidation;
             _lastErrors.Add(_translations.CertificateNameMismatchError);
         }
         else
@@ -132,22 +132,22 @@ public sealed class BrivavikHttpClient : HttpClient
                 switch (chainStatus.Status)
                 {
                     case X509ChainStatusFlags.NotTimeValid:
-                        _certError = Error.WebServerCertError;
+                        _certError = Error.BrivavikCertificateVerificationNeedValidation;
                         _lastErrors.Add(_translations.CertificateExpiredError);
                         break;
 
                     case X509ChainStatusFlags.NotValidForUsage:
-                        _certError = Error.WebServerCertError;
+                        _certError = Error.BrivavikCertificateVerificationNeedValidation;
                         _lastErrors.Add(_translations.CertificateKeyUsageNotConform);
                         break;
 
                     case X509ChainStatusFlags.UntrustedRoot:
-                        _certError = Error.WebServerCertError;
+                        _certError = Error.BrivavikCertificateVerificationNeedValidation;
                         _lastErrors.Add(_translations.CertificateNotRecognizedError);
                         break;
 
                     case X509ChainStatusFlags.PartialChain:
-                        _certError = Error.WebServerCertError;
+                        _certError = Error.BrivavikCertificateVerificationNeedValidation;
                         _lastErrors.Add(_translations.CertificatePartialChainError);
                         break;
 
@@ -162,7 +162,7 @@ public sealed class BrivavikHttpClient : HttpClient
                             chainStatus.Status,
                             "StatusInformation",
                             chainStatus.StatusInformation);
-                        _certError = Error.WebRemoteCertificatesNotAvailable;
+                        _certError = Error.BrivavikCertificateVerificationFailed;
                         _lastErrors.Clear();
                         break;
                 }
@@ -191,11 +191,11 @@ public sealed class BrivavikHttpClient : HttpClient
     /// </summary>
     internal BrivavikCertificateError GetLastSslErrors()
     {
-        if (_certError is Error.WebRemoteCertificatesNotAvailable || _lastErrors.Count == 0)
+        if (_certError is Error.BrivavikCertificateVerificationFailed || _lastErrors.Count == 0)
         {
             return new BrivavikCertificateError
             {
-                Error = Error.WebRemoteCertificatesNotAvailable,
+                Error = Error.BrivavikCertificateVerificationFailed,
                 Message = string.Empty,
                 Certificates = []
             };
@@ -205,7 +205,7 @@ public sealed class BrivavikHttpClient : HttpClient
         {
             return new BrivavikCertificateError
             {
-                Error = Error.WebServerCertError,
+                Error = Error.BrivavikCertificateVerificationNeedValidation,
                 Message = _lastErrors.First(),
                 Certificates = _certificateChain
             };
@@ -221,7 +221,7 @@ public sealed class BrivavikHttpClient : HttpClient
 
         return new BrivavikCertificateError
         {
-            Error = Error.WebServerCertError,
+            Error = Error.BrivavikCertificateVerificationNeedValidation,
             Message = errorMessage.ToString(),
             Certificates = _certificateChain
         };

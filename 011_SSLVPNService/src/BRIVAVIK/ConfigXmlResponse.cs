@@ -44,22 +44,22 @@ public class Ret
 public static class FirewallErrorCodeExtensions
 {
     /// <summary>
-    /// A null code and any unlisted code both fall to UnknownServerError, the same as Internal.
+    /// A null code and any unlisted code both fall to BrivavikInternalError, the same as Internal.
     /// </summary>
     public static Error MapFirewallErrorCodeToRequestStatus(this FirewallErrorCode? code)
     {
         return code switch
         {
-            FirewallErrorCode.BadLoginOrPassword => Error.CredentialsNoAccess,
-            FirewallErrorCode.AuthFail => Error.CredentialsNoAccess,
-            FirewallErrorCode.NotAllowed => Error.CredentialsNoAccess,
-            FirewallErrorCode.NoUser => Error.UserNeedsInformation,
-            FirewallErrorCode.NoPass => Error.UserNeedsInformation,
-            FirewallErrorCode.FileNotFound => Error.UserNeedsInformation,
-            FirewallErrorCode.InvalidChar => Error.UserNeedsInformation,
-            FirewallErrorCode.ZtnaFail => Error.ZtnaCheckFailed,
-            FirewallErrorCode.Internal => Error.UnknownServerError,
-            _ => Error.UnknownServerError,
+            FirewallErrorCode.BadLoginOrPassword => Error.BrivavikAuthenticationFailed,
+            FirewallErrorCode.AuthFail => Error.BrivavikAuthenticationFailed,
+            FirewallErrorCode.NotAllowed => Error.BrivavikAuthenticationFailed,
+            FirewallErrorCode.NoUser => Error.BrivavikMissingCredentials,
+            FirewallErrorCode.NoPass => Error.BrivavikMissingCredentials,
+            FirewallErrorCode.FileNotFound => Error.BrivavikMissingCredentials,
+            FirewallErrorCode.InvalidChar => Error.BrivavikMissingCredentials,
+            FirewallErrorCode.ZtnaFail => Error.BrivavikHostcheckVerificationFailed,
+            FirewallErrorCode.Internal => Error.BrivavikInternalError,
+            _ => Error.BrivavikInternalError,
         };
     }
 }

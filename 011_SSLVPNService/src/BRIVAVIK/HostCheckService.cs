@@ -259,12 +259,12 @@ internal class HostCheckService : IHostCheck
         catch (TaskCanceledException e)
         {
             _logger.LogDebug(e, "The HTTP request has been canceled.");
-            throw new RequestTimeoutException(Error.HttpTaskCancelledByUser, "Task canceled by user");
+            throw new RequestTimeoutException(Error.BrivavikOperationCanceled, "Task canceled by user");
         }
         catch (Exception e)
         {
             _logger.LogError(e, "Failed to send HTTP request.");
-            throw new InternalException(Error.UnexpectedResponse, "Failed to send HTTP request");
+            throw new InternalException(Error.BrivavikInternalError, "Failed to send HTTP request");
         }
 
         // An HTML reply means the gateway does not support host checking. The result is marked
@@ -284,7 +284,7 @@ internal class HostCheckService : IHostCheck
                 "Unhandled mime type while retrieving configuration file.",
                 ("MediaType", response.Content.Headers.ContentType?.MediaType)
             );
-            throw new InternalException(Error.UnexpectedResponse, $"Unhandled mime type while retrieving configuration file: {response.Content.Headers.ContentType?.MediaType}");
+            throw new InternalException(Error.BrivavikInternalError, $"Unhandled mime type while retrieving configuration file: {response.Content.Headers.ContentType?.MediaType}");
         }
 
         _logger.LogDebug("Response received, hostcheck supported.");
@@ -296,7 +296,7 @@ internal class HostCheckService : IHostCheck
     {
         if (string.IsNullOrEmpty(responseContent))
         {
-            throw new InternalException(Error.UnexpectedResponse, "Hostcheck request returned an empty string");
+            throw new InternalException(Error.BrivavikInternalError, "Hostcheck request returned an empty string");
         }
 
         // The document is disposed when the method ends. Every property is read before it is
@@ -312,7 +312,7 @@ internal class HostCheckService : IHostCheck
             // the error-code mapping.
             if (string.IsNullOrEmpty(result))
             {
-                throw new InternalException(Error.UnexpectedResponse, "Hostcheck request returned an empty string");
+                throw new InternalException(Error.BrivavikInternalError, "Hostcheck request returned an empty string");
             }
 
             return new BrivavikHostCheckResult { Supported = true, Token = result };
@@ -345,18 +345,18 @@ internal class HostCheckService : IHostCheck
                 else
                 {
                     _logger.LogDump(ELogSeverity.Error, "Unknown code in response from BRIVAVIK.", ("Code", rawCode));
-                    error = Error.UnexpectedResponse;
+                    error = Error.BrivavikInternalError;
                 }
             }
             catch (KeyNotFoundException ex)
             {
                 _logger.LogError(ex, "Error parsing response from BRIVAVIK");
-                throw new InternalException(Error.UnexpectedResponse, "Error parsing response from BRIVAVIK");
+                throw new InternalException(Error.BrivavikInternalError, "Error parsing response from BRIVAVIK");
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Unexpected response from BRIVAVIK");
-                throw new InternalException(Error.UnexpectedResponse, "\"Unexpected response from BRIVAVIK");
+                throw new InternalException(Error.BrivavikInternalError, "\"Unexpected response from BRIVAVIK");
             }
 
             // This is reached only when msg and error were both set. A parsed error reply always

@@ -84,7 +84,7 @@ namespace SSLVPNService.Services.AddressBook
         {
             if (!await AcquireAddressBookLock())
             {
-                return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new InternalException(Error.ADDRESSBOOK_NOT_ACQUIRED_LOCK, "Cannot acquire address book lock"));
+                return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new InternalException(Error.CannotAcquireAddressBookLock, "Cannot acquire address book lock"));
             }
 
             try
@@ -94,7 +94,7 @@ namespace SSLVPNService.Services.AddressBook
                 SSLVPNService.Storage.LocalFiles.DeleteIfIsSymbolicLink(path, _logger);
                 if (!_fileSystem.File.Exists(path))
                 {
-                    return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.ADDRESSBOOK_NOT_FOUND, "Address book file not found"));
+                    return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.AddressBookNotFound, "Address book file not found"));
                 }
 
                 await using FileSystemStream stream = _fileSystem.File.OpenRead(path);
@@ -103,7 +103,7 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 _logger.LogDump(ELogSeverity.Error, ex, "Cannot read address book");
-                return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new InternalException(Error.CANNOT_READ_ADDRESSBOOK, "Address book cannot be read"));
+                return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new InternalException(Error.AddressBookCannotBeRead, "Address book cannot be read"));
             }
             finally
             {
@@ -121,7 +121,7 @@ namespace SSLVPNService.Services.AddressBook
                 {
                     if (password == null)
                     {
-                        return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new ForbiddenException(Error.WRONG_PASSWORD, "Address book is encrypted and password is not provided"));
+                        return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new ForbiddenException(Error.AddressBookIsEncrypted, "Address book is encrypted and password is not provided"));
                     }
 
                     // A null result means the password did not match. The signature must be the
@@ -129,7 +129,7 @@ namespace SSLVPNService.Services.AddressBook
                     byte[] data = _cryptographyService.DecryptStreamIntoBuffer(content, password, AddressBookSignature);
                     if (data == null)
                     {
-                        return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new ForbiddenException(Error.WRONG_PASSWORD, "Address book is encrypted and password is incorrect"));
+                        return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new ForbiddenException(Error.AddressBookIsEncrypted, "Address book is encrypted and password is incorrect"));
                     }
 
                     await using var dataStream = new MemoryStream(data);
@@ -149,7 +149,7 @@ namespace SSLVPNService.Services.AddressBook
 
                 if (addressBook == null)
                 {
-                    return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.ADDRESSBOOK_NOT_FOUND, "Address book cannot be read"));
+                    return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.AddressBookNotFound, "Address book cannot be read"));
                 }
 
                 // Entry passwords are decrypted only when the book says they are encrypted and
@@ -181,7 +181,7 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 _logger.LogDump(ELogSeverity.Error, ex, "Cannot read address book content");
-                return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new InternalException(Error.CANNOT_READ_ADDRESSBOOK, "Address book cannot be read"));
+                return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new InternalException(Error.AddressBookCannotBeRead, "Address book cannot be read"));
             }
         }
 
@@ -189,7 +189,7 @@ namespace SSLVPNService.Services.AddressBook
         {
             if (!await AcquireAddressBookLock())
             {
-                throw new InternalException(Error.ADDRESSBOOK_NOT_ACQUIRED_LOCK, "Cannot acquire address book lock");
+                throw new InternalException(Error.CannotAcquireAddressBookLock, "Cannot acquire address book lock");
             }
 
             try
@@ -222,8 +222,8 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 // Every failure, including one from the metadata write, comes out as
-                // CANNOT_WRITE_ADDRESSBOOK with the inner exception text.
-                throw new InternalException(Error.CANNOT_WRITE_ADDRESSBOOK, $"Address book cannot be written, ex: {ex}");
+                // AddressBookCannotBeWritten with the inner exception text.
+                throw new InternalException(Error.AddressBookCannotBeWritten, $"Address book cannot be written, ex: {ex}");
             }
             finally
             {
@@ -273,7 +273,7 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 _logger.LogDump(ELogSeverity.Error, ex, "Cannot write address book");
-                throw new InternalException(Error.CANNOT_WRITE_ADDRESSBOOK, $"Address book cannot be written, ex: {ex}");
+                throw new InternalException(Error.AddressBookCannotBeWritten, $"Address book cannot be written, ex: {ex}");
             }
         }
 
@@ -282,7 +282,7 @@ namespace SSLVPNService.Services.AddressBook
             SSLVPNService.Storage.LocalFiles.DeleteIfIsSymbolicLink(path, _logger);
             if (!_fileSystem.File.Exists(path))
             {
-                return new Result<Ixdator>((new NotFoundException(Error.ADDRESSBOOK_NOT_FOUND, "Address book file not found")));
+                return new Result<Ixdator>((new NotFoundException(Error.AddressBookNotFound, "Address book file not found")));
             }
 
             try
@@ -298,7 +298,7 @@ namespace SSLVPNService.Services.AddressBook
 
                 if (!_fileSystem.File.Exists(gupPath))
                 {
-                    return new Result<Ixdator>((new NotFoundException(Error.ADDRESSBOOK_NOT_FOUND, "Address book file (.gap/.gup) not found")));
+                    return new Result<Ixdator>((new NotFoundException(Error.AddressBookNotFound, "Address book file (.gap/.gup) not found")));
                 }
 
                 Ixdator? addressBook;
@@ -311,13 +311,13 @@ namespace SSLVPNService.Services.AddressBook
                     {
                         if (password == null)
                         {
-                            return new Result<Ixdator>(new ForbiddenException(Error.CANNOT_READ_ADDRESSBOOK, "Address book cannot be read"));
+                            return new Result<Ixdator>(new ForbiddenException(Error.AddressBookCannotBeRead, "Address book cannot be read"));
                         }
 
                         byte[] data = _cryptographyService.DecryptStreamIntoBuffer(stream, password, OldAddressBookSignature);
                         if (data == null)
                         {
-                            return new Result<Ixdator>(new ForbiddenException(Error.CANNOT_READ_ADDRESSBOOK, "Address book cannot be read"));
+                            return new Result<Ixdator>(new ForbiddenException(Error.AddressBookCannotBeRead, "Address book cannot be read"));
                         }
 
                         await using var dataStream = new MemoryStream(data);
@@ -334,7 +334,7 @@ namespace SSLVPNService.Services.AddressBook
 
                 if (addressBook == null)
                 {
-                    return new Result<Ixdator>((new NotFoundException(Error.ADDRESSBOOK_NOT_FOUND, "Address book not found")));
+                    return new Result<Ixdator>((new NotFoundException(Error.AddressBookNotFound, "Address book not found")));
                 }
 
                 // Legacy client passwords are decrypted with the Eps value from the General
@@ -352,7 +352,7 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 _logger.LogDump(ELogSeverity.Error, ex, "Cannot read address book");
-                return new Result<Ixdator>(new InternalException(Error.CANNOT_READ_ADDRESSBOOK, $"Address book cannot be read: {ex}"));
+                return new Result<Ixdator>(new InternalException(Error.AddressBookCannotBeRead, $"Address book cannot be read: {ex}"));
             }
         }
 
@@ -360,7 +360,7 @@ namespace SSLVPNService.Services.AddressBook
         {
             if (!await AcquireAddressBookLock())
             {
-                return new Result<AddressBookMetaData>(new NotFoundException(Error.ADDRESSBOOK_NOT_ACQUIRED_LOCK, "Cannot acquire address book lock"));
+                return new Result<AddressBookMetaData>(new NotFoundException(Error.CannotAcquireAddressBookLock, "Cannot acquire address book lock"));
             }
 
             SSLVPNService.Storage.LocalFiles.DeleteIfIsSymbolicLink(path, _logger);
@@ -369,7 +369,7 @@ namespace SSLVPNService.Services.AddressBook
             {
                 if (!_fileSystem.File.Exists(path))
                 {
-                    return new Result<AddressBookMetaData>(new NotFoundException(Error.CANNOT_WRITE_ADDRESSBOOK_METADATA, "Address book metadata not found"));
+                    return new Result<AddressBookMetaData>(new NotFoundException(Error.AddressBookCannotBeWritten, "Address book metadata not found"));
                 }
 
                 await using FileSystemStream metaData = _fileSystem.File.OpenRead(path);
@@ -380,7 +380,7 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 _logger.LogDump(ELogSeverity.Error, ex, "Cannot read address book metadata");
-                return new Result<AddressBookMetaData>(new InternalException(Error.CANNOT_WRITE_ADDRESSBOOK_METADATA, $"Address book metadata cannot be read: {ex}"));
+                return new Result<AddressBookMetaData>(new InternalException(Error.AddressBookCannotBeWritten, $"Address book metadata cannot be read: {ex}"));
             }
             finally
             {
@@ -401,7 +401,7 @@ namespace SSLVPNService.Services.AddressBook
             catch (Exception ex)
             {
                 _logger.LogDump(ELogSeverity.Error, ex, "Cannot write address book metadata");
-                throw new InternalException(Error.CANNOT_WRITE_ADDRESSBOOK_METADATA, $"Address book metadata cannot be written: {ex}");
+                throw new InternalException(Error.AddressBookCannotBeWritten, $"Address book metadata cannot be written: {ex}");
             }
         }
 

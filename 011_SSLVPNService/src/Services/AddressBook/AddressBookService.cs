@@ -107,7 +107,7 @@ namespace SSLVPNService.Services.AddressBook
             if (addressBookEntry is null)
             {
                 _logger.LogDump(ELogSeverity.Error, "Address book entry cannot be found.", new { Id = id });
-                return new Result<IAddressBookEntry>(new NotFoundException(Error.AddressBookEntryCannotBeFound, $"Address book entry with Id {id} cannot be found"));
+                return new Result<IAddressBookEntry>(new NotFoundException(Error.AddressBookEntryNotFound, $"Address book entry with Id {id} cannot be found"));
             }
 
             return new Result<IAddressBookEntry>(addressBookEntry);
@@ -134,7 +134,7 @@ namespace SSLVPNService.Services.AddressBook
             // A duplicate name is rejected before any site file is written for the entry.
             if (addressBook.Entries.Any(e => e.Name == addressBookEntry.Name))
             {
-                return new Result<IAddressBookEntry>(new ConflictException(Error.EntryNameAlreadyUsed,
+                return new Result<IAddressBookEntry>(new ConflictException(Error.AddressBookEntryNameAlreadyExists,
                     $"Address book entry with name {addressBookEntry.Name} already exists"));
             }
 
@@ -145,7 +145,7 @@ namespace SSLVPNService.Services.AddressBook
                 if (string.IsNullOrWhiteSpace(ovpnEntry.OvpnFileContent))
                 {
                     _logger.LogDump(ELogSeverity.Error, "Failed to copy config file to site directory, no content provided.", new { Entry = ovpnEntry });
-                    return new Result<IAddressBookEntry>(new InternalException(Error.FailedToCopyConfigFile, "Failed to copy config file to site directory: no content provided"));
+                    return new Result<IAddressBookEntry>(new InternalException(Error.ConfigFileCannotBeCopied, "Failed to copy config file to site directory: no content provided"));
                 }
                 try
                 {
@@ -170,7 +170,7 @@ namespace SSLVPNService.Services.AddressBook
                 catch (Exception e)
                 {
                     _logger.LogDump(ELogSeverity.Error, e, "Failed to copy config file to site directory.", new { Entry = ovpnEntry });
-                    return new Result<IAddressBookEntry>(new InternalException(Error.FailedToCopyConfigFile, "Failed to copy config file to site directory"));
+                    return new Result<IAddressBookEntry>(new InternalException(Error.ConfigFileCannotBeCopied, "Failed to copy config file to site directory"));
                 }
             }
 
@@ -197,7 +197,7 @@ namespace SSLVPNService.Services.AddressBook
             var formerEntry = addressBook!.Entries.FirstOrDefault(e => e.Id == id);
             if (formerEntry is null)
             {
-                return new Result<IAddressBookEntry>(new NotFoundException(Error.AddressBookEntryCannotBeFound, $"Address book entry with Id {id} cannot be found"));
+                return new Result<IAddressBookEntry>(new NotFoundException(Error.AddressBookEntryNotFound, $"Address book entry with Id {id} cannot be found"));
             }
 
             // The clash test skips the entry's own Id taken from the new entry, not the id
@@ -205,7 +205,7 @@ namespace SSLVPNService.Services.AddressBook
             // a conflict.
             if (addressBook.Entries.Any(e => e.Name == newEntry.Name && e.Id != newEntry.Id))
             {
-                return new Result<IAddressBookEntry>(new ConflictException(Error.EntryNameAlreadyUsed,
+                return new Result<IAddressBookEntry>(new ConflictException(Error.AddressBookEntryNameAlreadyExists,
                     $"Address book entry with name {newEntry.Name} already exists"));
             }
 
@@ -225,7 +225,7 @@ namespace SSLVPNService.Services.AddressBook
                     if (string.IsNullOrWhiteSpace(ovpnEntry.OvpnFileContent))
                     {
                         _logger.LogDump(ELogSeverity.Error, "Failed to copy config file to site directory, no content provided.", new { Entry = ovpnEntry });
-                        return new Result<IAddressBookEntry>(new InternalException(Error.FailedToCopyConfigFile, "Failed to copy config file to site directory: no content provided"));
+                        return new Result<IAddressBookEntry>(new InternalException(Error.ConfigFileCannotBeCopied, "Failed to copy config file to site directory: no content provided"));
                     }
 
                     try
@@ -248,7 +248,7 @@ namespace SSLVPNService.Services.AddressBook
                     catch (Exception e)
                     {
                         _logger.LogDump(ELogSeverity.Error, e, "Failed to copy config file to site directory.", new { Entry = ovpnEntry });
-                        return new Result<IAddressBookEntry>(new InternalException(Error.FailedToCopyConfigFile, "Failed to copy config file to site directory"));
+                        return new Result<IAddressBookEntry>(new InternalException(Error.ConfigFileCannotBeCopied, "Failed to copy config file to site directory"));
                     }
                 }
                 else
@@ -307,7 +307,7 @@ namespace SSLVPNService.Services.AddressBook
             var removedEntry = addressBook.Entries.FirstOrDefault(e => e.Id == id);
             if (removedEntry is null)
             {
-                return new Result<Unit>(new NotFoundException(Error.AddressBookEntryCannotBeFound, $"Address book entry with Id {id} cannot be found"));
+                return new Result<Unit>(new NotFoundException(Error.AddressBookEntryNotFound, $"Address book entry with Id {id} cannot be found"));
             }
 
             switch (removedEntry)
@@ -418,7 +418,7 @@ namespace SSLVPNService.Services.AddressBook
             var entry = addressBook.Entries.FirstOrDefault(e => e.Id == id);
             if (entry is null)
             {
-                return new Result<IAddressBookEntry>(new NotFoundException(Error.AddressBookEntryCannotBeFound, $"Address book entry with Id {id} cannot be found"));
+                return new Result<IAddressBookEntry>(new NotFoundException(Error.AddressBookEntryNotFound, $"Address book entry with Id {id} cannot be found"));
             }
             var updatedEntry = addressBook.SetEntryAsLastConnection(id);
 
@@ -432,11 +432,11 @@ namespace SSLVPNService.Services.AddressBook
             // that case is reported as not found.
             if (_addressBookMetadataPath == null)
             {
-                return new Result<AddressBookMetaData>(new NotFoundException(Error.AddressBookMetadatatNotFound, "Address book metadata not found"));
+                return new Result<AddressBookMetaData>(new NotFoundException(Error.AddressBookMetadataNotFound, "Address book metadata not found"));
             }
             var getAddressBookResult = await _addressBookFileManager.ReadAddressBookMetadataAsync(_addressBookMetadataPath);
             var addressBook = getAddressBookResult.Match(addrBook => addrBook, _ => null);
-            return addressBook != null ? new Result<AddressBookMetaData>(addressBook) : new Result<AddressBookMetaData>(new NotFoundException(Error.AddressBookMetadatatNotFound, "Address book metadata not found"));
+            return addressBook != null ? new Result<AddressBookMetaData>(addressBook) : new Result<AddressBookMetaData>(new NotFoundException(Error.AddressBookMetadataNotFound, "Address book metadata not found"));
         }
 
         public async Task<Result<string>> ExportAddressBook(string? encryptPassword = null, string? password = null)
@@ -461,7 +461,7 @@ namespace SSLVPNService.Services.AddressBook
             // logged and exported without a config.
             if (!exportOvpnFilesResult)
             {
-                return new Result<string>(new NotFoundException(Error.AddressBookEntryFileNotFound, "Invalid OpenVPN config file"));
+                return new Result<string>(new NotFoundException(Error.InvalidOpenVpnFilePath, "Invalid OpenVPN config file"));
             }
 
             using var memoryStream = new MemoryStream();
@@ -506,7 +506,7 @@ namespace SSLVPNService.Services.AddressBook
                 var importOvpnFilesResult = await ImportOvpnFilesAsync(addressBook);
                 if (!importOvpnFilesResult)
                 {
-                    return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.AddressBookEntryFileNotFound, "Invalid OpenVPN config file path/content"));
+                    return new Result<SSLVPNService.Models.AddressBook.AddressBook>(new NotFoundException(Error.InvalidOpenVpnFilePath, "Invalid OpenVPN config file path/content"));
                 }
                 // The imported book replaces the current one as a whole and is saved under the
                 // password it was read with, so a protected book stays protected.

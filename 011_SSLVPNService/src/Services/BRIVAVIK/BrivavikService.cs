@@ -45,7 +45,7 @@ internal sealed class BrivavikService : IBrivavikService
 		if(vpnConfiguration is not Models.Vpn.Configuration.Brivavik.BrivavikSsoConfiguration && string.IsNullOrEmpty(vpnConfiguration.Credentials?.User))
 		{
 			_logger.LogDump(ELogSeverity.Error, "User required for VPN operations.");
-			throw new BadRequestException(Error.SslVpnError, "User required for VPN operations");
+			throw new BadRequestException(Error.BrivavikBadConfig, "User required for VPN operations");
 		}
 
 		// This runs after the user check, so a non-BRIVAVIK configuration without a user is reported as
@@ -53,13 +53,13 @@ internal sealed class BrivavikService : IBrivavikService
 		if(vpnConfiguration is not IBrivavikConfiguration brivavikConfig)
 		{
 			_logger.LogDump(ELogSeverity.Error, "BRIVAVIK configuration required for VPN operations.");
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration required for VPN operations");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration required for VPN operations");
 		}
 
 		if(string.IsNullOrEmpty(brivavikConfig.Address))
 		{
 			_logger.LogDump(ELogSeverity.Error, "BRIVAVIK configuration is missing required fields name or address.");
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration is missing required fields name or address");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration is missing required fields name or address");
 		}
 
 		// The joinability check never sends a session cookie, even for SSO entries, so it does not
@@ -81,19 +81,19 @@ internal sealed class BrivavikService : IBrivavikService
 		if(vpnConfiguration is not Models.Vpn.Configuration.Brivavik.BrivavikSsoConfiguration && string.IsNullOrEmpty(vpnConfiguration.Credentials?.User))
 		{
 			_logger.LogDump(ELogSeverity.Error, "User required for VPN operations.");
-			throw new BadRequestException(Error.SslVpnError, "User required for VPN operations");
+			throw new BadRequestException(Error.BrivavikBadConfig, "User required for VPN operations");
 		}
 
 		if(vpnConfiguration is not IBrivavikConfiguration brivavikConfig)
 		{
 			_logger.LogDump(ELogSeverity.Error, "BRIVAVIK configuration required for VPN operations.");
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration required for VPN operations");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration required for VPN operations");
 		}
 
 		if(string.IsNullOrEmpty(brivavikConfig.Address))
 		{
 			_logger.LogDump(ELogSeverity.Error, "BRIVAVIK configuration is missing required fields name or address.");
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration is missing required fields name or address");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration is missing required fields name or address");
 		}
 
 		// Only SSO connections look up a cookie, keyed by address, entry id and host user. Other
@@ -102,7 +102,7 @@ internal sealed class BrivavikService : IBrivavikService
 		if(brivavikConfig.ConnectionType == ConnectionType.SSO && sessionCookie is null)
 		{
 			_logger.LogDump(ELogSeverity.Error, "No session cookie found.");
-			throw new BadRequestException(Error.SessionNoCookie, "No session cookie found");
+			throw new BadRequestException(Error.BrivavikAuthorizationCodeNeeded, "No session cookie found");
 		}
 
 		var siteInfo = new SiteInfo()
@@ -122,26 +122,26 @@ internal sealed class BrivavikService : IBrivavikService
 		if(vpn is not Models.Vpn.Configuration.Brivavik.BrivavikSsoConfiguration && string.IsNullOrEmpty(vpn.Credentials?.User))
 		{
 			_logger.LogDump(ELogSeverity.Error, "User required for VPN operations.");
-			throw new BadRequestException(Error.SslVpnError, "User required for VPN operations");
+			throw new BadRequestException(Error.BrivavikBadConfig, "User required for VPN operations");
 		}
 
 		if(vpn is not IBrivavikConfiguration brivavikConfig)
 		{
 			_logger.LogDump(ELogSeverity.Error, "BRIVAVIK configuration required for VPN operations.");
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration required for VPN operations");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration required for VPN operations");
 		}
 		
 		if(string.IsNullOrEmpty(brivavikConfig.Address))
 		{
 			_logger.LogDump(ELogSeverity.Error, "BRIVAVIK configuration is missing required fields name or address.");
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration is missing required fields name or address");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration is missing required fields name or address");
 		}
 
 		var sessionCookie = brivavikConfig.ConnectionType == ConnectionType.SSO ? await _sessionsRepository.GetSessionCookie(brivavikConfig.Address, brivavikConfig.Id, hostUsername) : null;
 		if(brivavikConfig.ConnectionType == ConnectionType.SSO && sessionCookie is null)
 		{
 			_logger.LogDump(ELogSeverity.Error, "No session cookie found.");
-			throw new BadRequestException(Error.SessionNoCookie, "No session cookie found");
+			throw new BadRequestException(Error.BrivavikAuthorizationCodeNeeded, "No session cookie found");
 		}
 
 		// The local host check runs only after the cookie lookup, so a missing SSO cookie fails
@@ -150,7 +150,7 @@ internal sealed class BrivavikService : IBrivavikService
 		if(hostCheckResult.HostBrivavikInfos is null)
 		{
 			_logger.LogDump(ELogSeverity.Error, "Failed to get host infos.", new { Config = vpn, Error = hostCheckResult.Message });
-			throw new InternalException(Error.AuthenticationCheckCertError, $"Failed to get host infos: {hostCheckResult.Message}");
+			throw new InternalException(Error.BrivavikCertificateVerificationFailed, $"Failed to get host infos: {hostCheckResult.Message}");
 		}
 
 		// String concatenation turns a null part into an empty string. For example, password "abc"
@@ -182,15 +182,15 @@ internal sealed class BrivavikService : IBrivavikService
 	/// </summary>
 	public void CheckBrivavikConfig(Models.Vpn.Configuration.IVpnConfiguration config) {
 		if(config is not IBrivavikConfiguration brivavikConfig) {
-			throw new BadRequestException(Error.SslVpnError, "No BRIVAVIK configuration provided");
+			throw new BadRequestException(Error.BrivavikBadConfig, "No BRIVAVIK configuration provided");
 		}
 		
 		if(string.IsNullOrEmpty(brivavikConfig.Address)) {
-			throw new BadRequestException(Error.SslVpnError, "BRIVAVIK configuration is incomplete");
+			throw new BadRequestException(Error.BrivavikBadConfig, "BRIVAVIK configuration is incomplete");
 		}
 		
 		if(brivavikConfig.ConnectionType == ConnectionType.Password && string.IsNullOrEmpty(brivavikConfig.Credentials?.User)) {
-			throw new BadRequestException(Error.SslVpnError, "No username provided");
+			throw new BadRequestException(Error.BrivavikBadConfig, "No username provided");
 		}
 	}
 }

@@ -44,7 +44,7 @@ internal sealed class BrivavikVpnConfiguration : IBrivavikVpnConfiguration
     {
         using var response = await SendAsync(siteInfo, HttpMethod.Get, "/auth/v1/sslvpn/joinable", null, token);
         if (!response.IsSuccessStatusCode)
-            throw new InternalException(Error.BrivavikConnectionFailure, $"The gateway answered {(int)response.StatusCode}.");
+            throw new InternalException(Error.BrivavikConnectionFailed, $"The gateway answered {(int)response.StatusCode}.");
     }
 
     public async Task<BrivavikRetrieveConfigResult> RetrieveConfig(string hostUsername, string user, string password, SiteInfo siteInfo, CancellationToken token)
@@ -68,12 +68,12 @@ internal sealed class BrivavikVpnConfiguration : IBrivavikVpnConfiguration
             await using (config.ZipContent)
             {
                 if (!_sitesConfiguration.UpdateSiteConfigurationFromArchive(hostUsername, site, config.ZipContent))
-                    throw new InternalException(Error.FailedToCopyConfigFile, "The gateway's configuration could not be stored.");
+                    throw new InternalException(Error.ConfigFileCannotBeCopied, "The gateway's configuration could not be stored.");
             }
         }
 
         if (!_openvpnSettings.UpdateWithOvpnFile(Path.Combine(_sitesConfiguration.GetSiteDirPath(hostUsername, site), "openvpn_client.ovpn")))
-            throw new InternalException(Error.FailedToCopyConfigFile, "Failed to copy config file to the working folder.");
+            throw new InternalException(Error.ConfigFileCannotBeCopied, "Failed to copy config file to the working folder.");
 
         return new BrivavikRetrieveConfigResult { ConfigurationUpdated = !compare.HashAreEquals };
     }
@@ -99,7 +99,7 @@ internal sealed class BrivavikVpnConfiguration : IBrivavikVpnConfiguration
         catch (HttpRequestException e)
         {
             _logger.LogDump(ELogSeverity.Warn, e, "The gateway cannot be reached.", "Address", siteInfo.Address);
-            throw new InternalException(Error.BrivavikConnectionFailure, $"The gateway {siteInfo.Address} cannot be reached.");
+            throw new InternalException(Error.BrivavikConnectionFailed, $"The gateway {siteInfo.Address} cannot be reached.");
         }
     }
 
@@ -128,6 +128,6 @@ internal sealed class BrivavikVpnConfiguration : IBrivavikVpnConfiguration
         }
 
         if (!response.IsSuccessStatusCode)
-            throw new InternalException(Error.UnexpectedResponse, $"The gateway answered {(int)response.StatusCode}.");
+            throw new InternalException(Error.BrivavikInternalError, $"The gateway answered {(int)response.StatusCode}.");
     }
 }

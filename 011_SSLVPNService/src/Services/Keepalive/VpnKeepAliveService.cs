@@ -206,7 +206,7 @@ public sealed class VpnKeepAliveService : SharedTools.DisposableBase, IVpnKeepAl
             await this._startConnectingTask.StopIfRunning();
         }
         catch (MeshTechnicalException ex)
-            when (ex.Error is Error.OperationIsNull or Error.InvalidIp)
+            when (ex.Error is Error.ServiceInternalError or Error.InvalidInput)
         {
         }
 

@@ -130,25 +130,24 @@ public class SessionsService : ISessionsService
 			var certErrorAsJson = JsonSerializer.Serialize(new CertificateError { Message = certError.Message, CertificateChain = certError.Certificates });
 
 			_logger.LogDump(ELogSeverity.Error, "Error while retrieving session cookie.", new { Error = certError.Error, Message = certErrorAsJson });
-			// A hash mismatch is reported under a different error code,
-			// AuthenticationCheckCertHashInvalid.
-			if (certError.Error == AuthenticationCertHashMismatch)
+			// A hash mismatch is reported as a failed verification.
+			if (certError.Error == BrivavikCertificateHashMismatch)
 			{
-				return new Result<SessionCookie>(new UnprocessableEntityException(AuthenticationCheckCertHashInvalid, certErrorAsJson));
+				return new Result<SessionCookie>(new UnprocessableEntityException(BrivavikCertificateVerificationFailed, certErrorAsJson));
 			}
-			else if (certError.Error == AuthenticationNoTrustedCert)
+			else if (certError.Error == BrivavikCertificateVerificationNeedValidation)
 			{
-				return new Result<SessionCookie>(new UnprocessableEntityException(AuthenticationNoTrustedCert, certErrorAsJson));
+				return new Result<SessionCookie>(new UnprocessableEntityException(BrivavikCertificateVerificationNeedValidation, certErrorAsJson));
 			}
 			else
 			{
-				return new Result<SessionCookie>(new UnprocessableEntityException(AuthenticationCheckCertError, certErrorAsJson));
+				return new Result<SessionCookie>(new UnprocessableEntityException(BrivavikCertificateVerificationFailed, certErrorAsJson));
 			}
 		}
 		catch(Exception ex)
 		{
 			_logger.LogDump(ELogSeverity.Error, ex, "Error while retrieving session cookie.");
-			return new Result<SessionCookie>(new UnprocessableEntityException(AuthenticationCheckCertError, "Internal error when trying to get session cookie"));
+			return new Result<SessionCookie>(new UnprocessableEntityException(BrivavikCertificateVerificationFailed, "Internal error when trying to get session cookie"));
 		}
 	}
 

@@ -60,14 +60,14 @@ public class SettingsService : ISettingsService
 			if(settings is null)
 			{
 				_logger.Log(ELogSeverity.Error, "Failed to parse settings file.");
-				return new Result<SslVpnSettings>(new InternalException(Error.SettingsRead, "Could not parse settings file."));
+				return new Result<SslVpnSettings>(new InternalException(Error.SettingsReadFailed, "Could not parse settings file."));
 			}
 
 			return new Result<SslVpnSettings>(settings);
 		}
 		catch (Exception ioEx) when (ioEx is IOException or JsonException) {
 			_logger.Log(ELogSeverity.Error, ioEx, "Failed to read settings file.");
-			return new Result<SslVpnSettings>(new InternalException(Error.SettingsRead, "Could not read settings file."));
+			return new Result<SslVpnSettings>(new InternalException(Error.SettingsReadFailed, "Could not read settings file."));
 		}
 	}
 
@@ -118,7 +118,7 @@ public class SettingsService : ISettingsService
 		}
 		catch (IOException ioEx) {
 			_logger.Log(ELogSeverity.Error, ioEx, "Failed to write settings to file.");
-			throw new InternalException(Error.SettingsWrite, "Could not write settings to file.");
+			throw new InternalException(Error.SettingsWriteFailed, "Could not write settings to file.");
 		}
 	}
 }

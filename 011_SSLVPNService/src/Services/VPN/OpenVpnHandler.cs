@@ -239,10 +239,10 @@ sealed class OpenVpnHandler : IAsyncDisposable
       }
 			catch (BadRequestException exception)
 			{
-        // A 401 with NoCredentialsAvailable means no user is logged on, so the provider is cleared
+        // A 401 with OpenVpnNoCredentialsAvailable means no user is logged on, so the provider is cleared
         // before waiting again. Any other failure is only logged. Either way the loop pauses for
         // CredentialWaitTimeout (10 s) and never returns without credentials.
-        if (exception is { StatusCode: System.Net.HttpStatusCode.Unauthorized, Error: Error.NoCredentialsAvailable })
+        if (exception is { StatusCode: System.Net.HttpStatusCode.Unauthorized, Error: Error.OpenVpnNoCredentialsAvailable })
         {
           _logger.LogDebugDump("User is not logged on, Get VPN password isn't possible");
 
@@ -252,7 +252,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
         {
           _logger.LogErrorDump("Exception: GetOpenVpnPassword failed: {Exception}", exception);
           // A login the gateway refused (e.g. a wrong OTP code) is asked again from the user.
-          if (exception.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
+          if (exception.Error is Error.BrivavikAuthenticationFailed or Error.BrivavikMissingCredentials)
             await ClearCredentialProviderAndSetLastError(exception);
         }
       }
@@ -328,14 +328,14 @@ sealed class OpenVpnHandler : IAsyncDisposable
 				switch (_openvpnState)
 				{
 					case OpenvpnState.NoTapAvailable:
-						throw new BadRequestException(Error.NoTapAvailable, "No more tap adapters are available");
+						throw new BadRequestException(Error.OpenVpnNoMoreAvailableNetworkTapAdapter, "No more tap adapters are available");
 
 					case OpenvpnState.ExitingFatalError:
 					case OpenvpnState.ExitingSocketError:
-						throw new BadRequestException(Error.OpenVpnFailure, "OpenVpn failed with FatalError or SocketError");
+						throw new BadRequestException(Error.OpenVpnConnectionFailed, "OpenVpn failed with FatalError or SocketError");
 
 					case OpenvpnState.Exited:
-						throw new BadRequestException(Error.OpenVpnFailure, "OpenVpn has stopped");
+						throw new BadRequestException(Error.OpenVpnConnectionFailed, "OpenVpn has stopped");
 				}
 
 				// Clearing the flag here ensures one request causes one restart.
@@ -379,7 +379,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		if (startConfResult.OpenVpnCredentials == null)
 		{
 			_logger.Log(ELogSeverity.Error, "No credentials given");
-			throw new BadRequestException(Error.OpenVpnCredentialInvalid, "No credentials given");
+			throw new BadRequestException(Error.OpenVpnAuthenticationFailed, "No credentials given");
 		}
 
 		// Reset management and openvpn state.
@@ -435,9 +435,9 @@ sealed class OpenVpnHandler : IAsyncDisposable
 	}
 
 	/// <summary>
-	/// Repeats the initial server check until it succeeds. BrivavikMustCheckCertificate waits for a
+	/// Repeats the initial server check until it succeeds. BrivavikCertificateVerificationNeedValidation waits for a
 	/// signal on the data event, such as a reconnection request, before trying again.
-	/// BrivavikConnectionFailure is rethrown and ends the main loop. Any other exception also
+	/// BrivavikConnectionFailed is rethrown and ends the main loop. Any other exception also
 	/// propagates.
 	/// </summary>
 	private async Task OpenVpnInitialCheck(CancellationToken cancelToken)
@@ -451,13 +451,13 @@ sealed class OpenVpnHandler : IAsyncDisposable
         return;
       }
 
-      catch (MeshTechnicalException exception) when (exception.Error == Error.BrivavikMustCheckCertificate)
+      catch (MeshTechnicalException exception) when (exception.Error == Error.BrivavikCertificateVerificationNeedValidation)
       {
         _logger.LogDebugDump("Certificate must be validated to contact brivavik", ("Error", exception.Error));
         SetLastError(exception);
 				// BRIVAVIK indicates certificate need to be checked. We should not retry automatically, but wait for user action
       }
-			catch (MeshTechnicalException exception) when (exception.Error == Error.BrivavikConnectionFailure)
+			catch (MeshTechnicalException exception) when (exception.Error == Error.BrivavikConnectionFailed)
 			{
 				_logger.LogDebugDump("Failed to contact brivavik", ("Error", exception.Error));
 				// Cannot contact BRIVAVIK, there is likely a configuration issue that need to be corrected. We should not retry automatically
@@ -530,7 +530,7 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		// waits for new ones instead of reusing rejected ones.
 		if (newOpenVpnStatus == OpenvpnState.ExitingAuthenticationFailure)
 		{
-			await ClearCredentialProviderAndSetLastError(new BadRequestException(Error.OpenVpnAuthentication, "OpenVpn failed to authenticate the user"));
+			await ClearCredentialProviderAndSetLastError(new BadRequestException(Error.OpenVpnAuthenticationFailed, "OpenVpn failed to authenticate the user"));
 		}
 		await _openvpnDataNewEvent.SetAsync(_processTokenSource.Token);
 	}

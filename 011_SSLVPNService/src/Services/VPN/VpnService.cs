@@ -83,7 +83,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				|| !string.Equals(_currentPeerData.UserName, peerData.UserName, StringComparison.Ordinal)
 				|| !_configuration.IsEqual(config)
 				|| !string.Equals(_configuration.Credentials?.User, config.Credentials?.User, StringComparison.Ordinal)
-				|| _openVpnHandler.GetOpenvpnStatus().LastException?.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
+				|| _openVpnHandler.GetOpenvpnStatus().LastException?.Error is Error.BrivavikAuthenticationFailed or Error.BrivavikMissingCredentials)
 			{
 				mustReplaceVpnConnection = true;
 
@@ -134,7 +134,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 			{
 				return
 					new LanguageExt.Common.Result<VpnStatus>(
-						new BadRequestException(Error.MissingCredential, "User or password are missing"));
+						new BadRequestException(Error.OpenVpnMissingCredentials, "User or password are missing"));
 			}
 
 			OpenVpnKeyExpiration? expirationFile = null;
@@ -165,7 +165,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				_logger.Log(ELogSeverity.Error, "Connection type not implemented");
 				return
 					new LanguageExt.Common.Result<VpnStatus>(
-						new BadRequestException(Error.UnsupportedVpnConnectionType, "Connection type not implemented."));
+						new BadRequestException(Error.InvalidInput, "Connection type not implemented."));
 			}
 
 			// A concurrent connect may have set its own handler since the shutdown above; that one
@@ -197,7 +197,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				// as a new one-time code, reaches a running handler.
 				await _serviceCredentials.Enqueue(config.Credentials);
 			}
-			catch (BadRequestException ex) when (ex.Error == Error.NoCookieSessionFound)
+			catch (BadRequestException ex) when (ex.Error == Error.SessionIdNotFound)
 			{
 				// can be ignored, because it is useless data
 			}
@@ -220,7 +220,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				_logger.Log(ELogSeverity.Error, ex, "Failed to enqueue credential");
 				return
 					new LanguageExt.Common.Result<VpnStatus>(
-						new InternalException(Error.Unknown, "Failed to enqueue credential"));
+						new InternalException(Error.UnknownError, "Failed to enqueue credential"));
 			}
 		}
 
@@ -236,7 +236,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 		catch (MeshTechnicalException ex)
 		{
 			// Exceptions of this type go back to the caller as they are. Any other exception
-			// becomes FailedToConnectVpn carrying the original message.
+			// becomes OpenVpnConnectionFailed carrying the original message.
 			return new LanguageExt.Common.Result<VpnStatus>(ex);
 		}
 		catch (Exception ex)
@@ -244,7 +244,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 			_logger.Log(ELogSeverity.Error, ex, "Unexpected exception while connecting vpn");
 			return
 				new LanguageExt.Common.Result<VpnStatus>(
-					new InternalException(Error.FailedToConnectVpn, ex.Message));
+					new InternalException(Error.OpenVpnConnectionFailed, ex.Message));
 		}
 
 		return GetVpnStatus(peerData.UserName);
@@ -278,8 +278,8 @@ internal sealed class VpnService : IVpnService, IDisposable
 		// RunningOpenVpn, a leftover error no longer shows up in the status.
 		if (status.LastException != null && status.OpenVpnHandlerState != OpenVpnHandlerState.RunningOpenVpn)
 		{
-			result.TotpNeeded = status.LastException.Error == Error.CredentialAlreadyExisting
-				|| status.LastException.Error == Error.TotpNeeded;
+			result.TotpNeeded = status.LastException.Error == Error.BrivavikTotpAlreadyUsed
+				|| status.LastException.Error == Error.BrivavikTotpNeeded;
 			result.ConfigurationUpdated = status.OpenVpnHandlerState ==
 				OpenVpnHandlerState.WaitingForCredentialsToGetOpenVpnCredentials;
 			result.LastError = status.LastException.Error;
@@ -400,7 +400,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 		lock (_syncRoot)
 		{
 			// Each call returns one script, oldest first. Callers poll until
-			// VpnNoMoreScriptToExecute. Emptied queues stay in the dictionary.
+			// BrivavikNoScriptFound. Emptied queues stay in the dictionary.
 			if (_scriptsToExecute.TryGetValue(sessionUser, out var queue) && queue.TryDequeue(out var content))
 			{
 				_logger.LogDebugDump("Dequeuing script", "Username", content.Username, "LocalIp",
@@ -411,7 +411,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 
 		return
 			new LanguageExt.Common.Result<VpnScriptContent>(
-				new NotFoundException(Error.VpnNoMoreScriptToExecute, "There is no more script to execute"));
+				new NotFoundException(Error.BrivavikNoScriptFound, "There is no more script to execute"));
 	}
 
 	public IVpnConfiguration GetVpnConfigFromAddressBookEntry(IAddressBookEntry entry)
@@ -454,7 +454,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				CertHash = e.CertHash,
 				Id = e.Id,
 			},
-			_ => throw new BadRequestException(Error.UnsupportedVpnConnectionType, "Unsupported addressbook entry type"),
+			_ => throw new BadRequestException(Error.InvalidInput, "Unsupported addressbook entry type"),
 		};
 	}
 
@@ -503,7 +503,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 				_logger.Log(ELogSeverity.Info,
 					"VPN tunnel stopped while waiting for connected status.");
 				await ShutdownOpenVpnAsync(OpenvpnState.NotConnected, true);
-				throw new RequestTimeoutException(Error.VpnTunnelCancelled,
+				throw new RequestTimeoutException(Error.OpenVpnOperationCanceled,
 					"VPN tunnel stopped while waiting for connected status.");
 			}
 
@@ -538,7 +538,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 			// Can really append if the certificate is too new for linux host,
 			// or because openvpn is rejecting it (because the server certificate does not have the eku set for clients, or the client certificate is to long etc).
 			if (openvpnStatus.OpenVpnHandlerState == OpenVpnHandlerState.Idle
-				&& openvpnStatus.LastException?.Error is Error.CertificateTooNew or Error.EkuNotAllowed or Error.BrivavikMustCheckCertificate)
+				&& openvpnStatus.LastException?.Error is Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationNeedValidation)
 			{
 				// An untrusted gateway certificate goes back to the user, who may accept it.
 				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "An error occurred with certificate");
@@ -549,22 +549,22 @@ internal sealed class VpnService : IVpnService, IDisposable
 			// Network Connect Error:332~~HOSTCHECK_ERROR:{"client":"cc39eb4a66735ec6"} or Network Connect Error:332~~HOSTCHECK_SUBSTITUTION_PARAMS:{"client":"7b25a0f3926e3ad8"}
 			if (openvpnStatus.OpenVpnHandlerState is OpenVpnHandlerState.RunningOpenVpn or OpenVpnHandlerState.Idle
 				&& openvpnStatus.LastException?.Error is
-				Error.AuthenticationError or Error.VpnHostCheckError or Error.VpnHostCheckSubstitutionParams
-				or Error.UserChanged or Error.CertificateTooNew or Error.EkuNotAllowed)
+				Error.OpenVpnAuthenticationFailed or Error.BrivavikHostcheckVerificationFailed or Error.BrivavikHostcheckVerificationFailed
+				or Error.OpenVpnUserChanged or Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationFailed)
 			{
 				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "Failed to connect");
 				throw openvpnStatus.LastException;
 			}
 
 			// The gateway refused the login: the user has to give it again.
-			if (openvpnStatus.LastException?.Error is Error.CredentialsNoAccess or Error.UserNeedsInformation)
+			if (openvpnStatus.LastException?.Error is Error.BrivavikAuthenticationFailed or Error.BrivavikMissingCredentials)
 			{
 				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "The gateway refused the login");
 				throw openvpnStatus.LastException;
 			}
 
 			if (openvpnStatus.OpenVpnHandlerState is OpenVpnHandlerState.WaitingForCredentialsToGetConfiguration or OpenVpnHandlerState.WaitingForCredentialsToGetOpenVpnCredentials
-				&& openvpnStatus.LastException?.Error is Error.CredentialAlreadyExisting or Error.TotpNeeded)
+				&& openvpnStatus.LastException?.Error is Error.BrivavikTotpAlreadyUsed or Error.BrivavikTotpNeeded)
 			{
 				_logger.LogDebugDump("Config has been updated. need new totp code",
 					"OpenVpnHandlerState", openvpnStatus.OpenVpnHandlerState,
@@ -573,18 +573,18 @@ internal sealed class VpnService : IVpnService, IDisposable
 				// TotpNeeded. Otherwise the stored error code is kept.
 				throw new BadRequestException(
 					openvpnStatus.OpenVpnHandlerState == OpenVpnHandlerState.WaitingForCredentialsToGetOpenVpnCredentials
-						? Error.TotpNeeded
+						? Error.BrivavikTotpNeeded
 						: openvpnStatus.LastException.Error,
 					openvpnStatus.LastException?.Message ?? "Config has been updated. Need new totp code");
 			}
 
 			if (openvpnStatus.OpenVpnHandlerState != OpenVpnHandlerState.RunningOpenVpn
-				&& openvpnStatus.LastException?.Error is Error.NoCookieSessionFound or Error.SessionNoCookie)
+				&& openvpnStatus.LastException?.Error is Error.SessionIdNotFound or Error.BrivavikAuthorizationCodeNeeded)
 			{
 				_logger.LogDebugDump("No session cookie found",
 					"OpenVpnHandlerState", openvpnStatus.OpenVpnHandlerState);
 				// The client answers this one by signing in through the browser.
-				throw new BadRequestException(Error.SessionNoCookie, "No session cookie found");
+				throw new BadRequestException(Error.BrivavikAuthorizationCodeNeeded, "No session cookie found");
 			}
 
 			// If OpenVpnHandlerState is Stopped and LastException is not null, dump the exception and throw it
@@ -613,22 +613,22 @@ internal sealed class VpnService : IVpnService, IDisposable
 				case OpenvpnState.TcpConnectError:
 					_logger.Log(ELogSeverity.Warn, "TCP connection failed, closing and retrying in a few seconds.");
 					await ShutdownOpenVpnAsync();
-					throw new BadRequestException(Error.FailedToOpenVpnTcpConnection,
+					throw new BadRequestException(Error.OpenVpnStartFailed,
 						"TCP connection failed, closing and retrying in a few seconds");
 				case OpenvpnState.FatalError:
 					_logger.Log(ELogSeverity.Error, "Fatal error occurred while starting openvpn");
 					await ShutdownOpenVpnAsync();
-					throw new BadRequestException(Error.OpenVpnFatalError,
+					throw new BadRequestException(Error.OpenVpnInternalError,
 						"Fatal error occurred while starting openvpn");
 				case OpenvpnState.SocketsReadError:
 					_logger.Log(ELogSeverity.Error, "Socket error occurred while starting openvpn");
 					await ShutdownOpenVpnAsync();
-					throw new BadRequestException(Error.OpenVpnFatalError,
+					throw new BadRequestException(Error.OpenVpnInternalError,
 						"Socket error occurred while starting openvpn");
 				case OpenvpnState.NoTapAdapter:
 					_logger.Log(ELogSeverity.Error, "No available network tap adapter");
 					await ShutdownOpenVpnAsync();
-					throw new BadRequestException(Error.NoAvailableTAPNetworkAdapter,
+					throw new BadRequestException(Error.OpenVpnNoMoreAvailableNetworkTapAdapter,
 						"No available network tap adapter");
 				// Reconnecting falls through and polling continues until the timeout.
 				case OpenvpnState.Reconnecting:
@@ -644,7 +644,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 		_logger.Log(ELogSeverity.Error, "VPN tunnel failed to start.");
 		// On timeout the tunnel is closed, but the returned status is not reset.
 		await ShutdownOpenVpnAsync();
-		throw new RequestTimeoutException(Error.VpnStartTimeout, "VPN tunnel failed to start");
+		throw new RequestTimeoutException(Error.OpenVpnConnectionTimeout, "VPN tunnel failed to start");
 	}
 
 	/// <summary>

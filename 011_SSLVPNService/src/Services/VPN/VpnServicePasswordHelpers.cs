@@ -94,7 +94,7 @@ internal sealed class VpnServiceGetConfigOpenVpn : IVpnServiceGetConfig
         {
             _logger.Log(ELogSeverity.Info, "Using simple OpenVPN config file from query");
             if (!await _openVpnConfiguration.UpdateWithOvpnFileContent(ovpnConfig.ConfigFileContent))
-                throw new BadRequestException(Error.BadRequestOpenVpnNotCopied, "Could not copy OpenVPN file to working dir.");
+                throw new BadRequestException(Error.ConfigFileCannotBeCopied, "Could not copy OpenVPN file to working dir.");
 
             // After the copy, the configuration points at the working-directory file, not at the
             // caller's content, so later steps read the copied file.
@@ -104,13 +104,13 @@ internal sealed class VpnServiceGetConfigOpenVpn : IVpnServiceGetConfig
         {
             _logger.Log(ELogSeverity.Info, "Using OpenVPN config from addressbook");
             if (!_openVpnConfiguration.UpdateWithOvpnFile(ovpnConfig.ConfigPath))
-                throw new BadRequestException(Error.BadRequestOpenVpnNotCopied, "Could not copy OpenVPN file to working dir.");
+                throw new BadRequestException(Error.ConfigFileCannotBeCopied, "Could not copy OpenVPN file to working dir.");
         }
         else
         {
             _logger.LogDump(ELogSeverity.Error, "Connection type selected but no config file provided.",
                 "ConnectionType", ConnectionType.OpenVpn);
-            throw new InternalException(Error.InternalMethodNotImplement, "Connection type not implemented.");
+            throw new InternalException(Error.ServiceInternalError, "Connection type not implemented.");
         }
 
         // This check runs after the file is in place in either branch, so both sources are
@@ -118,7 +118,7 @@ internal sealed class VpnServiceGetConfigOpenVpn : IVpnServiceGetConfig
         if (config.ContainsForbiddenOptions())
         {
             _logger.Log(ELogSeverity.Error, "OpenVPN configuration file contains up or down scripts that may not be secure.");
-            throw new BadRequestException(Error.BadRequestOpenVpnContainsUpDownScript,
+            throw new BadRequestException(Error.OpenVpnConfigFileContainsUnsecureScripts,
                 "The OpenVPN configuration file contains up or down scripts that may not be secure.");
         }
 
@@ -159,7 +159,7 @@ internal sealed class VpnServiceGetCredentialsCookieSession : IVpnServiceGetCred
         if (sessionCookie is null || sessionCookie.IsAboutToExpire(5))
         {
             _logger.Log(ELogSeverity.Warn, "No session cookie found");
-            throw new BadRequestException(Error.BadRequestSessionCookieNotFound, "No session cookie found");
+            throw new BadRequestException(Error.SessionIdNotFound, "No session cookie found");
         }
         _logger.LogDebugDump("Got cookie session");
 
@@ -178,8 +178,8 @@ internal sealed class VpnServiceGetCredentialsCookieSession : IVpnServiceGetCred
         // A password or authentication failure with a cookie means the cookie is no longer usable,
         // so the error is reported as a missing cookie so the caller fetches a new one. Other
         // errors pass through unchanged.
-        var newReason = reason.Error is Error.BadRequestPasswordNotValid or Error.BadRequestAuthenticationFailed ?
-            new BadRequestException(Error.BadRequestSessionCookieNotFound, "No session cookie found") :
+        var newReason = reason.Error is Error.OpenVpnAuthenticationFailed or Error.OpenVpnAuthenticationFailed ?
+            new BadRequestException(Error.SessionIdNotFound, "No session cookie found") :
             reason;
 
         return Task.FromResult(newReason);
@@ -209,7 +209,7 @@ internal sealed class VpnServiceGetCredentialsCookieSession : IVpnServiceGetCred
         }
 
         // Reached when nothing was set, the cookie was expiring, or reading the result threw.
-        throw new BadRequestException(Error.BadRequestSessionCookieNotFound, "No session cookie found");
+        throw new BadRequestException(Error.SessionIdNotFound, "No session cookie found");
     }
 
     public Task Wait(CancellationToken cancellationToken)
@@ -259,7 +259,7 @@ internal sealed class VpnServiceGetCredentialsPassword : IVpnServiceGetCredentia
         if (credentials.OneTimePasswordEnabled)
         {
             _logger.Log(ELogSeverity.Warn, "OTP should not been enabled");
-            throw new BadRequestException(Error.BadRequestPromptHasDisappeared,
+            throw new BadRequestException(Error.OpenVpnPromptHasDisappeared,
                 "OTP is enabled but it was not on the first connection of this tunnel");
         }
 
@@ -297,8 +297,8 @@ internal sealed class VpnServiceGetCredentialsPassword : IVpnServiceGetCredentia
             _logger.Log(ELogSeverity.Error, e, "Failed to get result");
         }
 
-        throw _credentialCleared ? new BadRequestException(Error.BadRequestPasswordNotValid, "Password is not valid")
-        : new BadRequestException(Error.BadRequestPromptHasDisappeared, "No openvpn credentials has been set");
+        throw _credentialCleared ? new BadRequestException(Error.OpenVpnAuthenticationFailed, "Password is not valid")
+        : new BadRequestException(Error.OpenVpnPromptHasDisappeared, "No openvpn credentials has been set");
     }
 
     public Task Wait(CancellationToken cancellationToken)
@@ -330,7 +330,7 @@ internal sealed class VpnServiceGetCredentialsPasswordWithOtp : IVpnServiceGetCr
         if (!credentials.OneTimePasswordEnabled)
         {
             _logger.Log(ELogSeverity.Error, "OTP should been enabled");
-            throw new BadRequestException(Error.BadRequestPromptHasDisappeared, "OTP should been enabled");
+            throw new BadRequestException(Error.OpenVpnPromptHasDisappeared, "OTP should been enabled");
         }
         _credentials = new OpenVpnCredentials(credentials.User, credentials.Password);
         _effectiveCredentials = new TaskCompletionSource<OpenVpnCredentials>();
@@ -351,7 +351,7 @@ internal sealed class VpnServiceGetCredentialsPasswordWithOtp : IVpnServiceGetCr
         if (!credentials.OneTimePasswordEnabled)
         {
             _logger.Log(ELogSeverity.Warn, "OTP should been enabled");
-            throw new BadRequestException(Error.BadRequestPromptHasDisappeared,
+            throw new BadRequestException(Error.OpenVpnPromptHasDisappeared,
                 "OTP is not enabled but it was on the first connection of this tunnel");
         }
 
@@ -387,7 +387,7 @@ internal sealed class VpnServiceGetCredentialsPasswordWithOtp : IVpnServiceGetCr
             _logger.Log(ELogSeverity.Error, e, "Failed to get result");
         }
 
-        throw new BadRequestException(Error.BadRequestNoOpenVpnCredentials, "No openvpn credentials has been set");
+        throw new BadRequestException(Error.OpenVpnMissingCredentials, "No openvpn credentials has been set");
     }
 
     public Task Wait(CancellationToken cancellationToken)

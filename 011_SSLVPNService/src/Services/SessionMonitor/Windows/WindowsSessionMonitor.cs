@@ -105,7 +105,7 @@ namespace SSLVPNService.Services.SessionMonitor.Windows
                 _logger.Log(ELogSeverity.eERROR, ex, "Failed to get active console session ID.");
                 // Thrown from an event handler, so it reaches whatever code raised VpnTunnelUp.
                 throw new InternalException(
-                    Error.WIN_TUN_INIT_NO_ACTIVE_CONSOLE_SESSION,
+                    Error.OpenVpnStartFailed,
                     "Failed to get active console session ID.");
             }
             _logger.LogDebugDump("VPN Owner ID updated.", "VPNOwnerId", _vpnOwnerId);

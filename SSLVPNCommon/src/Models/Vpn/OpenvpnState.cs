@@ -20,12 +20,12 @@ namespace SSLVPNCommon.Models.Vpn
         Wait,
 
         /// <summary>
-        /// An OpenVPN client is authenticating itself to theserver.
+        /// An OpenVPN client is authenticating itself to the server.
         /// </summary>
         Auth,
 
         /// <summary>
-        /// An OpenVPN client is downloading configuration optionsfrom the server.
+        /// An OpenVPN client is downloading configuration options from the server.
         /// </summary>
         GetConfig,
 
@@ -35,7 +35,7 @@ namespace SSLVPNCommon.Models.Vpn
         AssignIp,
 
         /// <summary>
-        /// An OpenVPN client is adding routes to the systemrouting table.
+        /// An OpenVPN client is adding routes to the system routing table.
         /// </summary>
         AddRoutes,
 
@@ -45,7 +45,7 @@ namespace SSLVPNCommon.Models.Vpn
         Connected,
 
         /// <summary>
-        /// An OpenVPN client has detected that the connectionis down and is trying to reconnect.
+        /// An OpenVPN client has detected that the connection is down and is trying to reconnect.
         /// </summary>
         Reconnecting,
 

@@ -208,10 +208,10 @@ public class AddressBook : ReactiveObject
         // older format is attempted; with migration also null, Entries stays as it was.
         if (addressBook == null)
         {
-            var tmp = await MigrateAddressBook(password);
-            if (tmp != null)
+            var migratedAddressBook = await MigrateAddressBook(password);
+            if (migratedAddressBook != null)
             {
-                Entries = new ObservableCollection<IAddressBookEntry>(tmp.Entries);
+                Entries = new ObservableCollection<IAddressBookEntry>(migratedAddressBook.Entries);
             }
         }
         else
