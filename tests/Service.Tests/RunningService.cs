@@ -29,7 +29,7 @@ public sealed class RunningService : IDisposable
     public void Start()
     {
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var serviceDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../011_SSLVPNService/bin", configuration, "net10.0/SSLVPNService.dll"));
+        var serviceDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../SSLVPNService/bin", configuration, "net10.0/SSLVPNService.dll"));
         _process = Process.Start(new ProcessStartInfo("dotnet", [serviceDll])
         {
             RedirectStandardOutput = true,

@@ -82,8 +82,7 @@ public class SessionsService : ISessionsService
 
 	public async Task<Result<bool>> DeleteSessionCookie(SafeSessionCookie sessionCookie)
 	{
-		var result = await _sessionsRepository.DeleteSessionCookie(sessionCookie);
-		return result;
+		return await _sessionsRepository.DeleteSessionCookie(sessionCookie);
 	}
 
 	private async Task<Result<SessionCookie>> GetSessionCookie(int? entryId, string firewallAddress, int? port, string certHash, string login, string codeVerifier, string authorizationCode)

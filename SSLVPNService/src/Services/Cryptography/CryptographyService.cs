@@ -74,15 +74,15 @@ public class CryptographyService : ICryptographyService
         reader.ReadByte(); // always 4
 
         var encryptedDataWithSignature = reader.ReadBytes((int)(reader.BaseStream.Length - reader.BaseStream.Position));
-        var data2 = EncryptDecryptWithAesCfb8(encryptedDataWithSignature, key, iv, false);
-        var signatureRead = data2[..signature.Length];
-        var str = Encoding.GetString(signatureRead);
-        if (!string.Equals(str, signature, StringComparison.OrdinalIgnoreCase))
+        var decryptedData = EncryptDecryptWithAesCfb8(encryptedDataWithSignature, key, iv, false);
+        var signatureRead = decryptedData[..signature.Length];
+        var signatureText = Encoding.GetString(signatureRead);
+        if (!string.Equals(signatureText, signature, StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
 
-        var activeSessionDataBuffer = data2[signature.Length..];
+        var activeSessionDataBuffer = decryptedData[signature.Length..];
         return activeSessionDataBuffer;
     }
 
@@ -97,9 +97,9 @@ public class CryptographyService : ICryptographyService
 
         var key = ivDef.Value.Key;
         var iv = ivDef.Value.Iv;
-        var encryptedDataWithSignature =
+        var dataWithSignature =
             Encoding.GetBytes(signature).Concat(buffer).ToArray();
-        var encryptedData = EncryptDecryptWithAesCfb8(encryptedDataWithSignature,
+        var encryptedData = EncryptDecryptWithAesCfb8(dataWithSignature,
             key, iv, true);
         data.Write(Encoding.GetBytes(PrefixSalt));
         data.Write(salt);

@@ -30,9 +30,9 @@ public class AddressBookEntryConverter : JsonConverter<IAddressBookEntry>
 			{
 				// Rewrites old-style address and port into the current form, so a file saved in
 				// the old format is upgraded when read.
-				AddressEntryFromIxdator addressEntryFromIxdator = AddressEntryFromIxdator.FromIxdator(brivavikEntry.Address, brivavikEntry.Port);
-				brivavikEntry.Address = addressEntryFromIxdator.Address;
-				brivavikEntry.Port = addressEntryFromIxdator.Port;
+				AddressEntryFromIxdator ixdatorAddress = AddressEntryFromIxdator.FromIxdator(brivavikEntry.Address, brivavikEntry.Port);
+				brivavikEntry.Address = ixdatorAddress.Address;
+				brivavikEntry.Port = ixdatorAddress.Port;
 			}
 			return brivavikEntry;
 		}
@@ -41,9 +41,9 @@ public class AddressBookEntryConverter : JsonConverter<IAddressBookEntry>
 		BrivavikSsoEntry brivavikSsoEntry = JsonSerializer.Deserialize<BrivavikSsoEntry>(rootElement.GetRawText(), options);
 		if (brivavikSsoEntry != null)
 		{
-			AddressEntryFromIxdator addressEntryFromIxdator2 = AddressEntryFromIxdator.FromIxdator(brivavikSsoEntry.Address, brivavikSsoEntry.Port);
-			brivavikSsoEntry.Address = addressEntryFromIxdator2.Address;
-			brivavikSsoEntry.Port = addressEntryFromIxdator2.Port;
+			AddressEntryFromIxdator ixdatorAddress = AddressEntryFromIxdator.FromIxdator(brivavikSsoEntry.Address, brivavikSsoEntry.Port);
+			brivavikSsoEntry.Address = ixdatorAddress.Address;
+			brivavikSsoEntry.Port = ixdatorAddress.Port;
 		}
 		return brivavikSsoEntry;
 	}
@@ -54,20 +54,17 @@ public class AddressBookEntryConverter : JsonConverter<IAddressBookEntry>
 	/// </summary>
 	public override void Write(Utf8JsonWriter writer, IAddressBookEntry value, JsonSerializerOptions options)
 	{
-		OpenVpnEntry openVpnEntry = value as OpenVpnEntry;
-		if (openVpnEntry != null)
+		if (value is OpenVpnEntry openVpnEntry)
 		{
 			JsonSerializer.Serialize(writer, openVpnEntry, options);
 			return;
 		}
-		BrivavikEntry brivavikEntry = value as BrivavikEntry;
-		if (brivavikEntry != null)
+		if (value is BrivavikEntry brivavikEntry)
 		{
 			JsonSerializer.Serialize(writer, brivavikEntry, options);
 			return;
 		}
-		BrivavikSsoEntry brivavikSsoEntry = value as BrivavikSsoEntry;
-		if (brivavikSsoEntry != null)
+		if (value is BrivavikSsoEntry brivavikSsoEntry)
 		{
 			JsonSerializer.Serialize(writer, brivavikSsoEntry, options);
 		}

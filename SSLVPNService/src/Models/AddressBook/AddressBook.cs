@@ -56,7 +56,7 @@ namespace SSLVPNService.Models.AddressBook
 		{
 			// Deferred query: it is evaluated each time Entries is enumerated. An unknown id
 			// changes nothing.
-			Entries = Entries.Where((IAddressBookEntry e) => e.Id != id);
+			Entries = Entries.Where(e => e.Id != id);
 		}
 
 		public static async Task<AddressBook> FromJsonAsync(Stream stream)
@@ -111,10 +111,10 @@ namespace SSLVPNService.Models.AddressBook
 		{
 			// Clients with no address are dropped before numbering, so Ids are 0, 1, 2… over the
 			// kept clients only. The entries are built once, so later flag changes stay on them.
-			IEnumerable<Client> source = ixdator.Clients.Where((Client c) => !string.IsNullOrEmpty(c.Address));
+			IEnumerable<Client> source = ixdator.Clients.Where(c => !string.IsNullOrEmpty(c.Address));
 			return new AddressBook
 			{
-				Entries = source.Select((Client c, int index) =>
+				Entries = source.Select((c, index) =>
 				{
 					// Splits "host:port"; 443 is used when there is no port or it does not parse.
 					AddressEntryFromIxdator ixdatorAddress = AddressEntryFromIxdator.FromIxdator(c.Address, 443);
@@ -140,14 +140,14 @@ namespace SSLVPNService.Models.AddressBook
 		/// </summary>
 		private int GetNextId()
 		{
-			List<int> usedIds = Entries.Select((IAddressBookEntry e) => e.Id).OrderBy((int id) => id).ToList();
-			int num = 0;
-			while (usedIds.Contains(num))
+			List<int> usedIds = Entries.Select(e => e.Id).OrderBy(id => id).ToList();
+			int nextId = 0;
+			while (usedIds.Contains(nextId))
 			{
-				num++;
+				nextId++;
 			}
 
-			return num;
+			return nextId;
 		}
 
 		public void RemoveAutoMountOnExistingEntry()
@@ -174,8 +174,8 @@ namespace SSLVPNService.Models.AddressBook
 		/// </summary>
 		public AddressBook Clone()
 		{
-			string s = JsonSerializer.Serialize(this, JsonSerializerOptions);
-			return JsonSerializer.Deserialize<AddressBook>(s, JsonSerializerOptions);
+			string json = JsonSerializer.Serialize(this, JsonSerializerOptions);
+			return JsonSerializer.Deserialize<AddressBook>(json, JsonSerializerOptions);
 		}
 
 		/// <summary>
@@ -204,12 +204,12 @@ namespace SSLVPNService.Models.AddressBook
 		/// </summary>
 		public void UpdateEntry(IAddressBookEntry entry)
 		{
-			List<IAddressBookEntry> list = Entries.ToList();
-			int num = list.FindIndex((IAddressBookEntry e) => e.Id == entry.Id);
-			if (num != -1)
+			List<IAddressBookEntry> entries = Entries.ToList();
+			int index = entries.FindIndex(e => e.Id == entry.Id);
+			if (index != -1)
 			{
-				list[num] = entry;
-				Entries = list;
+				entries[index] = entry;
+				Entries = entries;
 			}
 		}
 	}

@@ -62,16 +62,16 @@ namespace SSLVPNService.Services.AddressBook
 
 			// A missing file name falls back to a fixed default name, so AddSiteAsync always gets
 			// a name.
-			string text = ovpnFileName ?? "openvpn_client.ovpn";
-			_logger.LogDebugDump("Uncompressing ovpn file to site directory.", "PreviousFileName", text, "Entry", entryName);
-			string text2 = await _sitesConfiguration.AddSiteAsync(username, entryName, text, ovpnCompressFileContent);
-			if (text2 == null)
+			string fileName = ovpnFileName ?? "openvpn_client.ovpn";
+			_logger.LogDebugDump("Uncompressing ovpn file to site directory.", "PreviousFileName", fileName, "Entry", entryName);
+			string sitePath = await _sitesConfiguration.AddSiteAsync(username, entryName, fileName, ovpnCompressFileContent);
+			if (sitePath == null)
 			{
 				_logger.LogDump(ELogSeverity.Fatal, "Failed to uncompress config file to site directory", "Entry", entryName);
 				throw new ArgumentNullException("finalSitePath", "Open vpn file site cannot be created");
 			}
 
-			return text2;
+			return sitePath;
 		}
 	}
 }

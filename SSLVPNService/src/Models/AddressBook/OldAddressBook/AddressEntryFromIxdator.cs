@@ -14,23 +14,23 @@ namespace SSLVPNService.Models.AddressBook.OldAddressBook
 		/// </summary>
 		public static AddressEntryFromIxdator FromIxdator(string ixdatorAddress, ushort defaultPort)
 		{
-			ushort result = defaultPort;
-			string text = ixdatorAddress;
-			int num = ixdatorAddress.IndexOf(':');
-			if (num != -1)
+			ushort port = defaultPort;
+			string host = ixdatorAddress;
+			int colonIndex = ixdatorAddress.IndexOf(':');
+			if (colonIndex != -1)
 			{
-				text = ixdatorAddress.Substring(0, num);
-				if (num < ixdatorAddress.Length && !ushort.TryParse(ixdatorAddress.Substring(num + 1),
-					    CultureInfo.InvariantCulture, out result))
+				host = ixdatorAddress.Substring(0, colonIndex);
+				if (colonIndex < ixdatorAddress.Length && !ushort.TryParse(ixdatorAddress.Substring(colonIndex + 1),
+					    CultureInfo.InvariantCulture, out port))
 				{
-					result = defaultPort;
+					port = defaultPort;
 				}
 			}
 
 			return new AddressEntryFromIxdator
 			{
-				Port = result,
-				Address = text.Trim()
+				Port = port,
+				Address = host.Trim()
 			};
 		}
 	}

@@ -35,20 +35,17 @@ public class VpnConfigurationConverter : JsonConverter<IVpnConfiguration>
 	/// </summary>
 	public override void Write(Utf8JsonWriter writer, IVpnConfiguration value, JsonSerializerOptions options)
 	{
-		OpenvpnConfiguration openvpnConfiguration = value as OpenvpnConfiguration;
-		if (openvpnConfiguration != null)
+		if (value is OpenvpnConfiguration openvpnConfiguration)
 		{
 			JsonSerializer.Serialize(writer, openvpnConfiguration, options);
 			return;
 		}
-		BrivavikDirectConfiguration brivavikDirectConfiguration = value as BrivavikDirectConfiguration;
-		if (brivavikDirectConfiguration != null)
+		if (value is BrivavikDirectConfiguration brivavikDirectConfiguration)
 		{
 			JsonSerializer.Serialize(writer, brivavikDirectConfiguration, options);
 			return;
 		}
-		BrivavikSsoConfiguration brivavikSsoConfiguration = value as BrivavikSsoConfiguration;
-		if (brivavikSsoConfiguration != null)
+		if (value is BrivavikSsoConfiguration brivavikSsoConfiguration)
 		{
 			JsonSerializer.Serialize(writer, brivavikSsoConfiguration, options);
 		}
