@@ -95,28 +95,28 @@ namespace SharedFilesLocation
             fileSecurity.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
             // Only explicit rules are listed (includeInherited is false), because inherited rules
             // were just cut off by the protection step.
-            var access_rules = fileSecurity.GetAccessRules(true, false, typeof(SecurityIdentifier));
-            foreach (FileSystemAccessRule rule in access_rules)
+            var accessRules = fileSecurity.GetAccessRules(true, false, typeof(SecurityIdentifier));
+            foreach (FileSystemAccessRule rule in accessRules)
             {
                 // Removal happens only on the in-memory FileSecurity; nothing on disk changes
                 // until SetAccessControl runs.
                 fileSecurity.RemoveAccessRule(rule);
             }
 
-            FileSystemAccessRule admins_group_rule = new FileSystemAccessRule(
+            FileSystemAccessRule adminsGroupRule = new FileSystemAccessRule(
                 new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                 WindowsPermissionFullControl,
                 AccessControlType.Allow);
 
-            FileSystemAccessRule localsystem_rule = new FileSystemAccessRule(
+            FileSystemAccessRule localSystemRule = new FileSystemAccessRule(
                 new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                 WindowsPermissionFullControl,
                 AccessControlType.Allow);
 
             // Both SYSTEM and Administrators get full control, so the service running as SYSTEM
             // can still open the file after lock-down.
-            fileSecurity.AddAccessRule(admins_group_rule);
-            fileSecurity.AddAccessRule(localsystem_rule);
+            fileSecurity.AddAccessRule(adminsGroupRule);
+            fileSecurity.AddAccessRule(localSystemRule);
 
             // The single write that applies protection, removals and new rules together.
             fileInfo.SetAccessControl(fileSecurity);
@@ -199,21 +199,21 @@ namespace SharedFilesLocation
 
                 // Read is always granted; write and execute only add rights and never take Read
                 // away.
-                var fileSystemRigths = FileSystemRights.Read;
+                var fileSystemRights = FileSystemRights.Read;
                 if (write)
                 {
-                    fileSystemRigths |= FileSystemRights.Modify;
+                    fileSystemRights |= FileSystemRights.Modify;
                 }
                 if (execute)
                 {
-                    fileSystemRigths |= FileSystemRights.ReadAndExecute;
+                    fileSystemRights |= FileSystemRights.ReadAndExecute;
                 }
 
                 // The account name is resolved by Windows when the rule is applied; an unknown
                 // name makes the call throw.
                 fileSecurity.AddAccessRule(new FileSystemAccessRule(
                     userName,
-                    fileSystemRigths,
+                    fileSystemRights,
                     AccessControlType.Allow));
 
                 fileSecurity.AddAccessRule(new FileSystemAccessRule(
