@@ -32,7 +32,7 @@ internal static class Program
         var logPath = new FileInfo(Path.Combine(LoggerConfigurationHelper.GetLogDirectory(), "VPNService.txt"));
         // The log manager is disposed when Main returns, which happens only after app.Run has come
         // back and the exit message has been written.
-        using var logFactory = new LogManager(new RollingFileTarget(logPath, 30));
+        using var logFactory = new LogManager(new RollingFileTarget(logPath, RollingFileTarget.DefaultRollingLogFileMaxDayRetention));
         var logger = logFactory.GetLogger("VPNService");
 
         logger.LogDebugDump("Starting SSL VPN service.", "Version", Assembly.GetExecutingAssembly().GetName().Version, "Location", Assembly.GetExecutingAssembly().Location);
