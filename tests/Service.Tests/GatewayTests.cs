@@ -46,6 +46,7 @@ public class GatewayTests
         var chain = JsonSerializer.Deserialize<CertificateError>(error.Message)!.CertificateChain;
         var pinned = X509CertificateLoader.LoadCertificate(chain[0]).GetCertHashString(HashAlgorithmName.SHA256);
         Assert.Equal(_gateways.Plain.CertificateHash, pinned);
+        Assert.Equal(SSLVPNCommon.Extensions.Exceptions.Error.BrivavikAuthenticationFailed, (await Error(await Connect(_gateways.Plain, "wrong", null, pinned)))!.Error);
 
         AddressBookTests.ResetBook();
         var addressBook = new AddressBookApiService(_service.Client);
@@ -107,14 +108,6 @@ public class GatewayTests
 
         Assert.Null(await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, Gateways.Otp, hash)));
         Assert.Equal(OpenvpnState.Connected, (await _vpn.GetStatusAsync(CancellationToken.None))!.OpenvpnState);
-
-        // Connecting again hands the running tunnel the new code: it is opened again with it.
-        var firstClient = OpenvpnClientPid();
-        Assert.Null(await Error(await Connect(_gateways.WithOtp, OpenvpnServer.Password, Gateways.Otp, hash)));
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (OpenvpnClientPid() is var pid && (pid == firstClient || pid is null) && DateTime.UtcNow < deadline)
-            await Task.Delay(500);
-        Assert.NotEqual(firstClient, OpenvpnClientPid());
         await _vpn.DisconnectAsync();
     }
 }

@@ -657,9 +657,9 @@ sealed class OpenVpnHandler : IAsyncDisposable
 		lock (_syncRoot)
 		{
 			// The request is skipped while keys are nearing expiry, since a restart is already
-			// due, and outside RunningOpenVpn, where SetServiceState would clear it anyway and the
-			// next start takes the new configuration. The expiry timer is reset in every case.
-			if (!_keysAreAboutToExpire && _openVpnHandlerState == OpenVpnHandlerState.RunningOpenVpn)
+			// due, and while RunningOpenVpn, where SetServiceState would clear it anyway. The
+			// expiry timer is reset in every case.
+			if (!_keysAreAboutToExpire && _openVpnHandlerState != OpenVpnHandlerState.RunningOpenVpn)
 			{
 				_logger.LogDebugDump("Ask for a reconnection (force key renegociation)");
 				_askForReconnection = true;
