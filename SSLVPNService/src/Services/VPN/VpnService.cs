@@ -538,7 +538,7 @@ internal sealed class VpnService : IVpnService, IDisposable
 			// Can really append if the certificate is too new for linux host,
 			// or because openvpn is rejecting it (because the server certificate does not have the eku set for clients, or the client certificate is to long etc).
 			if (openvpnStatus.OpenVpnHandlerState == OpenVpnHandlerState.Idle
-				&& openvpnStatus.LastException?.Error is Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationNeedValidation)
+				&& openvpnStatus.LastException?.Error is Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationNeedValidation)
 			{
 				// An untrusted gateway certificate goes back to the user, who may accept it.
 				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "An error occurred with certificate");
@@ -549,8 +549,8 @@ internal sealed class VpnService : IVpnService, IDisposable
 			// Network Connect Error:332~~HOSTCHECK_ERROR:{"client":"cc39eb4a66735ec6"} or Network Connect Error:332~~HOSTCHECK_SUBSTITUTION_PARAMS:{"client":"7b25a0f3926e3ad8"}
 			if (openvpnStatus.OpenVpnHandlerState is OpenVpnHandlerState.RunningOpenVpn or OpenVpnHandlerState.Idle
 				&& openvpnStatus.LastException?.Error is
-				Error.OpenVpnAuthenticationFailed or Error.BrivavikHostcheckVerificationFailed or Error.BrivavikHostcheckVerificationFailed
-				or Error.OpenVpnUserChanged or Error.BrivavikCertificateVerificationFailed or Error.BrivavikCertificateVerificationFailed)
+				Error.OpenVpnAuthenticationFailed or Error.BrivavikHostcheckVerificationFailed
+				or Error.OpenVpnUserChanged or Error.BrivavikCertificateVerificationFailed)
 			{
 				_logger.LogDump(ELogSeverity.Warn, openvpnStatus.LastException, "Failed to connect");
 				throw openvpnStatus.LastException;

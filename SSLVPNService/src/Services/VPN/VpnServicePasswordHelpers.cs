@@ -178,7 +178,7 @@ internal sealed class VpnServiceGetCredentialsCookieSession : IVpnServiceGetCred
         // A password or authentication failure with a cookie means the cookie is no longer usable,
         // so the error is reported as a missing cookie so the caller fetches a new one. Other
         // errors pass through unchanged.
-        var newReason = reason.Error is Error.OpenVpnAuthenticationFailed or Error.OpenVpnAuthenticationFailed ?
+        var newReason = reason.Error is Error.OpenVpnAuthenticationFailed ?
             new BadRequestException(Error.SessionIdNotFound, "No session cookie found") :
             reason;
 
